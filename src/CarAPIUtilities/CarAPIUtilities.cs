@@ -1,0 +1,358 @@
+using System;
+namespace CarAPIUtilities
+{
+	public partial class CarAPIUtilities
+	{
+		public CarAPILib.IDiagnosticsDevice diagDevice;
+
+		public CarAPILib.IDiagnosticsDevice securityDiagDevice;
+
+		public CarAPILib.CoProtocolManager protocolManager;
+
+		public CarAPILib.IPowerManagment powerManager;
+
+		private ServiceAPILib.CoLogHelper logHelper;
+
+		private double lastVoltage;
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public bool DeviceOpened()
+		{
+			if ((object)diagDevice == null)
+			{
+				return false;
+			}
+			return true;
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public void CloseDevice()
+		{
+			// Runs before ReleaseDevices, while both device fields are still set.
+			CZ9bfWAE2x();
+			ReleaseDevices();
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private void ReleaseDevices()
+		{
+			if ((object)diagDevice != null)
+			{
+				DetachDevice2(diagDevice);
+				diagDevice = null;
+			}
+			// When both fields refer to the same adapter, it is detached once through diagDevice.
+			// The second block is then skipped because the second field is already null.
+			if ((object)securityDiagDevice != null)
+			{
+				DetachDevice2(securityDiagDevice);
+				securityDiagDevice = null;
+			}
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private bool OpenUsbDevice(string port, string settings)
+		{
+			try
+			{
+				diagDevice = new CarAPILib.CoDiagnosticsDevice_SMClass();
+				if ((object)securityDiagDevice == null)
+				{
+					// The USB adapter doubles as the security device when none is attached yet, so
+					// both fields may refer to the same object.
+					securityDiagDevice = diagDevice;
+				}
+				if (!AttachDevice2(diagDevice, CarAPILib.DeviceType.dtUSB, port, settings))
+				{
+					// Both fields are cleared without detaching, because the attach did not
+					// succeed. This also drops a security device that was attached before this
+					// call.
+					diagDevice = null;
+					securityDiagDevice = null;
+					return false;
+				}
+				if (!IsFunctionalityAvailable(diagDevice, CarAPILib.DeviceFunctionality.dfDiagnostics))
+				{
+					ReleaseDevices();
+					return false;
+				}
+				OpenFunctionality(diagDevice, CarAPILib.DeviceFunctionality.dfDiagnostics);
+				return true;
+			}
+			catch (Exception)
+			{
+				ReleaseDevices();
+				return false;
+			}
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private bool OpenComDevice(string port, string settings)
+		{
+			try
+			{
+				if ((object)securityDiagDevice == null)
+				{
+					securityDiagDevice = new CarAPILib.CoDiagnosticsDevice_SMClass();
+					// COM and serial adapters need a separate USB adapter for the security device.
+					// It is attached first, and opening stops if it is missing.
+					if (!AttachDevice2(securityDiagDevice, CarAPILib.DeviceType.dtUSB, StringTable.LocalizedStrings.fmoSDZhA2i(13696), StringTable.LocalizedStrings.fmoSDZhA2i(13696)))
+					{
+						securityDiagDevice = null;
+						ShowMessage(StringTable.LocalizedStrings.fmoSDZhA2i(23432));
+						return false;
+					}
+				}
+				// The security device attached here is kept if the COM attach fails later, but
+				// ReleaseDevices on the failure paths detaches it along with diagDevice.
+				diagDevice = new CarAPILib.CoDiagnosticsDevice_COMClass();
+				if (!AttachDevice2(diagDevice, CarAPILib.DeviceType.dtCOM, port, ""))
+				{
+					ReleaseDevices();
+					return false;
+				}
+				if (!IsFunctionalityAvailable(diagDevice, CarAPILib.DeviceFunctionality.dfDiagnostics))
+				{
+					ReleaseDevices();
+					return false;
+				}
+				OpenFunctionality(diagDevice, CarAPILib.DeviceFunctionality.dfDiagnostics);
+				return true;
+			}
+			catch (Exception)
+			{
+				ReleaseDevices();
+				return false;
+			}
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private bool OpenSerialDevice(string port, string settings)
+		{
+			try
+			{
+				if ((object)securityDiagDevice == null)
+				{
+					securityDiagDevice = new CarAPILib.CoDiagnosticsDevice_SMClass();
+					if (!AttachDevice2(securityDiagDevice, CarAPILib.DeviceType.dtUSB, StringTable.LocalizedStrings.fmoSDZhA2i(13696), StringTable.LocalizedStrings.fmoSDZhA2i(13696)))
+					{
+						securityDiagDevice = null;
+						ShowMessage(StringTable.LocalizedStrings.fmoSDZhA2i(23432));
+						return false;
+					}
+				}
+				diagDevice = new CarAPILib.CoDiagnosticsDevice_ELM327Class();
+				if (!AttachDevice2(diagDevice, CarAPILib.DeviceType.dtSerial, port, ""))
+				{
+					ReleaseDevices();
+					return false;
+				}
+				// Serial adapters open the OBD functionality rather than diagnostics.
+				if (!IsFunctionalityAvailable(diagDevice, CarAPILib.DeviceFunctionality.dfOBD))
+				{
+					ReleaseDevices();
+					return false;
+				}
+				OpenFunctionality(diagDevice, CarAPILib.DeviceFunctionality.dfOBD);
+				return true;
+			}
+			catch (Exception)
+			{
+				ReleaseDevices();
+				return false;
+			}
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private bool OpenCanDevice(string port, string settings)
+		{
+			try
+			{
+				// CAN opens only on the one port name it is compared against; any other port
+				// returns false without touching the device fields.
+				if (StringsDiffer(StringTable.LocalizedStrings.fmoSDZhA2i(13682), port))
+				{
+					return false;
+				}
+				diagDevice = new CarAPILib.CoDiagnosticsDevice_ScanMasterCANClass();
+				if ((object)securityDiagDevice == null)
+				{
+					securityDiagDevice = diagDevice;
+				}
+				if (!AttachDevice2(diagDevice, CarAPILib.DeviceType.dtCAN, port, settings))
+				{
+					diagDevice = null;
+					securityDiagDevice = null;
+					return false;
+				}
+				// The CAN path takes the power interface but opens no diagnostics functionality.
+				powerManager = (CarAPILib.IPowerManagment)CatchDevicePointer(diagDevice, CarAPILib.DeviceFunctionality.dfPower);
+				return true;
+			}
+			catch (Exception)
+			{
+				ReleaseDevices();
+				return false;
+			}
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public string CheckPowerSupply()
+		{
+			// DeviceOpened checks only diagDevice, not powerManager. powerManager is set only by
+			// OpenCanDevice, so after opening any other kind of adapter it may be null when passed
+			// to ReadAdcValue.
+			if (!DeviceOpened())
+			{
+				return "";
+			}
+			object value = ReadAdcValue(powerManager, StringTable.LocalizedStrings.fmoSDZhA2i(23538));
+			// A null ADC result yields an empty string, the same as when no device is open, so
+			// callers cannot tell the two cases apart.
+			if (value == null)
+			{
+				return "";
+			}
+			// Unboxing assumes GetADCValue returns a boxed double; any other numeric type throws
+			// InvalidCastException here.
+			double voltage = (double)value;
+			string text = (string)ConcatStrings(voltage.ToString(StringTable.LocalizedStrings.fmoSDZhA2i(23574)), StringTable.LocalizedStrings.fmoSDZhA2i(23582));
+			// Logs only when the reading moves by more than 0.2 from the last logged value, so
+			// small jitter is not logged. lastVoltage starts at -1.0, so the first real reading
+			// always differs by more than 0.2 and is logged. Example: last 12.5, new 12.6 gives no
+			// log; new 12.8 gives a log and updates lastVoltage.
+			if (0.2 < AbsoluteValue(voltage - lastVoltage))
+			{
+				PostLogString(logHelper, ServiceAPILib.LogStringType.ltLog, ConcatStrings(StringTable.LocalizedStrings.fmoSDZhA2i(23588), text));
+				lastVoltage = voltage;
+			}
+			// Below 12.0 is reported as too low and above 14.0 as too high; exactly 12.0 or 14.0
+			// falls through to the normal message.
+			if (12.0 > voltage)
+			{
+				return (string)ConcatStrings(StringTable.LocalizedStrings.fmoSDZhA2i(23620), text);
+			}
+			if (14.0 < voltage)
+			{
+				return (string)ConcatStrings(StringTable.LocalizedStrings.fmoSDZhA2i(23696), text);
+			}
+			return (string)ConcatStrings(StringTable.LocalizedStrings.fmoSDZhA2i(23778), text);
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public CarAPIUtilities()
+		{
+			protocolManager = new CarAPILib.CoProtocolManagerClass();
+			logHelper = new ServiceAPILib.CoLogHelperClass();
+			// -1.0 is below any supply reading, so the first reading always counts as a change of
+			// more than 0.2.
+			lastVoltage = -1.0;
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static bool AttachDevice2(object device, CarAPILib.DeviceType type, object port, object settings)
+		{
+			// Port and settings are cast to string, so passing any non-string object throws
+			// InvalidCastException.
+			return ((CarAPILib.IDiagnosticsDevice)device).AttachDevice(type, (string)port, (string)settings);
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static object ConcatStrings(object first, object second)
+		{
+			return (string)first + (string)second;
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static System.Windows.Forms.DialogResult ShowMessage(object text)
+		{
+			return System.Windows.Forms.MessageBox.Show((string)text);
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static object GetSecurityManager(object manager)
+		{
+			return ((CarAPILib.IProtocolManager)manager).SecurityManager;
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static bool AttachDiagnosticsToSecurity(object manager, object device)
+		{
+			return ((CarAPILib.ISecurityManager)manager).AttachDiagnostics((CarAPILib.IDiagnosticsDevice)device);
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static bool AttachDiagnosticsToProtocol(object manager, object device)
+		{
+			return ((CarAPILib.IProtocolManager)manager).AttachDiagnostics((CarAPILib.IDiagnosticsDevice)device);
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static void DetachDevice2(object device)
+		{
+			((CarAPILib.IDiagnosticsDevice)device).DetachDevice();
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static void ReleaseDevicePointer(object device, CarAPILib.DeviceFunctionality functionality, object pointer)
+		{
+			((CarAPILib.IDiagnosticsDevice)device).ReleaseInternalDevicePointer(functionality, pointer);
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static void DetachProtocolDiagnostics(object manager)
+		{
+			((CarAPILib.IProtocolManager)manager).DetachDiagnostics();
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static void DetachSecurityDiagnostics(object manager)
+		{
+			((CarAPILib.ISecurityManager)manager).DetachDiagnostics();
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static bool IsFunctionalityAvailable(object device, CarAPILib.DeviceFunctionality functionality)
+		{
+			return ((CarAPILib.IDiagnosticsDevice)device).IsDeviceFunctionalityAvailableForOpening(functionality);
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static void OpenFunctionality(object device, CarAPILib.DeviceFunctionality functionality)
+		{
+			((CarAPILib.IDiagnosticsDevice)device).OpenDeviceFunctionality(functionality);
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static bool StringsDiffer(object first, object second)
+		{
+			// Compares by string value, not by reference; a null and an empty string count as
+			// different.
+			return (string)first != (string)second;
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static object CatchDevicePointer(object device, CarAPILib.DeviceFunctionality functionality)
+		{
+			return ((CarAPILib.IDiagnosticsDevice)device).CatchInternalDevicePointer(functionality);
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static object ReadAdcValue(object manager, object channel)
+		{
+			return ((CarAPILib.IPowerManagment)manager).GetADCValue((string)channel);
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static double AbsoluteValue(double value)
+		{
+			return Math.Abs(value);
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		internal static void PostLogString(object helper, ServiceAPILib.LogStringType type, object text)
+		{
+			((ServiceAPILib.ILogHelper)helper).PostString(type, (string)text);
+		}
+	}
+}
