@@ -33,6 +33,69 @@ namespace CarAPIUtilities
 			ReleaseDevices();
 		}
 
+		/// <summary>
+		/// Opens the adapter of the given type, then attaches it to the protocol manager and its
+		/// security device to the security manager. The Adapter is the CAN device.
+		/// </summary>
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public bool OpenDevice(CarAPILib.DeviceType type, string port, string settings)
+		{
+			bool opened;
+			switch (type)
+			{
+				case CarAPILib.DeviceType.dtUSB:
+					opened = OpenUsbDevice(port, settings);
+					break;
+				case CarAPILib.DeviceType.dtCOM:
+					opened = OpenComDevice(port, settings);
+					break;
+				case CarAPILib.DeviceType.dtSerial:
+					opened = OpenSerialDevice(port, settings);
+					break;
+				default:
+					opened = OpenCanDevice(port, settings);
+					break;
+			}
+			if (!opened)
+			{
+				return false;
+			}
+			if (!AttachDiagnosticsToProtocol(protocolManager, diagDevice) || !AttachDiagnosticsToSecurity(GetSecurityManager(protocolManager), securityDiagDevice))
+			{
+				CloseDevice();
+				return false;
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Detaches the devices from the protocol and security managers and gives back the power
+		/// interface, before the devices themselves are released.
+		/// </summary>
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private void CZ9bfWAE2x()
+		{
+			DetachProtocolDiagnostics(protocolManager);
+			DetachSecurityDiagnostics(GetSecurityManager(protocolManager));
+			if ((object)powerManager != null)
+			{
+				ReleaseDevicePointer(diagDevice, CarAPILib.DeviceFunctionality.dfPower, powerManager);
+				powerManager = null;
+			}
+		}
+
+		/// <summary>True while an adapter is open, which is while a connection is held.</summary>
+		public bool ConnectionAvailable
+		{
+			get { return DeviceOpened(); }
+		}
+
+		/// <summary>The adapter's last error text, empty when there is none.</summary>
+		public object LastError
+		{
+			get { return protocolManager.LastError; }
+		}
+
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void ReleaseDevices()
 		{

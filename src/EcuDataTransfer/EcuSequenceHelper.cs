@@ -28,6 +28,21 @@ namespace EcuDataTransfer
         private uint _extraRangeLength;
 
         /// <summary>
+        /// The whole area runs from 0xA0000000 for 0x178000 bytes. The part register covers its
+        /// first 0x8000 bytes in two ranges that lie in the file as in the whole image.
+        /// </summary>
+        public EcuSequenceHelper(ML2Mini.ECUHelper.ECUType ecuType) : base(ecuType)
+        {
+            _storageWriter = new ExchangeStorageWriter();
+            _fullRangeStart = 0xA0000000u;
+            _fullRangeLength = 0x00178000u;
+            _partRangeStart = 0xA0000000u;
+            _partRangeLength = 0x00004000u;
+            _extraRangeStart = 0xA0004000u;
+            _extraRangeLength = 0x00004000u;
+        }
+
+        /// <summary>
         /// Only index 1 is set; index 0 keeps the enum's default value, so the array always holds
         /// that default plus Write.
         /// </summary>
@@ -145,7 +160,7 @@ namespace EcuDataTransfer
                     // and 1808.
                     while (offsetInStream < section.Length)
                     {
-                        uint address = section.wTekFIoheT + offsetInStream;
+                        uint address = section.Start + offsetInStream;
                         uint lengthToProcess = (section.Length - offsetInStream >= blockSize ? blockSize : section.Length - offsetInStream);
                         if (!_storageWriter.SendExchangeData(storageObject, string.Format(LocalizedStrings.fmoSDZhA2i(476) + blockName + LocalizedStrings.fmoSDZhA2i(508), address, lengthToProcess)))
                         {
@@ -272,7 +287,7 @@ namespace EcuDataTransfer
                 {
                     // The extent at 0xA0000000 with length 0x00178000 is erased by a fixed command
                     // set instead of chunked erases, but it is still written in chunks below.
-                    if (section.wTekFIoheT == 0xA0000000u && section.Length == 0x00178000u)
+                    if (section.Start == 0xA0000000u && section.Length == 0x00178000u)
                     {
                         if (!SendSpecialEraseCommands(storageObject))
                         {
@@ -284,7 +299,7 @@ namespace EcuDataTransfer
                         uint eraseOffset = 0;
                         while (eraseOffset < section.Length)
                         {
-                            uint eraseAddress = section.wTekFIoheT + eraseOffset;
+                            uint eraseAddress = section.Start + eraseOffset;
                             // With 32768-byte blocks, an extent of 0x00010000 bytes is erased in
                             // two chunks of 0x8000.
                             uint eraseLength = (section.Length - eraseOffset >= eraseBlockSize ? eraseBlockSize : section.Length - eraseOffset);
@@ -300,7 +315,7 @@ namespace EcuDataTransfer
                     uint writeOffset = 0;
                     while (writeOffset < section.Length)
                     {
-                        uint writeAddress = section.wTekFIoheT + writeOffset;
+                        uint writeAddress = section.Start + writeOffset;
                         uint writeLength = (section.Length - writeOffset >= writeBlockSize ? writeBlockSize : section.Length - writeOffset);
                         if (!_storageWriter.SendExchangeData(storageObject, string.Format(LocalizedStrings.fmoSDZhA2i(2334) + blockName + LocalizedStrings.fmoSDZhA2i(508), writeAddress, writeLength)))
                         {

@@ -13,6 +13,11 @@ namespace EcuFlashing
 	{
 		private object exchangeWriter;
 
+		public EcuFlashWriter(ECUType ecuType) : base(ecuType)
+		{
+			exchangeWriter = new IsoTpExchangeWriter(ISOTPPacket_PacketType.ISOTP_PacketType_NormalAddressing, ISOTPPacket_TargetAddressType.ISOTP_TargetAddressType_Physical);
+		}
+
 		public override ECUFunctions[] ecuFunctions
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
@@ -69,8 +74,8 @@ namespace EcuFlashing
 				}
 			}
 			bool writeAll = false;
-			// Only a Yes answer limits the write to the region at 655360. No, or a boot area that
-			// is all 255, queues every region.
+			// A boot area that is all 255, or a Yes answer, limits the write to the region at
+			// 655360. Only No, for a used boot area, queues every region.
 			if (bootAreaUsed && System.Windows.Forms.DialogResult.Yes != ShowQuestion(StringTable.LocalizedStrings.fmoSDZhA2i(4516), StringTable.LocalizedStrings.fmoSDZhA2i(4574), MessageBoxButtons.YesNo))
 			{
 				writeAll = true;

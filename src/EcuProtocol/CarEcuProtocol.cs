@@ -32,13 +32,29 @@ namespace EcuProtocol
         private uint dataSize;
 
         /// <summary>
-        /// Only Read and Write are advertised here, even though a utilities sequence is also
-        /// overridden below. A new array is built on every access.
+        /// The whole image runs from 0xA0000000 for 0x180000 bytes. The program and data ranges
+        /// are its first 0x8000 and the 0xC000 after them, where the file holds them too.
         /// </summary>
-        public override ML2Mini.ECUHelper.ECUFunctions[] ecuFunctions => new ML2Mini.ECUHelper.ECUFunctions[2]
+        public CarEcuProtocol(ML2Mini.ECUHelper.ECUType ecuType) : base(ecuType)
+        {
+            storageWriter = new ExchangeStorageWriter();
+            fullImageAddress = 0xA0000000u;
+            fullImageSize = 0x00180000u;
+            programAddress = 0xA0000000u;
+            programSize = 0x00008000u;
+            dataAddress = 0xA0008000u;
+            dataSize = 0x0000C000u;
+        }
+
+        /// <summary>
+        /// Read, Write and the utilities sequence overridden below. A new array is built on every
+        /// access.
+        /// </summary>
+        public override ML2Mini.ECUHelper.ECUFunctions[] ecuFunctions => new ML2Mini.ECUHelper.ECUFunctions[3]
         {
             ML2Mini.ECUHelper.ECUFunctions.Read,
-            ML2Mini.ECUHelper.ECUFunctions.Write
+            ML2Mini.ECUHelper.ECUFunctions.Write,
+            ML2Mini.ECUHelper.ECUFunctions.Utilities
         };
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -150,7 +166,7 @@ namespace EcuProtocol
                     // of 4096, 4096 and 1808 at offsets 0, 4096 and 8192.
                     while (offset < extent.Length)
                     {
-                        uint address = extent.wTekFIoheT + offset;
+                        uint address = extent.Start + offset;
                         // The last chunk is trimmed to what is left, so no read passes the end of
                         // the extent.
                         uint length = (extent.Length - offset >= chunkSize) ? chunkSize : (extent.Length - offset);
@@ -294,7 +310,7 @@ namespace EcuProtocol
                     // This one extent, at 0xA0000000 with length 0x180000 (1,572,864 bytes), gets
                     // the fixed command list instead of chunked erases. Its data is still written
                     // in chunks below.
-                    if (extent.wTekFIoheT == 0xA0000000u && extent.Length == 0x180000u)
+                    if (extent.Start == 0xA0000000u && extent.Length == 0x180000u)
                     {
                         if (!AppendSpecialBlockCommands(storage))
                         {
@@ -306,7 +322,7 @@ namespace EcuProtocol
                         uint eraseOffset = 0u;
                         while (eraseOffset < extent.Length)
                         {
-                            uint address = extent.wTekFIoheT + eraseOffset;
+                            uint address = extent.Start + eraseOffset;
                             // For example, an extent of 0x10000 bytes erases as two 32768-byte
                             // chunks at +0 and +0x8000.
                             uint length = (extent.Length - eraseOffset >= eraseChunkSize) ? eraseChunkSize : (extent.Length - eraseOffset);
@@ -322,7 +338,7 @@ namespace EcuProtocol
                     uint writeOffset = 0u;
                     while (writeOffset < extent.Length)
                     {
-                        uint address = extent.wTekFIoheT + writeOffset;
+                        uint address = extent.Start + writeOffset;
                         uint length = (extent.Length - writeOffset >= writeChunkSize) ? writeChunkSize : (extent.Length - writeOffset);
                         if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(StringTable.LocalizedStrings.fmoSDZhA2i(2334), blockName, StringTable.LocalizedStrings.fmoSDZhA2i(508)), address, length)))
                         {

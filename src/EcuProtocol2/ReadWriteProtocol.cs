@@ -26,6 +26,47 @@ namespace EcuProtocol2
 		private uint rangeEnd;
 		private uint partialImageSize;
 		/// <summary>
+		/// The program runs from 0x800000 to 0x870000 and the 0x10000-byte calibration (the
+		/// partial image) follows it; a full image holds both. The extra range is the program's
+		/// last 0x10000 bytes.
+		/// </summary>
+		public ReadWriteProtocol(ECUHelper.ECUType ecuType) : base(ecuType)
+		{
+			exchangeWriter = new ExchangeStorageWriter();
+			rangeStart = 0x800000u;
+			rangeEnd = 0x870000u;
+			extraStart = 0x860000u;
+			extraEnd = 0x86FFFFu;
+			extraSize = extraEnd - extraStart + 1u;
+			partialImageSize = 0x10000u;
+			fullImageSize = rangeEnd - rangeStart + partialImageSize;
+		}
+		/// <summary>
+		/// The main register holds the program, the partial register the calibration and the
+		/// extra register its range of the program, each where it lies in a full image. Built
+		/// once, on the first connect.
+		/// </summary>
+		public override bool OnECUConnected(out string message)
+		{
+			message = null;
+			if (api == null)
+			{
+				return false;
+			}
+			if (registerMap == null)
+			{
+				registerMap = new RegisterMap();
+				SetFileName(registerMap, StringTable.LocalizedStrings.GetString(64));
+				StartTransfer(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(78), true, true, StringTable.LocalizedStrings.GetString(92));
+				TransferBlock(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(104), rangeStart, rangeEnd - rangeStart, 0u);
+				StartTransfer(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(144), true, true, StringTable.LocalizedStrings.GetString(170));
+				TransferBlock(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(104), rangeEnd, partialImageSize, 0u);
+				StartTransfer(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(4990), StringTable.LocalizedStrings.GetString(4990), true, false, null);
+				TransferBlock(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(4990), StringTable.LocalizedStrings.GetString(104), extraStart, extraSize, extraStart - rangeStart);
+			}
+			return true;
+		}
+		/// <summary>
 		/// The list returned here names Write plus the enum's default value.
 		/// </summary>
 		public override ECUHelper.ECUFunctions[] ecuFunctions
@@ -137,7 +178,7 @@ namespace EcuProtocol2
 						// The start address plus offset is unsigned 32-bit arithmetic; an extent
 						// that reaches past the top of the address space wraps around to low
 						// addresses without raising an error.
-						uint address = extent.StartAddress + offset;
+						uint address = extent.Start + offset;
 						// The chunk is the smaller of the remaining bytes and maxRequestBytes, so
 						// the last request of an extent can be shorter than the limit.
 						uint chunk = (extent.Length - offset >= maxRequestBytes) ? maxRequestBytes : (extent.Length - offset);
@@ -157,13 +198,13 @@ namespace EcuProtocol2
 					// The index numbers the options in the order the dictionary yields them,
 					// starting at zero for each section.
 					int index = 0;
-					foreach (ConfigRepository.LayoutOption option in section.Options.Values)
+					foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
 					{
 						text = (string)ConcatPair(text, FormatStringArray(StringTable.LocalizedStrings.GetString(5134), new object[]
                         {
                             index,
                             option.Left,
-                            option.Top,
+                            option.QyUbyr2usD,
                             option.Width
                         }));
 						index++;
@@ -277,13 +318,13 @@ namespace EcuProtocol2
 				}
 				foreach (ConfigRepository.Section section in sections)
 				{
-					foreach (ConfigRepository.LayoutOption option in section.Options.Values)
+					foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
 					{
 						if (!CheckEntry(this.exchangeWriter, storage, FormatStringArray(ConcatStrings(StringTable.LocalizedStrings.GetString(414), SequenceName, StringTable.LocalizedStrings.GetString(1960)), new object[]
                         {
                             ReplaceText(section.SourcePath, StringTable.LocalizedStrings.GetString(1512), StringTable.LocalizedStrings.GetString(1518)),
                             option.Width,
-                            option.Top,
+                            option.QyUbyr2usD,
                             option.Left
                         })))
 						{
@@ -309,7 +350,7 @@ namespace EcuProtocol2
 						uint writeOffset = 0u;
 						while (writeOffset < extent.Length)
 						{
-							uint writeAddress = extent.StartAddress + writeOffset;
+							uint writeAddress = extent.Start + writeOffset;
 							uint writeChunk = (extent.Length - writeOffset >= maxRequestBytes) ? maxRequestBytes : (extent.Length - writeOffset);
 							if (!CheckEntry(this.exchangeWriter, storage, FormatString(ConcatStrings(StringTable.LocalizedStrings.GetString(2300), SequenceName, StringTable.LocalizedStrings.GetString(508)), writeAddress, writeChunk)))
 							{
@@ -324,7 +365,7 @@ namespace EcuProtocol2
 					uint readOffset = 0u;
 					while (readOffset < extent.Length)
 					{
-						uint readAddress = extent.StartAddress + readOffset;
+						uint readAddress = extent.Start + readOffset;
 						// With the limits passed from GenerateWriteSequence, a 40000-byte extent
 						// gives writes of 32768 and 7232, then reads of 4096 nine times and a
 						// final 3136.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using CarAPILib;
 using CarExchangeStorageLib;
+using IExchangeStorage = CarExchangeStorageLib.IExchangeStorage;
 using ML2Mini.Properties;
 using ScriptAPILib;
 using System.Xml.Linq;
@@ -51,6 +52,48 @@ namespace EcuProtocol3
                         ML2Mini.ECUHelper.ECUFunctions.Write
                     };
                 }
+            }
+            /// <summary>
+            /// The program runs from 0x800000 to 0x870000, its last 0x10000 bytes reserved (taken
+            /// only in repair mode); the 0x10000-byte calibration follows it, and a full image holds
+            /// both. A calibration file may carry a 0x100-byte header.
+            /// </summary>
+            public EcuSequenceHelper(ML2Mini.ECUHelper.ECUType ecuType) : base(ecuType)
+            {
+                storageWriter = new ExchangeStorageWriter();
+                regionStart = 0x800000u;
+                regionEnd = 0x870000u;
+                reserved1 = 0x860000u;
+                reserved2 = 0x10000u;
+                calibrationSize = 0x10000u;
+                headerSize = 0x100u;
+                fullImageSize = regionEnd - regionStart + calibrationSize;
+            }
+            /// <summary>
+            /// The main register holds the free program range and the reserved range; the
+            /// calibration register and the reserved register hold one range each. Every range lies
+            /// in the file where it lies in a full image. Built once, on the first connect.
+            /// </summary>
+            public override bool OnECUConnected(out string message)
+            {
+                message = null;
+                if (api == null)
+                {
+                    return false;
+                }
+                if (registerMap == null)
+                {
+                    registerMap = new RegisterMap();
+                    LogMessage(registerMap, LocalizedStrings.fmoSDZhA2i(64));
+                    ConfigureTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(78), true, true, LocalizedStrings.fmoSDZhA2i(92));
+                    ConfigureBlockTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(104), regionStart, reserved1 - regionStart, 0u);
+                    ConfigureBlockTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(5780), reserved1, reserved2, reserved1 - regionStart);
+                    ConfigureTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(144), true, true, LocalizedStrings.fmoSDZhA2i(170));
+                    ConfigureBlockTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(104), regionEnd, calibrationSize, 0u);
+                    ConfigureTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(4990), true, false, null);
+                    ConfigureBlockTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(5780), reserved1, reserved2, reserved1 - regionStart);
+                }
+                return true;
             }
             static internal void InitializeHelpers() {   HubInstance.MGTvj4lzhuWjE();  }
             static internal void RaiseErrorEvent(object helper, object args) {   ((ML2Mini.ECUHelper)helper).FireOnError((ML2Mini.ErrorEventArgs)args);  }
@@ -223,7 +266,7 @@ namespace EcuProtocol3
                         offset = 0u;
                         while (offset < extent.Length)
                         {
-                            address = extent.wTekFIoheT + offset;
+                            address = extent.Start + offset;
                             // The last chunk is shortened to what remains. For example, an extent
                             // of length 10000 read in 4096-byte chunks gives 4096, 4096 and 1808,
                             // at addresses base, base+4096 and base+8192.
@@ -459,7 +502,7 @@ namespace EcuProtocol3
                             offset = 0u;
                             while (offset < extent.Length)
                             {
-                                address = extent.wTekFIoheT + offset;
+                                address = extent.Start + offset;
                                 // For example, an extent of length 40000 gives erase chunks of
                                 // 32768 and 7232, then write chunks of 4096 each, nine full ones
                                 // plus a last one of 3136.
@@ -476,7 +519,7 @@ namespace EcuProtocol3
                         offset = 0u;
                         while (offset < extent.Length)
                         {
-                            address = extent.wTekFIoheT + offset;
+                            address = extent.Start + offset;
                             size = (extent.Length - offset >= writeChunkSize) ? writeChunkSize : (extent.Length - offset);
                             if (!CheckStorageEntry(storageWriter, storage, FormatString(ConcatThreeStrings(LocalizedStrings.fmoSDZhA2i(2334), blockName, LocalizedStrings.fmoSDZhA2i(508)), address, size)))
                             {

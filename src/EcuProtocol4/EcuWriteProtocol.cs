@@ -1,5 +1,6 @@
 using CarAPILib;
 using CarExchangeStorageLib;
+using IExchangeStorage = CarExchangeStorageLib.IExchangeStorage;
 using Kwp2000Exchange;
 using ML2Mini;
 using ML2Mini.Properties;
@@ -11,6 +12,10 @@ namespace EcuProtocol4
 {
 	internal class EcuWriteProtocol : ECUHelper
 	{
+		public EcuWriteProtocol(ECUType ecuType) : base(ecuType)
+		{
+		}
+
 		public override ECUFunctions[] ecuFunctions
 		{
 			get
@@ -187,6 +192,6 @@ namespace EcuProtocol4
 			return ~crc;
 		}
 
-		private Kwp2000ExchangeWriter exchangeWriter = (Kwp2000ExchangeWriter)Activator.CreateInstance(Type.GetTypeFromProgID(StringTable.LocalizedStrings.fmoSDZhA2i(2808), true));
+		private Kwp2000ExchangeWriter exchangeWriter = new Kwp2000ExchangeWriter(KWP2000Packet_PacketType.KWP2000_PacketType_PhysicalAddressing);
 	}
 }

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
 
 using CarExchangeStorageLib;
 using ScriptAPILib;
@@ -27,7 +29,90 @@ namespace EcuProtocol5
             }
         }
 
+        public EcuDataReader(ECUType ecuType) : base(ecuType)
+        {
+            storageWriter = new ExchangeStorageWriter();
+        }
+
         public override string GetProtocolData() { return ML2Mini.Properties.Resources.hrA5vm8R1(); }
+
+        /// <summary>
+        /// The flash block holds the program (0x70000 bytes from 0x800000), the calibration after
+        /// it (0x10000 bytes) and the boot area (0x8000 bytes from 0x880000); the second block
+        /// holds the 0x800-byte EEPROM. Built once, on the first connect.
+        /// </summary>
+        public override bool OnECUConnected(out string message)
+        {
+            message = null;
+            if (api == null)
+            {
+                return false;
+            }
+            if (registerMap == null)
+            {
+                registerMap = new RegisterMap();
+                registerMap.AddBlock(LocalizedStrings.fmoSDZhA2i(64));
+                registerMap.AddRegister(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(78), true, true, LocalizedStrings.fmoSDZhA2i(92));
+                registerMap.DefineFixedRange(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(104), 0x800000u, 0x70000u, 0u);
+                registerMap.AddRegister(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(144), true, true, LocalizedStrings.fmoSDZhA2i(170));
+                registerMap.DefineFixedRange(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(104), 0x870000u, 0x10000u, 0u);
+                registerMap.AddRegister(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(4990), true, false, null);
+                registerMap.DefineFixedRange(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(104), 0x880000u, 0x8000u, 0u);
+                registerMap.AddBlock(LocalizedStrings.fmoSDZhA2i(5058));
+                registerMap.AddRegister(LocalizedStrings.fmoSDZhA2i(5058), LocalizedStrings.fmoSDZhA2i(5076), LocalizedStrings.fmoSDZhA2i(5076), true, true, null);
+                registerMap.DefineFixedRange(LocalizedStrings.fmoSDZhA2i(5058), LocalizedStrings.fmoSDZhA2i(5076), LocalizedStrings.fmoSDZhA2i(104), 0u, 0x800u, 0u);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The file size picks the registers: program and calibration together (the calibration
+        /// then lies after the program in the file), or the calibration alone. Any other size
+        /// shows both accepted sizes. The checklist then narrows the choice, and the flash block
+        /// is erased in 32768-byte and written in 4096-byte chunks.
+        /// </summary>
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> storage, byte[] data, object csm)
+        {
+            if (storage == null)
+            {
+                return false;
+            }
+
+            long fileLength = new FileInfo((string)csm).Length;
+            uint programLength = registerMap.GetFreeRangeLength(LocalizedStrings.fmoSDZhA2i(64));
+            uint calibrationLength = registerMap.GetFreeRangeLength(LocalizedStrings.fmoSDZhA2i(116));
+            registerMap.ApplyBlockFlags(false, false);
+            if (fileLength == programLength + calibrationLength)
+            {
+                registerMap.SetEntryFlags(LocalizedStrings.fmoSDZhA2i(64), true, true);
+                registerMap.SetEntryFlags(LocalizedStrings.fmoSDZhA2i(116), true, false);
+                registerMap.SetSliceValue(LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(104), programLength);
+            }
+            else if (fileLength == calibrationLength)
+            {
+                registerMap.SetEntryFlags(LocalizedStrings.fmoSDZhA2i(116), true, true);
+                registerMap.SetSliceValue(LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(104), 0);
+            }
+            else
+            {
+                MessageBox.Show(string.Format(LocalizedStrings.fmoSDZhA2i(1664), programLength + calibrationLength, calibrationLength));
+                return false;
+            }
+
+            bool hasValues = false;
+            uint[] selection = null;
+            string[] registerNames = registerMap.CollectRegisterNames(ref hasValues, ref selection);
+            uint[] columnWidths = hasValues ? new uint[] { 70, 30 } : new uint[] { 100 };
+            IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
+            string selected = (string)scriptUtilities.ShowCheckList(LocalizedStrings.fmoSDZhA2i(1832), LocalizedStrings.fmoSDZhA2i(1878), columnWidths, registerNames, selection, true, LocalizedStrings.fmoSDZhA2i(348));
+            if (string.IsNullOrEmpty(selected))
+            {
+                return true;
+            }
+            registerMap.FilterRegisters(selected.Split(new char[] { '|' }));
+
+            return ReadBlockTwoPass(ref storage, registerMap, (string)csm, LocalizedStrings.fmoSDZhA2i(64), 32768, 4096);
+        }
 
         public override bool GenerateReadSequence(ref List<IExchangeStorage> storage, object csm)
         {
@@ -122,7 +207,7 @@ namespace EcuProtocol5
                     // A max of zero would loop forever.
                     while (offset < extent.Length)
                     {
-                        uint start = extent.wTekFIoheT + offset;
+                        uint start = extent.Start + offset;
                         // Each chunk is the full max size except the last, which takes whatever
                         // remains. An extent of length 10000 with max 4096 gives chunks of 4096,
                         // 4096 and 1808 at offsets 0, 4096 and 8192. An extent of length 0 queues
@@ -205,7 +290,7 @@ namespace EcuProtocol5
                         uint offset = 0;
                         while (offset < extent.Length)
                         {
-                            uint start = extent.wTekFIoheT + offset;
+                            uint start = extent.Start + offset;
                             uint chunk = (extent.Length - offset >= firstChunk) ? firstChunk : extent.Length - offset;
                             if (!storageWriter.SendExchangeData(exchangeStorage, string.Format(LocalizedStrings.fmoSDZhA2i(2300) + address + LocalizedStrings.fmoSDZhA2i(508), start, chunk)))
                                 return false;
@@ -218,7 +303,7 @@ namespace EcuProtocol5
                     // secondChunk. secondChunk must be above zero or this loop never ends.
                     while (position < extent.Length)
                     {
-                        uint start = extent.wTekFIoheT + position;
+                        uint start = extent.Start + position;
                         uint chunk = (extent.Length - position >= secondChunk) ? secondChunk : extent.Length - position;
                         if (!storageWriter.SendExchangeData(exchangeStorage, string.Format(LocalizedStrings.fmoSDZhA2i(2334) + address + LocalizedStrings.fmoSDZhA2i(508), start, chunk)))
                             return false;

@@ -91,14 +91,14 @@ namespace EcuStorage
                     if (!exchst_imp_write.SendExchangeData(storage,
                             StringTable.LocalizedStrings.fmoSDZhA2i(7654) + blockName +
                             StringTable.LocalizedStrings.fmoSDZhA2i(7716) +
-                            String.Format(StringTable.LocalizedStrings.fmoSDZhA2i(6236), extent.wTekFIoheT, extent.Length) +
+                            String.Format(StringTable.LocalizedStrings.fmoSDZhA2i(6236), extent.Start, extent.Length) +
                             StringTable.LocalizedStrings.fmoSDZhA2i(7790) +
-                            String.Format(StringTable.LocalizedStrings.fmoSDZhA2i(6494), extent.wTekFIoheT, extent.Length - 1) +
+                            String.Format(StringTable.LocalizedStrings.fmoSDZhA2i(6494), extent.Start, extent.Length - 1) +
                             StringTable.LocalizedStrings.fmoSDZhA2i(6624)))
                         return false;
 
                     if (blockName == StringTable.LocalizedStrings.fmoSDZhA2i(5058))
-                        if (!FK9IuDIBN3(storage, exchst_baseaddress, 225, extent.wTekFIoheT, extent.Length, 0, 0, 0, 0))
+                        if (!FK9IuDIBN3(storage, exchst_baseaddress, 225, extent.Start, extent.Length, 0, 0, 0, 0))
                             return false;
 
                     uint length = extent.Length;
@@ -106,14 +106,14 @@ namespace EcuStorage
                     // For the script-event region, the read length is clamped to
                     // exchst_countofrw_size when the count exceeds it. Otherwise the full extent
                     // length is used.
-                    if (extent.wTekFIoheT == exchst_scripteventdata)
+                    if (extent.Start == exchst_scripteventdata)
                         if (exchst_countofrw > exchst_countofrw_size)
                             length = exchst_countofrw_size;
 
                     uint offset = 0;
                     while (offset < length)
                     {
-                        uint address = extent.wTekFIoheT + offset;
+                        uint address = extent.Start + offset;
 
                         // Splits the extent into chunks of at most maxChunk bytes. For example,
                         // length 600 with maxChunk 240 gives 240, 240, 120.

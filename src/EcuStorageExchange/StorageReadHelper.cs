@@ -35,6 +35,85 @@ namespace EcuStorageExchange
 
 		private uint registerValue7;
 
+		/// <summary>
+		/// The calibration takes 0x10000 bytes from 0x70000, the program 0x60000 bytes from
+		/// 0x10000. A full image holds the program, then the calibration.
+		/// </summary>
+		public StorageReadHelper(ECUType ecuType) : base(ecuType)
+		{
+			storageWriter = new ExchangeStorageWriter();
+			registerValue1 = 0x70000u;
+			registerValue2 = 0x10000u;
+			registerValue3 = 0x10000u;
+			registerValue4 = 0x60000u;
+		}
+
+		/// <summary>
+		/// One block with the calibration register and the program register. Built once, on the
+		/// first connect.
+		/// </summary>
+		public override bool OnECUConnected(out string message)
+		{
+			message = null;
+			if (api == null)
+			{
+				return false;
+			}
+			if (registerMap == null)
+			{
+				registerMap = new RegisterMap();
+				AppendLog(registerMap, LocalizedStrings.fmoSDZhA2i(64));
+				ConfigureSession(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(5832), LocalizedStrings.fmoSDZhA2i(144), true, true, LocalizedStrings.fmoSDZhA2i(170));
+				SetSequenceRange(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(5832), LocalizedStrings.fmoSDZhA2i(104), registerValue1, registerValue2, registerValue4);
+				ConfigureSession(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(78), true, true, LocalizedStrings.fmoSDZhA2i(92));
+				SetSequenceRange(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(5780), registerValue3, registerValue4, 0u);
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// The file size picks the registers: a calibration file, or a full image with the
+		/// calibration after the program. Any other size shows both accepted sizes. After the
+		/// checklist, the chosen ranges are written in blocks of 512 bytes.
+		/// </summary>
+		public override bool GenerateWriteSequence(ref List<IExchangeStorage> storages, byte[] data, object parameter)
+		{
+			if (storages == null)
+			{
+				return false;
+			}
+			long fileLength = GetFileLength(new System.IO.FileInfo((string)parameter));
+			SetModes(registerMap, false, false);
+			if (fileLength == registerValue2)
+			{
+				SetOptions(registerMap, LocalizedStrings.fmoSDZhA2i(5832), true, true);
+				SendDataBlock(registerMap, LocalizedStrings.fmoSDZhA2i(5832), LocalizedStrings.fmoSDZhA2i(104), 0u);
+			}
+			else if (fileLength == registerValue4 + registerValue2)
+			{
+				SetOptions(registerMap, LocalizedStrings.fmoSDZhA2i(4990), true, true);
+				SetOptions(registerMap, LocalizedStrings.fmoSDZhA2i(5832), true, true);
+				SendDataBlock(registerMap, LocalizedStrings.fmoSDZhA2i(5832), LocalizedStrings.fmoSDZhA2i(104), registerValue4);
+			}
+			else
+			{
+				ShowMessage(FormatTwo(LocalizedStrings.fmoSDZhA2i(1664), registerValue4 + registerValue2, registerValue2));
+				return false;
+			}
+			bool twoColumns = false;
+			uint[] registerValues = null;
+			string[] registerNames = ((RegisterMap)registerMap).CollectRegisterNames(ref twoColumns, ref registerValues);
+			uint[] columnWidths = twoColumns ? new uint[] { 70u, 30u } : new uint[] { 100u };
+			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
+			string selection = (string)ShowCheckListDialog(utilities, LocalizedStrings.fmoSDZhA2i(1832), LocalizedStrings.fmoSDZhA2i(1878), columnWidths, registerNames, registerValues, true, LocalizedStrings.fmoSDZhA2i(348));
+			if (IsEmptyString(selection))
+			{
+				return true;
+			}
+			AddLines(registerMap, SplitString(selection, new char[] { '|' }));
+			return AppendSectionCommands(ref storages, (RegisterMap)registerMap, (string)parameter, LocalizedStrings.fmoSDZhA2i(64), 512u);
+		}
+
 		public override ECUFunctions[] ecuFunctions
 		{
 			get
@@ -137,11 +216,11 @@ namespace EcuStorageExchange
 						LocalizedStrings.fmoSDZhA2i(6142),
 						prefix,
 						LocalizedStrings.fmoSDZhA2i(6188),
-						(string)FormatTwo(LocalizedStrings.fmoSDZhA2i(6236), extent.wTekFIoheT, extent.Length),
+						(string)FormatTwo(LocalizedStrings.fmoSDZhA2i(6236), extent.Start, extent.Length),
 						LocalizedStrings.fmoSDZhA2i(6272),
 						prefix,
 						LocalizedStrings.fmoSDZhA2i(6462),
-						(string)FormatTwo(LocalizedStrings.fmoSDZhA2i(6494), extent.wTekFIoheT, extent.Length - 1u),
+						(string)FormatTwo(LocalizedStrings.fmoSDZhA2i(6494), extent.Start, extent.Length - 1u),
 						LocalizedStrings.fmoSDZhA2i(6624)
 					})))
 					{
@@ -155,7 +234,7 @@ namespace EcuStorageExchange
 					// non-zero size, the loop always ends.
 					while (offset < extent.Length)
 					{
-						uint address = extent.wTekFIoheT + offset;
+						uint address = extent.Start + offset;
 						// Each block is blockSize bytes except the last, which takes the
 						// remainder. With blockSize 512 and Length 1300, blocks start at offsets
 						// 0, 512 and 1024 with sizes 512, 512 and 276.
@@ -237,14 +316,14 @@ namespace EcuStorageExchange
 			{
 				foreach (ExtentTable.Extent extent in extents.Extents)
 				{
-					if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(LocalizedStrings.fmoSDZhA2i(2300), prefix, LocalizedStrings.fmoSDZhA2i(508)), extent.wTekFIoheT, extent.Length)))
+					if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(LocalizedStrings.fmoSDZhA2i(2300), prefix, LocalizedStrings.fmoSDZhA2i(508)), extent.Start, extent.Length)))
 					{
 						return false;
 					}
 					uint offset = 0u;
 					while (offset < extent.Length)
 					{
-						uint address = extent.wTekFIoheT + offset;
+						uint address = extent.Start + offset;
 						// The block split here is the same as for reads: full blockSize chunks,
 						// then the remainder.
 						uint size = (extent.Length - offset >= blockSize) ? blockSize : (extent.Length - offset);

@@ -11,6 +11,10 @@ namespace EcuWriter
 {
     internal partial class EcuWriteSequence : ML2Mini.ECUHelper
     {
+        public EcuWriteSequence(ML2Mini.ECUHelper.ECUType ecuType) : base(ecuType)
+        {
+        }
+
         #region ECUHelper Members
 
         public override ML2Mini.ECUHelper.ECUFunctions[] ecuFunctions
@@ -243,6 +247,59 @@ namespace EcuWriter
 
             // RequestRoutineResultsByLocalIdentifier
             if (!AddExchange(exchangeStorageCopy, 0x33, new byte[] { 0x02 }, new byte[] { 0x02 }, true))
+                return false;
+
+            scriptableExchangeData =
+                (IScriptableExchangeData)exchangeStorageCopy.get_Items(exchangeStorageCopy.count - 1);
+            scriptableExchangeData.SetScriptEventByName(StringTable.LocalizedStrings.GetString(4726),
+                                                        StringTable.LocalizedStrings.GetString(9764));
+
+            return true;
+        }
+
+        /// <summary>
+        /// Adds two exchanges: routine start 0x31 with local id 0x01, the start and end addresses
+        /// and the CRC-32 of the written bytes, then routine results 0x33. With the override flag
+        /// the routine is scriptable and carries the verify timeout as its execution timeout.
+        /// </summary>
+        private bool VerifyFlashBlock(IExchangeStorage exchangeStorageCopy,
+            UInt32 addr_start, UInt32 addr_end,
+            byte[] dataBuffer, UInt32 BufferOffset,
+            Boolean OverrideKWP2000ExecTimeout, double VerifyTimeout)
+        {
+            if (!IsAddressRangeValid(addr_start, addr_end))
+                return false;
+
+            UInt32 checksum = EcuProtocol4.EcuWriteProtocol.ComputeCrc32(dataBuffer, BufferOffset, addr_end - addr_start + 1);
+
+            // StartRoutineByLocalIdentifier: checksum of the range
+            if (!AddExchange(exchangeStorageCopy, 0x31,
+                             new byte[] { 0x01,
+                                          GetByte(addr_start, 2),
+                                          GetByte(addr_start, 1),
+                                          GetByte(addr_start, 0),
+                                          GetByte(addr_end, 2),
+                                          GetByte(addr_end, 1),
+                                          GetByte(addr_end, 0),
+                                          GetByte(checksum, 3),
+                                          GetByte(checksum, 2),
+                                          GetByte(checksum, 1),
+                                          GetByte(checksum, 0) },
+                             new byte[] { 0x01 }, OverrideKWP2000ExecTimeout))
+                return false;
+
+            IScriptableExchangeData scriptableExchangeData;
+            if (OverrideKWP2000ExecTimeout)
+            {
+                scriptableExchangeData =
+                    (IScriptableExchangeData)exchangeStorageCopy.get_Items(exchangeStorageCopy.count - 1);
+                scriptableExchangeData.SetScriptEventByName(StringTable.LocalizedStrings.GetString(4598),
+                    string.Concat(StringTable.LocalizedStrings.GetString(4626), VerifyTimeout,
+                                  StringTable.LocalizedStrings.GetString(4720)));
+            }
+
+            // RequestRoutineResultsByLocalIdentifier
+            if (!AddExchange(exchangeStorageCopy, 0x33, new byte[] { 0x01 }, new byte[] { 0x01 }, true))
                 return false;
 
             scriptableExchangeData =

@@ -9,7 +9,6 @@ namespace ExchangeStorageClient
         [MethodImpl(MethodImplOptions.NoInlining)] public ExchangeStorageWriter()
         {   
             WarmUpRuntime();
-            lRZmPNUSQY1EAhO0qgU(this);
         }
 
         /// <summary>

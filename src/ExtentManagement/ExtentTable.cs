@@ -13,7 +13,6 @@ namespace ExtentManagement
         [MethodImpl(MethodImplOptions.NoInlining)] public ExtentTable()
         {   
             WarmUpRuntime();
-            UbqZTDUExisC8IaFNcB(this);
             Extents = new List<Extent>();
         }
 

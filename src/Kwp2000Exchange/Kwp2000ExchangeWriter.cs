@@ -1,4 +1,5 @@
 using CarExchangeStorageLib;
+using IExchangeStorage = CarExchangeStorageLib.IExchangeStorage;
 using CarAPILib;
 using ML2Mini;
 

@@ -18,7 +18,7 @@ namespace ML2Mini
 			for (int i = 0; i < ecuComboBox.Items.Count; i++)
 			{
 				var item = (ComboBoxItem)ecuComboBox.Items[i];
-				item.Enabled = false;
+				item.Available = false;
 			}
 
 			IDevice device = new CoDiscoAPIClass();
@@ -52,20 +52,20 @@ namespace ML2Mini
 			{
 				var item = (ComboBoxItem)ecuComboBox.Items[i];
 				// Free entries are enabled without a licence check.
-				if (item.IsFree)
+				if (item.PermanentlyAvailable)
 				{
-					item.Enabled = true;
+					item.Available = true;
 					continue;
 				}
 
 				// Unavailable entries keep the disabled state set above.
-				if (item.IsUnavailable)
+				if (item.GroupItem)
 				{
 					continue;
 				}
 
 				// Licensed entries are enabled only when the dongle data grants their LicenseId.
-				item.Enabled = senselock.CheckLicense((object)item.LicenseId);
+				item.Available = senselock.CheckLicense((object)item.LicenseIndex);
 			}
 
 			senselock.Close();
@@ -84,13 +84,13 @@ namespace ML2Mini
 
 				// The same handler toggles the connection. An open device is disconnected,
 				// otherwise the selected unit is connected.
-				if (carApi.IsDeviceOpened())
+				if (carApi.DeviceOpened())
 				{
 					ResetConnection();
 				}
 				else
 				{
-					InitializeEcu((ECUHelper.ECUType)((ComboBoxItem)ecuComboBox.SelectedItem).EcuType);
+					InitializeEcu((ECUHelper.ECUType)((ComboBoxItem)ecuComboBox.SelectedItem).Value);
 				}
 			}
 			catch (Exception)
@@ -328,7 +328,7 @@ namespace ML2Mini
 			dataPoints[key] = point;
 			// Invoke runs UpdateReport on the UI thread and blocks the caller until it finishes,
 			// so this may be called from the executor's thread.
-			Invoke(new MethodInvoker(UpdateReport));
+			Invoke(new MethodInvoker(RunReport));
 		}
 
 		void ReportProgress(ConnectionState state, double progress)

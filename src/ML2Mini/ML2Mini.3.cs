@@ -20,7 +20,7 @@ namespace ML2Mini
 				case ConnectionState.STATE_CONNECTED:
 					{
 						statusLabel2.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14672);
-						dsbyIG7HEE.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14696);
+						B_SaveFile.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14696);
 						ecuComboBox.Visible = false;
 
 						string strError;
@@ -63,7 +63,7 @@ namespace ML2Mini
 				case ConnectionState.STATE_CONNECTION_BROKEN:
 					{
 						statusLabel2.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14824);
-						dsbyIG7HEE.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14846);
+						B_SaveFile.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14846);
 						ecuComboBox.Visible = true;
 						break;
 					}
@@ -303,7 +303,7 @@ namespace ML2Mini
 				if (MessageBox.Show(strMsg, StringTable.LocalizedStrings.fmoSDZhA2i(4500), MessageBoxButtons.YesNo) == DialogResult.Yes)
 				{
 					Service service = new Service(true, connectionControl);
-					service.Run();
+					service.SaveAndOpenLogFile();
 				} // if yes
 			}
 			else

@@ -260,7 +260,7 @@ namespace ML2Mini
 
 			if (cb != null && cb.Selectable)
 			{
-				this.connectButton.Enabled = true;
+				this.B_SaveFile.Enabled = true;
 				// The item converts to an int that is read as the ECU type.
 				ECUHelper helper = CreateEcuHelper((ECUHelper.ECUType)(int)cb);
 				if (helper != null)
@@ -295,13 +295,16 @@ namespace ML2Mini
 			}
 			else
 			{
-				this.connectButton.Enabled = false;
+				this.B_SaveFile.Enabled = false;
 				this.flashButton.Enabled = false;
 				this.saveButton.Enabled = false;
 				this.cancelButton.Enabled = false;
 			}
 
-			// This runs for every selection, including null and non-selectable items.
+			// This runs for every selection, including non-selectable items. A list closed
+			// with no row chosen has nothing to show or save.
+			if (cb == null)
+				return;
 			NavigateToItem(cb);
 			ApplySelectedIndex(cb);
 		}
@@ -315,8 +318,12 @@ namespace ML2Mini
 		{
 			ComboBoxSelector selector = new ComboBoxSelector();
 			selector.sender = sender;
-			// Invoke blocks until the reset has run on the UI thread.
-			this.Invoke(new Action(selector.ResetSelection));
+			// Invoke blocks until the reset has run on the UI thread. Before the window has a
+			// handle (the saved row restored by the constructor) the reset runs here.
+			if (this.IsHandleCreated)
+				this.Invoke(new Action(selector.ResetSelection));
+			else
+				selector.ResetSelection();
 		}
 
 		/// <summary>
@@ -340,7 +347,7 @@ namespace ML2Mini
 				{
 					InitializeEcu((ECUHelper.ECUType)(int)(ML2Mini.ComboBoxItem)this.ecuComboBox.SelectedItem);
 				}
-				this.connectButton.PerformClick();
+				this.B_SaveFile.PerformClick();
 			}
 			else if (key == (char)27)
 			{
@@ -348,7 +355,7 @@ namespace ML2Mini
 				{
 					ResetConnection();
 				}
-				this.connectButton.PerformClick();
+				this.B_SaveFile.PerformClick();
 			}
 		}
 		#endregion

@@ -233,7 +233,7 @@ namespace ML2Mini
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool LoadEcuProtocol(object e, object o)
         {
-            return ((ECUHelper)e).LoadProtocol((CarAPIUtilities.CarAPIUtilities)o);
+            return ((ECUHelper)e).Connect((CarAPIUtilities.CarAPIUtilities)o);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

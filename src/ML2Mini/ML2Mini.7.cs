@@ -42,6 +42,40 @@ namespace ML2Mini
                 get { return itemValue; }
                 set { itemValue = value; }
             }
+
+            /// <summary>An enabled row that is not a group header.</summary>
+            public bool Selectable
+            {
+                get { return Available && !GroupItem; }
+            }
+
+            /// <summary>A group header row.</summary>
+            public bool PItem
+            {
+                get { return GroupItem; }
+            }
+
+            /// <summary>
+            /// What the settings store for the row: its ECU type and text, hashed so the rows that
+            /// share a type stay apart. Never negative.
+            /// </summary>
+            public int ID
+            {
+                get
+                {
+                    int id = (int)this;
+                    foreach (char c in Text)
+                    {
+                        id = unchecked(id * 31 + c);
+                    }
+                    return id & int.MaxValue;
+                }
+            }
+
+            public static explicit operator int(ComboBoxItem item)
+            {
+                return (int)(ECUHelper.ECUType)item.Value;
+            }
         }
         #endregion
     }

@@ -121,7 +121,7 @@ namespace ML2Mini
             [MethodImpl(MethodImplOptions.NoInlining)]
             public void NotifyProgress()
             {
-                form.VQ63p2Yoco(this.connectionState, this.progress);
+                form.ML2Mini_ConnectionStateChanged(this.connectionState, this.progress);
             }
 
             public ML2Mini form;

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.Xml;
 using CarAPILib;
 using CarExchangeStorageLib;
+using IExchangeStorage = CarExchangeStorageLib.IExchangeStorage;
 using ServiceAPILib;
 
 namespace ML2Mini
@@ -106,7 +107,7 @@ namespace ML2Mini
 			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(11214), ECUHelper.ECUType.GROUP_M_opE_17_9_7_op1, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
 			// Only header rows have Visible set here. Member rows keep whatever default
 			// ComboBoxItem gives them.
-			item.Visible = true;
+			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(11292), ECUHelper.ECUType.ME17_9_7_VAZ, 0, false, StringTable.LocalizedStrings.Get(11320), item));
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(11402), ECUHelper.ECUType.ME17_9_7_UAZ_M_E3, 0, false, StringTable.LocalizedStrings.Get(11320), item));
@@ -122,7 +123,7 @@ namespace ML2Mini
 			// item is reassigned for each new group. Rows that were added earlier keep the
 			// reference to their own header.
 			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(11908), ECUHelper.ECUType.GROUP_M_opG_7_9_8, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
-			item.Visible = true;
+			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
 			// The group header and this member use the same display string (11908). They differ
 			// only in ECU type and the third argument.
@@ -131,7 +132,7 @@ namespace ML2Mini
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12100), ECUHelper.ECUType.M7_9_8_Repair, 3, false, StringTable.LocalizedStrings.Get(12152), item));
 
 			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(12214), ECUHelper.ECUType.GROUP_M74_op5_opCAN, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
-			item.Visible = true;
+			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12258), ECUHelper.ECUType.M74_orCAN, 5, false, StringTable.LocalizedStrings.Get(12278), item));
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12334), ECUHelper.ECUType.M74_5, 5, false, StringTable.LocalizedStrings.Get(12348), item));
@@ -139,7 +140,7 @@ namespace ML2Mini
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12434), ECUHelper.ECUType.M74_5_Repair, 5, false, StringTable.LocalizedStrings.Get(12482), item));
 
 			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(10224), ECUHelper.ECUType.GROUP_M75, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
-			item.Visible = true;
+			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
 			// This member uses the same display string as its header (10224). The same pattern
 			// appears in the Mikas12 group.
@@ -147,13 +148,13 @@ namespace ML2Mini
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12610), ECUHelper.ECUType.M75_Repair, 6, false, StringTable.LocalizedStrings.Get(12654), item));
 
 			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(12712), ECUHelper.ECUType.GROUP_Mikas12, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
-			item.Visible = true;
+			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12712), ECUHelper.ECUType.Mikas12, 6, false, StringTable.LocalizedStrings.Get(12732), item));
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12784), ECUHelper.ECUType.Mikas12_Repair, 6, false, StringTable.LocalizedStrings.Get(12838), item));
 
 			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(10252), ECUHelper.ECUType.GROUP_M86, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
-			item.Visible = true;
+			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12904), ECUHelper.ECUType.M86_NoProtect, 6, false, StringTable.LocalizedStrings.Get(12936), item));
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12980), ECUHelper.ECUType.M86_Protect, 6, false, StringTable.LocalizedStrings.Get(12936), item));
@@ -162,7 +163,7 @@ namespace ML2Mini
 			// Every member of this group passes 7 or 8 as the third argument, so one group can
 			// hold rows with different values there.
 			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(13114), ECUHelper.ECUType.GROUP_Delphi, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
-			item.Visible = true;
+			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(13130), ECUHelper.ECUType.Delphi_MR140, 7, false, StringTable.LocalizedStrings.Get(13144), item));
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(13192), ECUHelper.ECUType.Delphi_HV240, 7, false, StringTable.LocalizedStrings.Get(13206), item));

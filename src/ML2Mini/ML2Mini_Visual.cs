@@ -12,7 +12,7 @@ namespace ML2Mini
 		private void InitializeComponent()
 		{
 			this.components = new global::System.ComponentModel.Container();
-			this.loadButton = new global::System.Windows.Forms.Button();
+			this.B_SaveFile = new global::System.Windows.Forms.Button();
 			this.statusLabel2 = new global::System.Windows.Forms.Label();
 			this.progressBar = new global::System.Windows.Forms.ProgressBar();
 			this.flashButton = new global::System.Windows.Forms.Button();
@@ -31,13 +31,13 @@ namespace ML2Mini
 			this.cancelButton = new global::System.Windows.Forms.Button();
 			this.SuspendLayout();
 
-			this.loadButton.Location = new global::System.Drawing.Point(12, 46);
-			this.loadButton.Name = global::StringTable.LocalizedStrings.GetString(15730);
-			this.loadButton.Size = new global::System.Drawing.Size(78, 23);
-			this.loadButton.TabIndex = 1;
-			this.loadButton.Text = global::StringTable.LocalizedStrings.GetString(15766);
-			this.loadButton.UseVisualStyleBackColor = true;
-			this.loadButton.Click += new global::System.EventHandler(this.OnFormLoad);
+			this.B_SaveFile.Location = new global::System.Drawing.Point(12, 46);
+			this.B_SaveFile.Name = global::StringTable.LocalizedStrings.GetString(15730);
+			this.B_SaveFile.Size = new global::System.Drawing.Size(78, 23);
+			this.B_SaveFile.TabIndex = 1;
+			this.B_SaveFile.Text = global::StringTable.LocalizedStrings.GetString(15766);
+			this.B_SaveFile.UseVisualStyleBackColor = true;
+			this.B_SaveFile.Click += new global::System.EventHandler(this.OnFormLoad);
 
 			this.statusLabel2.AutoSize = true;
 			this.statusLabel2.Location = new global::System.Drawing.Point(202, 51);
@@ -60,7 +60,6 @@ namespace ML2Mini
 			this.flashButton.Click += new global::System.EventHandler(this.WriteEcuData);
 
 			this.openFileDialog.DefaultExt = global::StringTable.LocalizedStrings.GetString(15942);
-			this.openFileDialog.Filter = global::StringTable.LocalizedStrings.GetString(15952);
 
 			this.ecuComboBox.BackColor = global::System.Drawing.SystemColors.Control;
 			this.ecuComboBox.DrawMode = global::System.Windows.Forms.DrawMode.OwnerDrawFixed;
@@ -140,7 +139,6 @@ namespace ML2Mini
 			this.saveButton.Click += new global::System.EventHandler(this.ReadEcuData);
 
 			this.saveFileDialog.DefaultExt = global::StringTable.LocalizedStrings.GetString(15942);
-			this.saveFileDialog.Filter = global::StringTable.LocalizedStrings.GetString(16566);
 
 			this.statusLabel.AutoSize = true;
 			this.statusLabel.Location = new global::System.Drawing.Point(234, 85);
@@ -175,7 +173,7 @@ namespace ML2Mini
 			this.Controls.Add(this.flashButton);
 			this.Controls.Add(this.progressBar);
 			this.Controls.Add(this.statusLabel2);
-			this.Controls.Add(this.loadButton);
+			this.Controls.Add(this.B_SaveFile);
 			this.FormBorderStyle = global::System.Windows.Forms.FormBorderStyle.FixedDialog;
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;

@@ -65,12 +65,10 @@ namespace ML2Mini
 			// openFileDialog1
 			//
 			this.openFileDialog1.FileName = "openFileDialog1";
-			this.openFileDialog1.Filter = StringTable.LocalizedStrings.fmoSDZhA2i(16796);
 			//
 			// saveFileDialog1
 			//
 			this.saveFileDialog1.DefaultExt = StringTable.LocalizedStrings.fmoSDZhA2i(16864);
-			this.saveFileDialog1.Filter = StringTable.LocalizedStrings.fmoSDZhA2i(16874);
 			//
 			// OptionsControl
 			//
