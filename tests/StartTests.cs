@@ -27,15 +27,38 @@ namespace ML2Mini.Tests
         }
 
         [Fact]
-        public void AGroupRowIsNeverSelectable()
+        public void ChoosingARowEnablesTheButtonsOfItsHelpersFunctions()
         {
-            Item group = new Item("#1", ECUType.GROUP_M75, 65535, false, "#2", null) { GroupItem = true, Available = true };
-            Item member = new Item("#3", ECUType.M75, 6, false, "#2", group) { Available = true };
+            using (ML2Mini form = new ML2Mini())
+            {
+                ComboBox combo = Harness.Get<ComboBox>(form, "ecuComboBox");
+                string Buttons()
+                {
+                    return (Harness.Get<Button>(form, "saveButton").Enabled ? "R" : "") + (Harness.Get<Button>(form, "flashButton").Enabled ? "W" : "") + (Harness.Get<Button>(form, "cancelButton").Enabled ? "U" : "");
+                }
+                string Choose(Item item)
+                {
+                    item.Available = true;
+                    combo.SelectedItem = item;
+                    Harness.Call(form, "UpdateButtonStates", combo, System.EventArgs.Empty);
+                    Assert.True(Harness.Get<Button>(form, "B_SaveFile").Enabled);
+                    return Buttons();
+                }
 
-            Assert.False(group.Selectable);
-            Assert.True(group.PItem);
-            Assert.True(member.Selectable);
-            Assert.Equal((int)ECUType.M75, (int)member);
+                Item[] rows = combo.Items.Cast<Item>().Where(i => !i.GroupItem).ToArray();
+                string[] chosen = rows.Select(Choose).ToArray();
+
+                Assert.Equal("W", chosen[0]);
+                Assert.Equal("RW", chosen[4]);
+                Assert.Equal("RWU", chosen[5]);
+                Assert.All(chosen, buttons => Assert.Contains("W", buttons));
+                Assert.Equal(new[] { "W", "RW", "RWU" }, chosen.Distinct().OrderBy(b => b.Length).ToArray());
+
+                combo.SelectedItem = combo.Items.Cast<Item>().First(i => i.GroupItem);
+                Harness.Call(form, "UpdateButtonStates", combo, System.EventArgs.Empty);
+                Assert.Equal("", Buttons());
+                Assert.False(Harness.Get<Button>(form, "B_SaveFile").Enabled);
+            }
         }
 
         [Fact]
