@@ -53,7 +53,7 @@ namespace ML2Mini.Tests
         /// <summary>The script events of the items that only carry one (the script commands).</summary>
         public static string[] Commands(IExchangeStorage storage, string eventName = "#4598")
         {
-            return Items(storage).Select(item => ((IScriptableExchangeData)item).GetScriptEventByName(eventName)).ToArray();
+            return Items(storage).Select(item => (item as IScriptableExchangeData)?.GetScriptEventByName(eventName)).ToArray();
         }
 
         public static byte[] Image(int length, byte fill = 0x5A)
