@@ -26,7 +26,7 @@ namespace ML2Mini.Tests
         }
 
         /// <summary>What InitializeEcu does once the licence is granted.</summary>
-        private static ML2Mini Connect(ECUType type)
+        internal static ML2Mini Connect(ECUType type)
         {
             ML2Mini form = new ML2Mini();
             form.Show();
@@ -45,14 +45,14 @@ namespace ML2Mini.Tests
             return form;
         }
 
-        private static void Queue(ML2Mini form, List<IExchangeStorage> sequence)
+        internal static void Queue(ML2Mini form, List<IExchangeStorage> sequence)
         {
             Harness.Set(form, "attemptCount", 0);
             Harness.Set(form, "isRunning", false);
             Harness.Set(form, "exchangeStorages", sequence);
         }
 
-        private static List<IExchangeStorage> Uaz()
+        internal static List<IExchangeStorage> Uaz()
         {
             List<IExchangeStorage> sequence = Ecu.NewSequence();
             Ecu.Create(ECUType.ME17_9_7_UAZ_M_ME_E4).GenerateWriteSequence(ref sequence, new byte[0x100000], null);

@@ -60,17 +60,37 @@ namespace ML2Mini.Tests
 
     /// <summary>
     /// Closes every message box that opens on this thread while it lives, with the given answer,
-    /// and keeps their texts.
+    /// and keeps their texts; answers a file dialog when told to.
     /// </summary>
     internal sealed class MessageBoxes : IDisposable
     {
         private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 20 };
         public readonly List<string> Texts = new List<string>();
 
+        private FileDialog fileDialog;
+        private string fileName;
+        private int dialogTicks;
+
+        /// <summary>The next time the file dialog opens, its name is typed in and Open clicked.</summary>
+        public void Choose(FileDialog dialog, string path)
+        {
+            fileDialog = dialog;
+            fileName = path;
+        }
+
         public MessageBoxes(DialogResult answer = DialogResult.OK)
         {
             timer.Tick += (sender, e) =>
             {
+                // The file dialog fills its view in the background; it is answered once settled.
+                if (fileDialog != null && Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "DialogForm") && ++dialogTicks > 20)
+                {
+                    dialogTicks = 0;
+                    FileDialog dialog = fileDialog;
+                    fileDialog = null;
+                    ((Control)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).Text = fileName;
+                    ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).PerformClick();
+                }
                 foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
                 {
                     Texts.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box));
