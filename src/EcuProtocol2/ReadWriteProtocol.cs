@@ -48,8 +48,7 @@ namespace EcuProtocol2
 		/// </summary>
 		public override bool OnECUConnected(out string message)
 		{
-			message = null;
-			if (api == null)
+			if (!base.OnECUConnected(out message))
 			{
 				return false;
 			}

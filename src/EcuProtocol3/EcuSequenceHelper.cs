@@ -76,8 +76,7 @@ namespace EcuProtocol3
             /// </summary>
             public override bool OnECUConnected(out string message)
             {
-                message = null;
-                if (api == null)
+                if (!base.OnECUConnected(out message))
                 {
                     return false;
                 }

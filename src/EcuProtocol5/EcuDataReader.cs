@@ -43,8 +43,7 @@ namespace EcuProtocol5
         /// </summary>
         public override bool OnECUConnected(out string message)
         {
-            message = null;
-            if (api == null)
+            if (!base.OnECUConnected(out message))
             {
                 return false;
             }

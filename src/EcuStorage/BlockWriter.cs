@@ -54,8 +54,7 @@ namespace EcuStorage
         /// </summary>
         public override bool OnECUConnected(out string message)
         {
-            message = null;
-            if (api == null)
+            if (!base.OnECUConnected(out message))
                 return false;
 
             if (registerMap == null)

@@ -54,8 +54,7 @@ namespace EcuStorageExchange
 		/// </summary>
 		public override bool OnECUConnected(out string message)
 		{
-			message = null;
-			if (api == null)
+			if (!base.OnECUConnected(out message))
 			{
 				return false;
 			}

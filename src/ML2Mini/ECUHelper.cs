@@ -84,10 +84,11 @@ namespace ML2Mini
             return api.protocolManager.LoadProtocol(GetProtocolData());
         }
 
+        /// <summary>A connected helper needs the adapter that Connect kept.</summary>
         public virtual bool OnECUConnected(out string message)
         {
             message = null;
-            return true;
+            return api != null;
         }
 
         public virtual bool GenerateReadSequence(ref List<IExchangeStorage> sequence, object fileName)
