@@ -178,7 +178,7 @@ namespace ML2Mini.Tests
                 Assert.Same(value, Harness.Get<object>(points[1], "payload"));
 
                 Harness.Call(form, "UnsubscribeExecutorEvents");
-                Assert.Equal(0, points.Count);
+                Assert.Empty(points);
                 Assert.False(vin.Listened);
                 adapter.CloseDevice();
             }

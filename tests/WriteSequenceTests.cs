@@ -98,7 +98,7 @@ namespace ML2Mini.Tests
             Assert.Equal("#462615000#4720", ((IScriptableExchangeData)check).GetScriptEventByName("#4598"));
 
             Assert.Equal(4, split.Count);
-            Assert.Equal(new uint[] { 0xA0008000, 0xA0000000, 0xA0040000, 0xA0020000 }, split.Select(s => (uint)(0xA0000000 | (Ecu.Data(Ecu.Requests(s)[2])[0] << 16) | (Ecu.Data(Ecu.Requests(s)[2])[1] << 8))).ToArray());
+            Assert.Equal(new uint[] { 0xA0008000, 0xA0000000, 0xA0040000, 0xA0020000 }, split.Select(s => 0xA0000000u | (uint)(Ecu.Data(Ecu.Requests(s)[2])[0] << 16 | Ecu.Data(Ecu.Requests(s)[2])[1] << 8)).ToArray());
             Assert.IsNotAssignableFrom<IScriptableExchangeData>(Ecu.Items(split[0]).Reverse().Skip(1).First());
         }
 
