@@ -62,6 +62,29 @@ namespace ML2Mini.Tests
         }
 
         [Fact]
+        public void TheOnTopBoxAndThePanelLinkChangeTheWindow()
+        {
+            using (ML2Mini form = new ML2Mini())
+            {
+                CheckBox onTop = Harness.Get<CheckBox>(form, "optionCheckBox");
+                LinkLabel panel = Harness.Get<LinkLabel>(form, "downloadLink");
+                Harness.Get<ComboBox>(form, "ecuComboBox").SelectedIndex = -1;
+                form.Show();
+
+                onTop.Checked = true;
+                Assert.True(form.TopMost);
+                Harness.Call(form, "ToggleLinkClicked", null, null);
+                Assert.Equal(700, form.Width);
+                Assert.Equal("#15480", panel.Text);
+                Harness.Call(form, "ToggleLinkClicked", null, null);
+                Assert.Equal(new System.Drawing.Size(300, 165), form.Size);
+                Assert.Equal("#15518", panel.Text);
+                onTop.Checked = false;
+                Assert.False(form.TopMost);
+            }
+        }
+
+        [Fact]
         public void TheSavedRowComesBackAtTheNextStart()
         {
             Item saved;
