@@ -68,13 +68,8 @@ namespace ML2Mini.Tests
             Assert.Equal(new byte[] { 0x00, 0x00, 0xF0, 240 }.Concat(image.Skip(240).Take(240)), Ecu.Data(writes[1]));
             Assert.Equal(new byte[] { 0x0F, 0xFF, 0xF0, 16 }.Concat(image.Skip(0xFFFF0)), Ecu.Data(writes.Last()));
 
-            uint crc = uint.MaxValue;
-            foreach (byte b in image)
-            {
-                crc ^= b;
-                for (int bit = 0; bit < 8; bit++)
-                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
-            }
+            // This loader's CRC leaves out the final inversion.
+            uint crc = ~Ecu.Crc32(image, 0, image.Length);
             IPacket check = packets.Last();
             Assert.Equal(new byte[] { 0xFF, 0x90, 0x00, 0xE3, 0, 0, 0, 0x10, 0x00, 0x00, (byte)(crc >> 24), (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc }, Ecu.Data(check));
             Assert.Equal(packets.Length, writes.Length + 3);

@@ -56,9 +56,17 @@ namespace ML2Mini.Tests
             return Items(storage).Select(item => (item as IScriptableExchangeData)?.GetScriptEventByName(eventName)).ToArray();
         }
 
-        public static byte[] Image(int length, byte fill = 0x5A)
+        /// <summary>The standard CRC-32 (reflected, 0xEDB88320, final inversion) of a range.</summary>
+        public static uint Crc32(byte[] data, int offset, int length)
         {
-            return Enumerable.Repeat(fill, length).ToArray();
+            uint crc = uint.MaxValue;
+            for (int i = offset; i < offset + length; i++)
+            {
+                crc ^= data[i];
+                for (int bit = 0; bit < 8; bit++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
+            }
+            return ~crc;
         }
 
         public static List<IExchangeStorage> NewSequence()

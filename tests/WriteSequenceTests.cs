@@ -16,18 +16,6 @@ namespace ML2Mini.Tests
             return Enumerable.Range(0, length).Select(i => (byte)(i % 251)).ToArray();
         }
 
-        private static uint Crc32(byte[] data, int offset, int length)
-        {
-            uint crc = uint.MaxValue;
-            for (int i = offset; i < offset + length; i++)
-            {
-                crc ^= data[i];
-                for (int bit = 0; bit < 8; bit++)
-                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
-            }
-            return ~crc;
-        }
-
         private static byte[] Bytes(params int[] values)
         {
             return values.Select(v => (byte)v).ToArray();
@@ -58,7 +46,7 @@ namespace ML2Mini.Tests
             index += 3 + chunks;
             Assert.Equal(0x37, requests[index].SID);
             Assert.Equal(0x31, requests[index + 1].SID);
-            Assert.Equal(Bytes(1, (int)(start >> 16) & 0xFF, (int)(start >> 8) & 0xFF, (int)start & 0xFF, (int)(writeEnd >> 16) & 0xFF, (int)(writeEnd >> 8) & 0xFF, (int)writeEnd & 0xFF).Concat(Be(Crc32(image, (int)offset, (int)length))).ToArray(), Ecu.Data(requests[index + 1]));
+            Assert.Equal(Bytes(1, (int)(start >> 16) & 0xFF, (int)(start >> 8) & 0xFF, (int)start & 0xFF, (int)(writeEnd >> 16) & 0xFF, (int)(writeEnd >> 8) & 0xFF, (int)writeEnd & 0xFF).Concat(Be(Ecu.Crc32(image, (int)offset, (int)length))).ToArray(), Ecu.Data(requests[index + 1]));
             Assert.Equal(0x33, requests[index + 2].SID);
             return index + 3;
         }
@@ -117,7 +105,7 @@ namespace ML2Mini.Tests
             Assert.Equal(Bytes(0x01, 0x80, 0x00, 0, 0x0B, 0x80, 0x00), Ecu.Data(requests[index]));
             Assert.Equal(3141, requests.Skip(index + 1).TakeWhile(p => p.SID == 0x36).Count());
             Assert.Equal(64, Ecu.Data(requests[index + 3141]).Length);
-            Assert.Equal(Bytes(1, 0x01, 0x80, 0x00, 0x0C, 0xFF, 0xFF).Concat(Be(Crc32(image, 98304, 753664))).ToArray(), Ecu.Data(requests[index + 3143]));
+            Assert.Equal(Bytes(1, 0x01, 0x80, 0x00, 0x0C, 0xFF, 0xFF).Concat(Be(Ecu.Crc32(image, 98304, 753664))).ToArray(), Ecu.Data(requests[index + 3143]));
             Assert.Equal(index + 3145, requests.Length);
 
             foreach (ECUType type in new[] { ECUType.EMS3132, ECUType.M7_9_8_Repair })
