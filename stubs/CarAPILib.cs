@@ -199,8 +199,31 @@ namespace CarAPILib
     /// </summary>
     public class CoConnectionControlClass : IConnectionControl, IActiveProtocol, IExchange, IKWP2000, IISO15765, IScript, _IConnectionControlEvents_Event
     {
+        private static int running;
+        private readonly object sync = new object();
         private readonly CoSequenceExecutorClass executor;
         private volatile ConnectionState state = ConnectionState.Disconnected;
+
+        /// <summary>For tests: how many of the adapter's threads (links and sequences) have not ended yet.</summary>
+        public static int Running => running;
+
+        internal static void StartThread(ThreadStart body)
+        {
+            Interlocked.Increment(ref running);
+            new Thread(() => { try { body(); } finally { Interlocked.Decrement(ref running); } }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>Moves to the given state unless the link was disconnected meanwhile.</summary>
+        private bool Enter(ConnectionState next)
+        {
+            lock (sync)
+            {
+                if (state == ConnectionState.Disconnected)
+                    return false;
+                state = next;
+                return true;
+            }
+        }
 
         public CoConnectionControlClass() { executor = new CoSequenceExecutorClass(this); }
 
@@ -228,25 +251,26 @@ namespace CarAPILib
 
         public bool Connect()
         {
-            if (state != ConnectionState.Disconnected)
-                return false;
-            state = ConnectionState.STATE_CONNECTING;
-            new Thread(Run) { IsBackground = true }.Start();
+            lock (sync)
+            {
+                if (state != ConnectionState.Disconnected)
+                    return false;
+                state = ConnectionState.STATE_CONNECTING;
+            }
+            StartThread(Run);
             return true;
         }
 
         private void Run()
         {
             ConnectionState[] steps = { ConnectionState.STATE_CONNECTING, ConnectionState.STATE_INITIALIZING, ConnectionState.STATE_IDENTIFYING, ConnectionState.STATE_READING_DESCRIPTION, ConnectionState.STATE_READY };
-            for (int i = 0; i < steps.Length && state != ConnectionState.Disconnected; i++)
+            for (int i = 0; i < steps.Length && Enter(steps[i]); i++)
             {
-                state = steps[i];
                 Report(steps[i], i * 20.0);
                 Thread.Sleep(50);
             }
-            while (state != ConnectionState.Disconnected)
+            while (Enter(ConnectionState.STATE_CONNECTED))
             {
-                state = ConnectionState.STATE_CONNECTED;
                 Report(ConnectionState.STATE_CONNECTED, 100.0);
                 Thread.Sleep(200);
             }
@@ -261,7 +285,8 @@ namespace CarAPILib
         /// <summary>Ends the link at once and reports the broken connection on the caller's thread.</summary>
         public bool Disconnect()
         {
-            state = ConnectionState.Disconnected;
+            lock (sync)
+                state = ConnectionState.Disconnected;
             OnChangeConnectionState?.Invoke(ConnectionState.STATE_CONNECTION_BROKEN, 0.0);
             return true;
         }
@@ -337,7 +362,7 @@ namespace CarAPILib
             LastError = "";
             bool fail = failNext;
             failNext = false;
-            new Thread(() =>
+            CoConnectionControlClass.StartThread(() =>
             {
                 uint total = storage.count;
                 bool succeeded = true;
@@ -352,7 +377,7 @@ namespace CarAPILib
                     }
                 }
                 OnSequenceComplete?.Invoke(storage, tag, succeeded);
-            }) { IsBackground = true }.Start();
+            });
             return true;
         }
     }

@@ -25,24 +25,42 @@ namespace ML2Mini.Tests
             return Harness.Get<Label>(form, "statusLabel2").Text;
         }
 
-        /// <summary>What InitializeEcu does once the licence is granted.</summary>
-        internal static ML2Mini Connect(ECUType type)
+        /// <summary>
+        /// A form connected as InitializeEcu connects it once the licence is granted, and the helper
+        /// that answers its message boxes. Disposing disconnects, runs the callbacks of the adapter's
+        /// threads until those threads have ended, then closes the form and only then the helper.
+        /// </summary>
+        internal sealed class Connection : IDisposable
         {
-            ML2Mini form = new ML2Mini();
-            form.Show();
-            ECUHelper helper = (ECUHelper)Harness.Call(form, "CreateEcuHelper", type);
-            Harness.Set(form, "ecuHelper", helper);
-            CarAPIUtilities.CarAPIUtilities adapter = Adapter(form);
-            Assert.True(adapter.OpenDevice(DeviceType.Adapter, "#13682", "#13696"));
-            Assert.True(helper.Connect(adapter));
-            IConnectionControl control = (IConnectionControl)adapter.protocolManager.ActiveProtocol.ConnectionControl;
-            Harness.Set(form, "connectionControl", control);
-            Harness.Set(form, "sequenceExecutor", (CoSequenceExecutor)control.Protocol.SequenceExecutor);
-            Harness.Call(form, "SubscribeExecutorEvents");
-            Harness.Call(form, "ConfigureConnection");
-            Assert.True(control.Connect());
-            Harness.PumpUntil(() => Status(form) == "#14672");
-            return form;
+            public readonly MessageBoxes Boxes;
+            public readonly ML2Mini Form = new ML2Mini();
+
+            public Connection(ECUType type, DialogResult answer = DialogResult.OK)
+            {
+                Boxes = new MessageBoxes(answer);
+                Form.Show();
+                ECUHelper helper = (ECUHelper)Harness.Call(Form, "CreateEcuHelper", type);
+                Harness.Set(Form, "ecuHelper", helper);
+                CarAPIUtilities.CarAPIUtilities adapter = Adapter(Form);
+                Assert.True(adapter.OpenDevice(DeviceType.Adapter, "#13682", "#13696"));
+                Assert.True(helper.Connect(adapter));
+                IConnectionControl control = (IConnectionControl)adapter.protocolManager.ActiveProtocol.ConnectionControl;
+                Harness.Set(Form, "connectionControl", control);
+                Harness.Set(Form, "sequenceExecutor", (CoSequenceExecutor)control.Protocol.SequenceExecutor);
+                Harness.Call(Form, "SubscribeExecutorEvents");
+                Harness.Call(Form, "ConfigureConnection");
+                Assert.True(control.Connect());
+                Harness.PumpUntil(() => Status(Form) == "#14672");
+            }
+
+            public void Dispose()
+            {
+                if (Harness.Get<object>(Form, "connectionControl") != null)
+                    Harness.Call(Form, "ResetConnection");
+                Harness.PumpUntil(() => CoConnectionControlClass.Running == 0);
+                Form.Dispose();
+                Boxes.Dispose();
+            }
         }
 
         internal static void Queue(ML2Mini form, List<IExchangeStorage> sequence)
@@ -62,8 +80,9 @@ namespace ML2Mini.Tests
         [Fact]
         public void ConnectingHidesTheListAndTheButtonAndEscapeDisconnect()
         {
-            using (ML2Mini form = Connect(ECUType.ME17_9_71))
+            using (Connection connection = new Connection(ECUType.ME17_9_71))
             {
+                ML2Mini form = connection.Form;
                 Assert.Equal("#14696", Harness.Get<Button>(form, "B_SaveFile").Text);
                 Assert.False(Harness.Get<ComboBox>(form, "ecuComboBox").Visible);
                 Assert.Equal(100, Harness.Get<ProgressBar>(form, "progressBar").Value);
@@ -77,8 +96,9 @@ namespace ML2Mini.Tests
                 Assert.False(Adapter(form).DeviceOpened());
             }
 
-            using (ML2Mini form = Connect(ECUType.M7_9_8))
+            using (Connection connection = new Connection(ECUType.M7_9_8))
             {
+                ML2Mini form = connection.Form;
                 Harness.Get<ComboBox>(form, "ecuComboBox").SelectedIndex = 1;
                 Harness.Call(form, "HandleKeyPress", null, new KeyPressEventArgs((char)27));
 
@@ -92,43 +112,45 @@ namespace ML2Mini.Tests
         [Fact]
         public void AQueuedSequenceRunsStepByStepToTheClosingMessage()
         {
-            using (ML2Mini form = Connect(ECUType.ME17_9_7_UAZ_M_ME_E4))
-            using (MessageBoxes boxes = new MessageBoxes())
+            using (Connection connection = new Connection(ECUType.ME17_9_7_UAZ_M_ME_E4))
             {
+                ML2Mini form = connection.Form;
                 List<IExchangeStorage> sequence = Uaz();
                 List<string> steps = new List<string>();
                 Label detail = Harness.Get<Label>(form, "detailLabel");
                 detail.TextChanged += (sender, e) => steps.Add(detail.Text);
+                // The link's keep-alive may report CONNECTED again once the last step has shown.
+                Label status = Harness.Get<Label>(form, "statusLabel2");
+                List<string> statuses = new List<string>();
+                status.TextChanged += (sender, e) => statuses.Add(status.Text);
 
                 Queue(form, sequence);
-                Harness.PumpUntil(() => boxes.Texts.Count > 0);
+                Harness.PumpUntil(() => connection.Boxes.Texts.Count > 0);
 
-                Assert.Equal(new[] { "#15096" }, boxes.Texts);
+                Assert.Equal(new[] { "#15096" }, connection.Boxes.Texts);
                 Assert.Equal(new[] { "1#149504", "2#149504", "3#149504", "4#149504", "" }, steps);
                 Assert.Null(Harness.Get<object>(form, "exchangeStorages"));
                 Assert.Equal(100, Harness.Get<ProgressBar>(form, "progressBar").Value);
-                Assert.Equal("100#14970" + sequence[3].count + "#14950" + sequence[3].count + "#14554", Status(form));
+                Assert.Contains("100#14970" + sequence[3].count + "#14950" + sequence[3].count + "#14554", statuses);
                 Assert.Equal("#15686", Harness.Get<Label>(form, "statusLabel").Text);
-                Harness.Call(form, "ResetConnection");
             }
         }
 
         [Fact]
         public void AFailedStepShowsTheErrorAndDropsTheRestOfTheSequence()
         {
-            using (ML2Mini form = Connect(ECUType.ME17_9_7_UAZ_M_ME_E4))
-            using (MessageBoxes boxes = new MessageBoxes(DialogResult.No))
+            using (Connection connection = new Connection(ECUType.ME17_9_7_UAZ_M_ME_E4, DialogResult.No))
             {
+                ML2Mini form = connection.Form;
                 List<IExchangeStorage> sequence = Uaz();
                 CoSequenceExecutorClass.FailNextSequence();
                 Queue(form, sequence);
-                Harness.PumpUntil(() => boxes.Texts.Count > 0);
+                Harness.PumpUntil(() => connection.Boxes.Texts.Count > 0);
 
-                Assert.Equal(new[] { "#148701#149284#14940#14980" }, boxes.Texts);
+                Assert.Equal(new[] { "#148701#149284#14940#14980" }, connection.Boxes.Texts);
                 Assert.Null(Harness.Get<object>(form, "exchangeStorages"));
                 Assert.Equal("", Harness.Get<Label>(form, "detailLabel").Text);
                 Assert.Equal("step 1 of " + sequence[0].count + " failed", Adapter(form).LastError);
-                Harness.Call(form, "ResetConnection");
             }
         }
 
@@ -138,17 +160,17 @@ namespace ML2Mini.Tests
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("MLBEVO_CALIBRATIONDATABASE_EXPORT", folder);
-            using (ML2Mini form = Connect(ECUType.ME17_9_71))
-            using (MessageBoxes boxes = new MessageBoxes(DialogResult.Yes))
+            using (Connection connection = new Connection(ECUType.ME17_9_71, DialogResult.Yes))
             {
-                Queue(form, Uaz());
+                // A step's result arrives while that step runs.
+                Queue(connection.Form, Uaz());
+                Harness.Set(connection.Form, "isRunning", true);
 
                 // Opening the file with the desktop's program fails under Mono here, after the export.
-                Assert.Throws<Win32Exception>(() => Harness.Call(form, "ResetSession", false));
+                Assert.Throws<Win32Exception>(() => Harness.Call(connection.Form, "ResetSession", false));
 
-                Assert.Equal(new[] { "#148701#149284#14980" }, boxes.Texts);
+                Assert.Equal(new[] { "#148701#149284#14980" }, connection.Boxes.Texts);
                 Assert.Contains("<Data name=\"Head\">", File.ReadAllText(folder + "ServiceLog.xml"));
-                Harness.Call(form, "ResetConnection");
             }
         }
 

@@ -95,18 +95,17 @@ namespace ML2Mini.Tests
         [Fact]
         public void WithAConnectionTheLogCarriesItsStorageUnderHead()
         {
-            using (MessageBoxes boxes = new MessageBoxes())
-            using (ML2Mini form = ConnectionTests.Connect(ECUType.ME17_9_7_UAZ_M_ME_E4))
+            using (ConnectionTests.Connection connection = new ConnectionTests.Connection(ECUType.ME17_9_7_UAZ_M_ME_E4))
             {
-                ConnectionTests.Queue(form, ConnectionTests.Uaz());
-                Harness.PumpUntil(() => boxes.Texts.Contains("#15096"));
-                IConnectionControl control = Harness.Get<IConnectionControl>(form, "connectionControl");
+                ConnectionTests.Queue(connection.Form, ConnectionTests.Uaz());
+                Harness.PumpUntil(() => connection.Boxes.Texts.Contains("#15096"));
+                IConnectionControl control = Harness.Get<IConnectionControl>(connection.Form, "connectionControl");
 
                 using (Service service = new Service(true, control))
                 {
                     service.Show();
                     Assert.Equal("paramTab", Harness.Get<TabControl>(service, "OptionsControl").SelectedTab.Name);
-                    XElement log = Export(service, boxes);
+                    XElement log = Export(service, connection.Boxes);
 
                     string head = Encoding.UTF8.GetString(Convert.FromBase64String(log.Elements("Data").Last(e => (string)e.Attribute("name") == "Head").Value));
                     Assert.StartsWith("<Storage><Storage>", head);
@@ -114,7 +113,6 @@ namespace ML2Mini.Tests
                     Assert.Equal(0x20000 / 240 + 1, storage.Descendants("Request").Count(r => (string)r.Attribute("sid") == "36"));
                     Assert.Equal("0202000003FFFF", (string)storage.Descendants("Request").First().Attribute("data"));
                 }
-                Harness.Call(form, "ResetConnection");
             }
         }
     }
