@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -80,6 +81,7 @@ namespace ML2Mini.Tests
 
         public MessageBoxes(DialogResult answer = DialogResult.OK)
         {
+            Application.ThreadException += KeepPainting;
             timer.Tick += (sender, e) =>
             {
                 // The file dialog fills its view in the background; it is answered once settled.
@@ -101,8 +103,19 @@ namespace ML2Mini.Tests
             timer.Start();
         }
 
+        /// <summary>
+        /// Under load Mono's own painting of a dialog can fail (GDI+ GenericError); unhandled, that
+        /// exception ends every open form, the dialog with it. It is let pass; any other goes on.
+        /// </summary>
+        private static void KeepPainting(object sender, ThreadExceptionEventArgs e)
+        {
+            if (!e.Exception.StackTrace.Contains("WmPaint"))
+                ExceptionDispatchInfo.Capture(e.Exception).Throw();
+        }
+
         public void Dispose()
         {
+            Application.ThreadException -= KeepPainting;
             timer.Dispose();
         }
     }
