@@ -55,7 +55,7 @@ namespace ML2Mini.Tests
 
             public void Dispose()
             {
-                if (Harness.Get<object>(Form, "connectionControl") != null)
+                if (Adapter(Form).ConnectionAvailable)
                     Harness.Call(Form, "ResetConnection");
                 Harness.PumpUntil(() => CoConnectionControlClass.Running == 0);
                 Form.Dispose();
