@@ -1,7 +1,8 @@
 // Stand-in for CarAPILib, the diagnostic adapter's API (a device and the ECU behind it). A plain
-// stand-in: devices attach, the power reading is a set value, the connection walks through its
-// states on a worker thread, and a sequence "runs" by stepping through the storage's items
-// without talking to any hardware. Only a test's call (FailNextSequence) makes a sequence fail.
+// stand-in: devices attach (and refuse a detach while not attached), the power reading is a set
+// value, the connection walks through its states on a worker thread, and a sequence "runs" by
+// stepping through the storage's items without talking to any hardware. Only a test's call
+// (FailNextSequence) makes a sequence fail.
 using System;
 using System.Threading;
 
@@ -55,7 +56,12 @@ namespace CarAPILib
         public bool Attached { get; private set; }
 
         public bool AttachDevice(DeviceType type, string port, string settings) { Attached = true; return true; }
-        public void DetachDevice() { Attached = false; }
+        public void DetachDevice()
+        {
+            if (!Attached)
+                throw new InvalidOperationException("The device is not attached.");
+            Attached = false;
+        }
         public bool IsDeviceFunctionalityAvailableForOpening(DeviceFunctionality functionality) { return Attached && Array.IndexOf(functionalities, functionality) >= 0; }
         public void OpenDeviceFunctionality(DeviceFunctionality functionality) { }
 

@@ -231,6 +231,7 @@ namespace ML2Mini.Tests
             Assert.False(adapter.DeviceOpened());
 
             Assert.True(adapter.OpenDevice(DeviceType.dtCAN, "#13682", ""));
+            DiagnosticsDeviceBase device = (DiagnosticsDeviceBase)adapter.diagDevice;
             CoSecurityManagerClass security = (CoSecurityManagerClass)adapter.protocolManager.SecurityManager;
             Assert.Same(adapter.diagDevice, security.Device);
             string[] readings = new[] { 11.9, 14.1, 12.0 }.Select(volts => { CoPowerManagmentClass.Voltage = volts; return adapter.CheckPowerSupply(); }).ToArray();
@@ -238,7 +239,9 @@ namespace ML2Mini.Tests
             Assert.StartsWith("#23696", readings[1]);
             Assert.StartsWith("#23778", readings[2]);
 
+            // The CAN adapter is also the security device; closing detaches it once.
             adapter.CloseDevice();
+            Assert.False(device.Attached);
             Assert.Null(security.Device);
             Assert.Null(adapter.powerManager);
             Assert.False(adapter.DeviceOpened());

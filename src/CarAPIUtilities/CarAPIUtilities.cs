@@ -102,10 +102,14 @@ namespace CarAPIUtilities
 			if ((object)diagDevice != null)
 			{
 				DetachDevice2(diagDevice);
+				if (securityDiagDevice == diagDevice)
+				{
+					securityDiagDevice = null;
+				}
 				diagDevice = null;
 			}
 			// When both fields refer to the same adapter, it is detached once through diagDevice.
-			// The second block is then skipped because the second field is already null.
+			// The second block is then skipped because the second field was cleared with the first.
 			if ((object)securityDiagDevice != null)
 			{
 				DetachDevice2(securityDiagDevice);
@@ -127,11 +131,13 @@ namespace CarAPIUtilities
 				}
 				if (!AttachDevice2(diagDevice, CarAPILib.DeviceType.dtUSB, port, settings))
 				{
-					// Both fields are cleared without detaching, because the attach did not
-					// succeed. This also drops a security device that was attached before this
-					// call.
+					// The fields are cleared without detaching, because the attach did not
+					// succeed. A security device that was attached before this call is kept.
+					if (securityDiagDevice == diagDevice)
+					{
+						securityDiagDevice = null;
+					}
 					diagDevice = null;
-					securityDiagDevice = null;
 					return false;
 				}
 				if (!IsFunctionalityAvailable(diagDevice, CarAPILib.DeviceFunctionality.dfDiagnostics))
@@ -244,8 +250,11 @@ namespace CarAPIUtilities
 				}
 				if (!AttachDevice2(diagDevice, CarAPILib.DeviceType.dtCAN, port, settings))
 				{
+					if (securityDiagDevice == diagDevice)
+					{
+						securityDiagDevice = null;
+					}
 					diagDevice = null;
-					securityDiagDevice = null;
 					return false;
 				}
 				// The CAN path takes the power interface but opens no diagnostics functionality.
