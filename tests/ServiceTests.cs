@@ -74,7 +74,10 @@ namespace ML2Mini.Tests
                 combo.SelectedIndex = 7;
                 Harness.Set(form, "ecuHelper", Ecu.Create(ECUType.M7_9_7));
                 boxes.Choose(Harness.Get<OpenFileDialog>(form, "openFileDialog"), shortImage);
+                Harness.Set(form, "exchangeStorages", null);
                 Harness.Call(form, "WriteEcuData", null, EventArgs.Empty);
+                // A write whose sequence could not be built queues nothing.
+                Assert.Null(Harness.Get<object>(form, "exchangeStorages"));
 
                 Service service = new Service(false, null);
                 XElement log = Export(service, boxes);
@@ -108,8 +111,7 @@ namespace ML2Mini.Tests
                     XElement log = Export(service, connection.Boxes);
 
                     string head = Encoding.UTF8.GetString(Convert.FromBase64String(log.Elements("Data").Last(e => (string)e.Attribute("name") == "Head").Value));
-                    Assert.StartsWith("<Storage><Storage>", head);
-                    XElement storage = XElement.Parse(head.Substring("<Storage>".Length));
+                    XElement storage = XElement.Parse(head).Element("Storage");
                     Assert.Equal(0x20000 / 240 + 1, storage.Descendants("Request").Count(r => (string)r.Attribute("sid") == "36"));
                     Assert.Equal("0202000003FFFF", (string)storage.Descendants("Request").First().Attribute("data"));
                 }

@@ -365,7 +365,7 @@ namespace ML2Mini
 				CarExchangeStorageLib.IXMLDOMNode storageNode = (CarExchangeStorageLib.IXMLDOMNode)exchangeStorage.ExportToXML();
 
 				UTF8Encoding utf8 = new UTF8Encoding(true);
-				logHelper.PostData("Head", utf8.GetBytes("<Storage>" + storageNode.xml));
+				logHelper.PostData("Head", utf8.GetBytes("<Storage>" + storageNode.xml + "</Storage>"));
 			}
 
 			logHelper.ExportToFile(fileName);
