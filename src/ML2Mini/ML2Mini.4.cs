@@ -90,11 +90,12 @@ namespace ML2Mini
 			}
 			catch (System.Exception x)
 			{
-				// A checksum failure does not return. The error and the raw file bytes are logged,
-				// and then the sequence built so far is still assigned below.
+				// On a checksum failure the error and the raw file bytes are logged, and the
+				// sequence built so far is dropped.
 				logHelper.Write(ServiceAPILib.LogStringType.lstError,
 					string.Concat("Failed to execute the check sum sequence with error: ", x.Message));
 				logHelper.WriteData(this.openFileDialog.FileName, data);
+				return;
 			}
 			attemptCount = 0;
 			isRunning = false;
@@ -189,6 +190,7 @@ namespace ML2Mini
 			bool connected = carApi.ConnectionAvailable;
 			Service service = new Service(connected, connectionControl);
 			service.ShowDialog();
+			service.Dispose();
 			// The ECU list is rebuilt and the connection retried only if there was no connection
 			// before the dialog opened.
 			if (!connected)
@@ -246,6 +248,7 @@ namespace ML2Mini
 			}
 
 			e.Graphics.DrawString(cmbi.ToString(), f, brush, new RectangleF(e.Bounds.X + indent, e.Bounds.Y, e.Bounds.Width - indent, e.Bounds.Height));
+			f.Dispose();
 			e.DrawFocusRectangle();
 		}
 
