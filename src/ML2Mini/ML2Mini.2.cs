@@ -93,8 +93,9 @@ namespace ML2Mini
 					InitializeEcu((ECUHelper.ECUType)((ComboBoxItem)ecuComboBox.SelectedItem).Value);
 				}
 			}
-			catch (Exception)
+			catch (Exception x)
 			{
+				MessageBox.Show(x.Message);
 			}
 		}
 
@@ -165,6 +166,8 @@ namespace ML2Mini
 				ConfigureConnection();
 				if (!connectionControl.Connect())
 				{
+					MessageBox.Show(LocalizedStrings.GetString(14368));
+					ResetConnection();
 					return false;
 				}
 			}

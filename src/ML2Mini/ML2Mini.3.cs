@@ -140,6 +140,7 @@ namespace ML2Mini
 				return;
 			}
 
+			StopPolling();
 			string strError = (string)carApi.LastError;
 			MessageBox.Show(string.Concat(new object[]
 			{
