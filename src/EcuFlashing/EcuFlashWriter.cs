@@ -65,7 +65,7 @@ namespace EcuFlashing
 			}
 			bool bootAreaUsed = false;
 			// Any byte other than 255 in the boot area counts as used.
-			for (int index = 0; index < 32767; index++)
+			for (int index = 0; index <= 32767; index++)
 			{
 				if (255 != image[index])
 				{
