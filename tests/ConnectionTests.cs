@@ -88,6 +88,8 @@ namespace ML2Mini.Tests
                 Assert.Equal(100, Harness.Get<ProgressBar>(form, "progressBar").Value);
                 Assert.True(Adapter(form).ConnectionAvailable);
 
+                // The button needs a chosen row, whatever row the last run saved.
+                Harness.Get<ComboBox>(form, "ecuComboBox").SelectedIndex = 1;
                 Harness.Call(form, "OnFormLoad", null, EventArgs.Empty);
 
                 Assert.Equal("#14824", Status(form));
