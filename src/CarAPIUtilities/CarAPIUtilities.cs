@@ -165,10 +165,10 @@ namespace CarAPIUtilities
 					securityDiagDevice = new CarAPILib.CoDiagnosticsDevice_SMClass();
 					// COM and serial adapters need a separate USB adapter for the security device.
 					// It is attached first, and opening stops if it is missing.
-					if (!AttachDevice2(securityDiagDevice, CarAPILib.DeviceType.dtUSB, StringTable.LocalizedStrings.fmoSDZhA2i(13696), StringTable.LocalizedStrings.fmoSDZhA2i(13696)))
+					if (!AttachDevice2(securityDiagDevice, CarAPILib.DeviceType.dtUSB, StringTable.LocalizedStrings.GetString(13696), StringTable.LocalizedStrings.GetString(13696)))
 					{
 						securityDiagDevice = null;
-						ShowMessage(StringTable.LocalizedStrings.fmoSDZhA2i(23432));
+						ShowMessage(StringTable.LocalizedStrings.GetString(23432));
 						return false;
 					}
 				}
@@ -203,10 +203,10 @@ namespace CarAPIUtilities
 				if ((object)securityDiagDevice == null)
 				{
 					securityDiagDevice = new CarAPILib.CoDiagnosticsDevice_SMClass();
-					if (!AttachDevice2(securityDiagDevice, CarAPILib.DeviceType.dtUSB, StringTable.LocalizedStrings.fmoSDZhA2i(13696), StringTable.LocalizedStrings.fmoSDZhA2i(13696)))
+					if (!AttachDevice2(securityDiagDevice, CarAPILib.DeviceType.dtUSB, StringTable.LocalizedStrings.GetString(13696), StringTable.LocalizedStrings.GetString(13696)))
 					{
 						securityDiagDevice = null;
-						ShowMessage(StringTable.LocalizedStrings.fmoSDZhA2i(23432));
+						ShowMessage(StringTable.LocalizedStrings.GetString(23432));
 						return false;
 					}
 				}
@@ -239,7 +239,7 @@ namespace CarAPIUtilities
 			{
 				// CAN opens only on the one port name it is compared against; any other port
 				// returns false without touching the device fields.
-				if (StringsDiffer(StringTable.LocalizedStrings.fmoSDZhA2i(13682), port))
+				if (StringsDiffer(StringTable.LocalizedStrings.GetString(13682), port))
 				{
 					return false;
 				}
@@ -278,7 +278,7 @@ namespace CarAPIUtilities
 			{
 				return "";
 			}
-			object value = ReadAdcValue(powerManager, StringTable.LocalizedStrings.fmoSDZhA2i(23538));
+			object value = ReadAdcValue(powerManager, StringTable.LocalizedStrings.GetString(23538));
 			// A null ADC result yields an empty string, the same as when no device is open, so
 			// callers cannot tell the two cases apart.
 			if (value == null)
@@ -288,27 +288,27 @@ namespace CarAPIUtilities
 			// Unboxing assumes GetADCValue returns a boxed double; any other numeric type throws
 			// InvalidCastException here.
 			double voltage = (double)value;
-			string text = (string)ConcatStrings(voltage.ToString(StringTable.LocalizedStrings.fmoSDZhA2i(23574)), StringTable.LocalizedStrings.fmoSDZhA2i(23582));
+			string text = (string)ConcatStrings(voltage.ToString(StringTable.LocalizedStrings.GetString(23574)), StringTable.LocalizedStrings.GetString(23582));
 			// Logs only when the reading moves by more than 0.2 from the last logged value, so
 			// small jitter is not logged. lastVoltage starts at -1.0, so the first real reading
 			// always differs by more than 0.2 and is logged. Example: last 12.5, new 12.6 gives no
 			// log; new 12.8 gives a log and updates lastVoltage.
 			if (0.2 < AbsoluteValue(voltage - lastVoltage))
 			{
-				PostLogString(logHelper, ServiceAPILib.LogStringType.ltLog, ConcatStrings(StringTable.LocalizedStrings.fmoSDZhA2i(23588), text));
+				PostLogString(logHelper, ServiceAPILib.LogStringType.ltLog, ConcatStrings(StringTable.LocalizedStrings.GetString(23588), text));
 				lastVoltage = voltage;
 			}
 			// Below 12.0 is reported as too low and above 14.0 as too high; exactly 12.0 or 14.0
 			// falls through to the normal message.
 			if (12.0 > voltage)
 			{
-				return (string)ConcatStrings(StringTable.LocalizedStrings.fmoSDZhA2i(23620), text);
+				return (string)ConcatStrings(StringTable.LocalizedStrings.GetString(23620), text);
 			}
 			if (14.0 < voltage)
 			{
-				return (string)ConcatStrings(StringTable.LocalizedStrings.fmoSDZhA2i(23696), text);
+				return (string)ConcatStrings(StringTable.LocalizedStrings.GetString(23696), text);
 			}
-			return (string)ConcatStrings(StringTable.LocalizedStrings.fmoSDZhA2i(23778), text);
+			return (string)ConcatStrings(StringTable.LocalizedStrings.GetString(23778), text);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -73,16 +73,16 @@ namespace EcuDataTransfer
             if (_registerMap == null)
             {
                 _registerMap = new RegisterMap();
-                _registerMap.AddBlock(LocalizedStrings.fmoSDZhA2i(64));
-                _registerMap.AddRegister(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(78), true, true, LocalizedStrings.fmoSDZhA2i(92));
+                _registerMap.AddBlock(LocalizedStrings.GetString(64));
+                _registerMap.AddRegister(LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(78), true, true, LocalizedStrings.GetString(92));
                 // The full-range register covers the whole area in one fixed range with no extra
                 // offset.
-                _registerMap.DefineFixedRange(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(104), _fullRangeStart, _fullRangeLength, 0u);
-                _registerMap.AddRegister(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(144), true, true, LocalizedStrings.fmoSDZhA2i(170));
-                _registerMap.DefineFixedRange(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(194), _partRangeStart, _partRangeLength, 0u);
+                _registerMap.DefineFixedRange(LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(104), _fullRangeStart, _fullRangeLength, 0u);
+                _registerMap.AddRegister(LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(144), true, true, LocalizedStrings.GetString(170));
+                _registerMap.DefineFixedRange(LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(194), _partRangeStart, _partRangeLength, 0u);
                 // The part register carries two fixed ranges; this second one is given 16384 as
                 // its last argument, where the other ranges pass zero.
-                _registerMap.DefineFixedRange(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(208), _extraRangeStart, _extraRangeLength, 16384u);
+                _registerMap.DefineFixedRange(LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(208), _extraRangeStart, _extraRangeLength, 16384u);
             }
             return true;
         }
@@ -114,7 +114,7 @@ namespace EcuDataTransfer
                 columnWidths[1] = 30u;
             }
             ScriptAPILib.CoScriptUtilities scriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            string selection = (string)scriptUtilities.ShowCheckList(LocalizedStrings.fmoSDZhA2i(222), LocalizedStrings.fmoSDZhA2i(268), columnWidths, registerNames, secondColumn, true, LocalizedStrings.fmoSDZhA2i(348));
+            string selection = (string)scriptUtilities.ShowCheckList(LocalizedStrings.GetString(222), LocalizedStrings.GetString(268), columnWidths, registerNames, secondColumn, true, LocalizedStrings.GetString(348));
             // An empty or null selection counts as a cancel and returns true, so the caller sees
             // success with no storage object added.
             if (string.IsNullOrEmpty(selection))
@@ -125,7 +125,7 @@ namespace EcuDataTransfer
             // in the map.
             _registerMap.FilterRegisters(selection.Split(new char[] { '|' }));
             // Reads are split into chunks of 4096 bytes.
-            return BuildReadSequence(ref storageArea, _registerMap, (string)options, LocalizedStrings.fmoSDZhA2i(64), 4096u);
+            return BuildReadSequence(ref storageArea, _registerMap, (string)options, LocalizedStrings.GetString(64), 4096u);
         }
 
         private bool BuildReadSequence(ref List<IExchangeStorage> storageArea, RegisterMap device, string dataSource, string blockName, uint blockSize)
@@ -142,13 +142,13 @@ namespace EcuDataTransfer
             // The storage object joins the caller's list before any command is sent, so a failure
             // part way through leaves a partly filled object in the list.
             storageArea.Add(storageObject);
-            if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.fmoSDZhA2i(354)))
+            if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.GetString(354)))
             {
                 return false;
             }
             if (readStorageDefinition.Extents.Count > 0)
             {
-                if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.fmoSDZhA2i(414) + blockName + LocalizedStrings.fmoSDZhA2i(450)))
+                if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.GetString(414) + blockName + LocalizedStrings.GetString(450)))
                 {
                     return false;
                 }
@@ -162,7 +162,7 @@ namespace EcuDataTransfer
                     {
                         uint address = section.Start + offsetInStream;
                         uint lengthToProcess = (section.Length - offsetInStream >= blockSize ? blockSize : section.Length - offsetInStream);
-                        if (!_storageWriter.SendExchangeData(storageObject, string.Format(LocalizedStrings.fmoSDZhA2i(476) + blockName + LocalizedStrings.fmoSDZhA2i(508), address, lengthToProcess)))
+                        if (!_storageWriter.SendExchangeData(storageObject, string.Format(LocalizedStrings.GetString(476) + blockName + LocalizedStrings.GetString(508), address, lengthToProcess)))
                         {
                             return false;
                         }
@@ -174,24 +174,24 @@ namespace EcuDataTransfer
             {
                 foreach (ConfigRepository.Section writeStorageDefinition in writeStorageDefinitions)
                 {
-                    string code = LocalizedStrings.fmoSDZhA2i(598);
+                    string code = LocalizedStrings.GetString(598);
                     int i = 0;
                     // Each layout option gets its own index i, counting from zero within one
                     // section.
                     foreach (ConfigRepository.LayoutOption option in writeStorageDefinition.anibVAGDC4.Values)
                     {
-                        code += string.Format(LocalizedStrings.fmoSDZhA2i(976), new object[] { i, option.Left, option.QyUbyr2usD, option.Width });
+                        code += string.Format(LocalizedStrings.GetString(976), new object[] { i, option.Left, option.QyUbyr2usD, option.Width });
                         i++;
                     }
                     // One command per section combines the option list, the block header and the
                     // output path after the string replacement.
-                    if (!_storageWriter.SendExchangeData(storageObject, code + string.Format(LocalizedStrings.fmoSDZhA2i(414) + blockName + LocalizedStrings.fmoSDZhA2i(1182), new object[0]) + writeStorageDefinition.OutputPath.Replace(LocalizedStrings.fmoSDZhA2i(1512), LocalizedStrings.fmoSDZhA2i(1518)) + LocalizedStrings.fmoSDZhA2i(1526)))
+                    if (!_storageWriter.SendExchangeData(storageObject, code + string.Format(LocalizedStrings.GetString(414) + blockName + LocalizedStrings.GetString(1182), new object[0]) + writeStorageDefinition.OutputPath.Replace(LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)) + LocalizedStrings.GetString(1526)))
                     {
                         return false;
                     }
                 }
             }
-            return _storageWriter.SendExchangeData(storageObject, LocalizedStrings.fmoSDZhA2i(1580));
+            return _storageWriter.SendExchangeData(storageObject, LocalizedStrings.GetString(1580));
         }
 
         public override bool GenerateWriteSequence(ref List<IExchangeStorage> storageArea, byte[] data, object dataSource)
@@ -210,16 +210,16 @@ namespace EcuDataTransfer
             // always wins and the part register is never chosen.
             if (fileLength == _fullRangeLength)
             {
-                _registerMap.SetEntryFlags(LocalizedStrings.fmoSDZhA2i(64), true, true);
+                _registerMap.SetEntryFlags(LocalizedStrings.GetString(64), true, true);
             }
             else if (fileLength == _partRangeLength + _extraRangeLength)
             {
-                _registerMap.SetEntryFlags(LocalizedStrings.fmoSDZhA2i(116), true, true);
+                _registerMap.SetEntryFlags(LocalizedStrings.GetString(116), true, true);
             }
             else
             {
                 // Any other size shows both accepted sizes and stops without building a sequence.
-                MessageBox.Show(string.Format(LocalizedStrings.fmoSDZhA2i(1664), _fullRangeLength, _partRangeLength + _extraRangeLength));
+                MessageBox.Show(string.Format(LocalizedStrings.GetString(1664), _fullRangeLength, _partRangeLength + _extraRangeLength));
                 return false;
             }
             bool hasSecondColumn = false;
@@ -238,14 +238,14 @@ namespace EcuDataTransfer
                 columnWidths[1] = 30u;
             }
             ScriptAPILib.CoScriptUtilities scriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            string selection = (string)scriptUtilities.ShowCheckList(LocalizedStrings.fmoSDZhA2i(1832), LocalizedStrings.fmoSDZhA2i(1878), columnWidths, registerNames, secondColumn, true, LocalizedStrings.fmoSDZhA2i(348));
+            string selection = (string)scriptUtilities.ShowCheckList(LocalizedStrings.GetString(1832), LocalizedStrings.GetString(1878), columnWidths, registerNames, secondColumn, true, LocalizedStrings.GetString(348));
             if (string.IsNullOrEmpty(selection))
             {
                 return true;
             }
             _registerMap.FilterRegisters(selection.Split(new char[] { '|' }));
             // Erase runs in 32768-byte chunks and writes in 4096-byte chunks.
-            return BuildWriteSequence(ref storageArea, _registerMap, (string)dataSource, LocalizedStrings.fmoSDZhA2i(64), 32768u, 4096u);
+            return BuildWriteSequence(ref storageArea, _registerMap, (string)dataSource, LocalizedStrings.GetString(64), 32768u, 4096u);
         }
 
         private bool BuildWriteSequence(ref List<IExchangeStorage> storageArea, RegisterMap device, string dataSource, string blockName, uint eraseBlockSize, uint writeBlockSize)
@@ -259,14 +259,14 @@ namespace EcuDataTransfer
             }
             IExchangeStorage storageObject = new CarExchangeStorageLib.CoExchangeStorageClass();
             storageArea.Add(storageObject);
-            if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.fmoSDZhA2i(354)))
+            if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.GetString(354)))
             {
                 return false;
             }
             // Section commands go out before any erase or write of the extents.
             if (sectionDefinitions.Count > 0)
             {
-                if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.fmoSDZhA2i(414) + blockName + LocalizedStrings.fmoSDZhA2i(450)))
+                if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.GetString(414) + blockName + LocalizedStrings.GetString(450)))
                 {
                     return false;
                 }
@@ -274,7 +274,7 @@ namespace EcuDataTransfer
                 {
                     foreach (ConfigRepository.LayoutOption option in sectionDefinition.anibVAGDC4.Values)
                     {
-                        if (!_storageWriter.SendExchangeData(storageObject, string.Format(LocalizedStrings.fmoSDZhA2i(414) + blockName + LocalizedStrings.fmoSDZhA2i(1960), new object[] { sectionDefinition.SourcePath.Replace(LocalizedStrings.fmoSDZhA2i(1512), LocalizedStrings.fmoSDZhA2i(1518)), option.Width, option.QyUbyr2usD, option.Left })))
+                        if (!_storageWriter.SendExchangeData(storageObject, string.Format(LocalizedStrings.GetString(414) + blockName + LocalizedStrings.GetString(1960), new object[] { sectionDefinition.SourcePath.Replace(LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), option.Width, option.QyUbyr2usD, option.Left })))
                         {
                             return false;
                         }
@@ -303,7 +303,7 @@ namespace EcuDataTransfer
                             // With 32768-byte blocks, an extent of 0x00010000 bytes is erased in
                             // two chunks of 0x8000.
                             uint eraseLength = (section.Length - eraseOffset >= eraseBlockSize ? eraseBlockSize : section.Length - eraseOffset);
-                            if (!_storageWriter.SendExchangeData(storageObject, string.Format(LocalizedStrings.fmoSDZhA2i(2300) + blockName + LocalizedStrings.fmoSDZhA2i(508), eraseAddress, eraseLength)))
+                            if (!_storageWriter.SendExchangeData(storageObject, string.Format(LocalizedStrings.GetString(2300) + blockName + LocalizedStrings.GetString(508), eraseAddress, eraseLength)))
                             {
                                 return false;
                             }
@@ -317,7 +317,7 @@ namespace EcuDataTransfer
                     {
                         uint writeAddress = section.Start + writeOffset;
                         uint writeLength = (section.Length - writeOffset >= writeBlockSize ? writeBlockSize : section.Length - writeOffset);
-                        if (!_storageWriter.SendExchangeData(storageObject, string.Format(LocalizedStrings.fmoSDZhA2i(2334) + blockName + LocalizedStrings.fmoSDZhA2i(508), writeAddress, writeLength)))
+                        if (!_storageWriter.SendExchangeData(storageObject, string.Format(LocalizedStrings.GetString(2334) + blockName + LocalizedStrings.GetString(508), writeAddress, writeLength)))
                         {
                             return false;
                         }
@@ -325,7 +325,7 @@ namespace EcuDataTransfer
                     }
                 }
             }
-            return _storageWriter.SendExchangeData(storageObject, LocalizedStrings.fmoSDZhA2i(1580));
+            return _storageWriter.SendExchangeData(storageObject, LocalizedStrings.GetString(1580));
         }
 
         /// <summary>
@@ -334,23 +334,23 @@ namespace EcuDataTransfer
         /// </summary>
         private bool SendSpecialEraseCommands(IExchangeStorage storageObject)
         {
-            if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.fmoSDZhA2i(20566)))
+            if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.GetString(20566)))
             {
                 return false;
             }
-            if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.fmoSDZhA2i(2644)))
+            if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.GetString(2644)))
             {
                 return false;
             }
-            if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.fmoSDZhA2i(2782)))
+            if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.GetString(2782)))
             {
                 return false;
             }
-            if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.fmoSDZhA2i(20704)))
+            if (!_storageWriter.SendExchangeData(storageObject, LocalizedStrings.GetString(20704)))
             {
                 return false;
             }
-            return _storageWriter.SendExchangeData(storageObject, LocalizedStrings.fmoSDZhA2i(20842));
+            return _storageWriter.SendExchangeData(storageObject, LocalizedStrings.GetString(20842));
         }
     }
 }

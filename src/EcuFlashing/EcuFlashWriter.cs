@@ -60,7 +60,7 @@ namespace EcuFlashing
 			// one. Any other size is refused before anything is queued.
 			if (image.Length != 851968)
 			{
-				ShowMessage(StringTable.LocalizedStrings.fmoSDZhA2i(4372), StringTable.LocalizedStrings.fmoSDZhA2i(4500));
+				ShowMessage(StringTable.LocalizedStrings.GetString(4372), StringTable.LocalizedStrings.GetString(4500));
 				return false;
 			}
 			bool bootAreaUsed = false;
@@ -76,7 +76,7 @@ namespace EcuFlashing
 			bool writeAll = false;
 			// A boot area that is all 255, or a Yes answer, limits the write to the region at
 			// 655360. Only No, for a used boot area, queues every region.
-			if (bootAreaUsed && System.Windows.Forms.DialogResult.Yes != ShowQuestion(StringTable.LocalizedStrings.fmoSDZhA2i(4516), StringTable.LocalizedStrings.fmoSDZhA2i(4574), MessageBoxButtons.YesNo))
+			if (bootAreaUsed && System.Windows.Forms.DialogResult.Yes != ShowQuestion(StringTable.LocalizedStrings.GetString(4516), StringTable.LocalizedStrings.GetString(4574), MessageBoxButtons.YesNo))
 			{
 				writeAll = true;
 			}
@@ -151,7 +151,7 @@ namespace EcuFlashing
 			// The erase command was just appended to storage, so it is the last item. The timeout
 			// script is attached to it.
 			IScriptableExchangeData item = (IScriptableExchangeData)GetItemAt(storage, GetItemCount(storage) - 1u);
-			SetScriptEvent(item, StringTable.LocalizedStrings.fmoSDZhA2i(4598), JoinParts(StringTable.LocalizedStrings.fmoSDZhA2i(4626), timeout, StringTable.LocalizedStrings.fmoSDZhA2i(4720)));
+			SetScriptEvent(item, StringTable.LocalizedStrings.GetString(4598), JoinParts(StringTable.LocalizedStrings.GetString(4626), timeout, StringTable.LocalizedStrings.GetString(4720)));
 			return true;
 		}
 

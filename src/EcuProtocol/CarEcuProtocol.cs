@@ -84,16 +84,16 @@ namespace EcuProtocol
             if (registerMap == null)
             {
                 registerMap = new RegisterMap();
-                SetHostString(registerMap, StringTable.LocalizedStrings.fmoSDZhA2i(64));
-                ConfigureLink(registerMap, StringTable.LocalizedStrings.fmoSDZhA2i(64), StringTable.LocalizedStrings.fmoSDZhA2i(64), StringTable.LocalizedStrings.fmoSDZhA2i(78), true, true, StringTable.LocalizedStrings.fmoSDZhA2i(92));
+                SetHostString(registerMap, StringTable.LocalizedStrings.GetString(64));
+                ConfigureLink(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(78), true, true, StringTable.LocalizedStrings.GetString(92));
                 // Ranges are defined after their group's ConfigureLink call, under the same block
                 // and group names as that call.
-                WriteBlock(registerMap, StringTable.LocalizedStrings.fmoSDZhA2i(64), StringTable.LocalizedStrings.fmoSDZhA2i(64), StringTable.LocalizedStrings.fmoSDZhA2i(104), fullImageAddress, fullImageSize, 0u);
-                ConfigureLink(registerMap, StringTable.LocalizedStrings.fmoSDZhA2i(64), StringTable.LocalizedStrings.fmoSDZhA2i(116), StringTable.LocalizedStrings.fmoSDZhA2i(144), true, true, StringTable.LocalizedStrings.fmoSDZhA2i(170));
-                WriteBlock(registerMap, StringTable.LocalizedStrings.fmoSDZhA2i(64), StringTable.LocalizedStrings.fmoSDZhA2i(116), StringTable.LocalizedStrings.fmoSDZhA2i(194), programAddress, programSize, 0u);
+                WriteBlock(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(104), fullImageAddress, fullImageSize, 0u);
+                ConfigureLink(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(144), true, true, StringTable.LocalizedStrings.GetString(170));
+                WriteBlock(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(194), programAddress, programSize, 0u);
                 // This is the only range given a nonzero last argument (32768). The other two pass
                 // 0.
-                WriteBlock(registerMap, StringTable.LocalizedStrings.fmoSDZhA2i(64), StringTable.LocalizedStrings.fmoSDZhA2i(116), StringTable.LocalizedStrings.fmoSDZhA2i(208), dataAddress, dataSize, 32768u);
+                WriteBlock(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(208), dataAddress, dataSize, 32768u);
             }
             return true;
         }
@@ -119,7 +119,7 @@ namespace EcuProtocol
                 columnWidths = new uint[2] { 70u, 30u };
             }
             CoScriptUtilities utilities = new CoScriptUtilitiesClass();
-            string selection = (string)ShowCheckListDialog(utilities, StringTable.LocalizedStrings.fmoSDZhA2i(222), StringTable.LocalizedStrings.fmoSDZhA2i(268), columnWidths, itemNames, itemStates, true, StringTable.LocalizedStrings.fmoSDZhA2i(348));
+            string selection = (string)ShowCheckListDialog(utilities, StringTable.LocalizedStrings.GetString(222), StringTable.LocalizedStrings.GetString(268), columnWidths, itemNames, itemStates, true, StringTable.LocalizedStrings.GetString(348));
             // A cancelled or empty selection counts as success and adds nothing to the sequence.
             if (IsEmptyString(selection))
             {
@@ -129,7 +129,7 @@ namespace EcuProtocol
             // the names back to narrow the map.
             AddEntries(registerMap, SplitString(selection, new char[1] { '|' }));
             // Reads are issued in 4096-byte chunks.
-            return BuildReadSequence(ref sequence, (RegisterMap)registerMap, (string)parameter, StringTable.LocalizedStrings.fmoSDZhA2i(64), 4096u);
+            return BuildReadSequence(ref sequence, (RegisterMap)registerMap, (string)parameter, StringTable.LocalizedStrings.GetString(64), 4096u);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -148,13 +148,13 @@ namespace EcuProtocol
             // The storage is added to the sequence before any command is written. After a failure
             // the list still holds a partly filled storage.
             sequence.Add(storage);
-            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(354)))
+            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(354)))
             {
                 return false;
             }
             if (CountEntries(extentTable.Extents) > 0)
             {
-                if (!CheckStorage(storageWriter, storage, ConcatThree(StringTable.LocalizedStrings.fmoSDZhA2i(414), blockName, StringTable.LocalizedStrings.fmoSDZhA2i(450))))
+                if (!CheckStorage(storageWriter, storage, ConcatThree(StringTable.LocalizedStrings.GetString(414), blockName, StringTable.LocalizedStrings.GetString(450))))
                 {
                     return false;
                 }
@@ -170,7 +170,7 @@ namespace EcuProtocol
                         // The last chunk is trimmed to what is left, so no read passes the end of
                         // the extent.
                         uint length = (extent.Length - offset >= chunkSize) ? chunkSize : (extent.Length - offset);
-                        if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(StringTable.LocalizedStrings.fmoSDZhA2i(476), blockName, StringTable.LocalizedStrings.fmoSDZhA2i(508)), address, length)))
+                        if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(StringTable.LocalizedStrings.GetString(476), blockName, StringTable.LocalizedStrings.GetString(508)), address, length)))
                         {
                             return false;
                         }
@@ -182,13 +182,13 @@ namespace EcuProtocol
             {
                 foreach (ConfigRepository.Section section in sections)
                 {
-                    string layout = StringTable.LocalizedStrings.fmoSDZhA2i(598);
+                    string layout = StringTable.LocalizedStrings.GetString(598);
                     // The index counts options within one section and restarts at 0 for each
                     // section.
                     int index = 0;
                     foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
                     {
-                        layout = (string)ConcatTwo(layout, FormatArgs(StringTable.LocalizedStrings.fmoSDZhA2i(976), new object[4]
+                        layout = (string)ConcatTwo(layout, FormatArgs(StringTable.LocalizedStrings.GetString(976), new object[4]
                         {
                             index,
                             option.Left,
@@ -199,13 +199,13 @@ namespace EcuProtocol
                     }
                     // The layout text built above comes first, then the block header, the adjusted
                     // output path and a closing piece, all sent as one command.
-                    if (!CheckStorage(storageWriter, storage, ConcatFour(layout, FormatArgs(ConcatThree(StringTable.LocalizedStrings.fmoSDZhA2i(414), blockName, StringTable.LocalizedStrings.fmoSDZhA2i(1182)), new object[0]), ReplaceText(section.OutputPath, StringTable.LocalizedStrings.fmoSDZhA2i(1512), StringTable.LocalizedStrings.fmoSDZhA2i(1518)), StringTable.LocalizedStrings.fmoSDZhA2i(1526))))
+                    if (!CheckStorage(storageWriter, storage, ConcatFour(layout, FormatArgs(ConcatThree(StringTable.LocalizedStrings.GetString(414), blockName, StringTable.LocalizedStrings.GetString(1182)), new object[0]), ReplaceText(section.OutputPath, StringTable.LocalizedStrings.GetString(1512), StringTable.LocalizedStrings.GetString(1518)), StringTable.LocalizedStrings.GetString(1526))))
                     {
                         return false;
                     }
                 }
             }
-            return CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(1580));
+            return CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(1580));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -224,15 +224,15 @@ namespace EcuProtocol
             // An exact match on the full image size selects the whole block.
             if (fileLength == fullImageSize)
             {
-                SetOption(registerMap, StringTable.LocalizedStrings.fmoSDZhA2i(64), true, true);
+                SetOption(registerMap, StringTable.LocalizedStrings.GetString(64), true, true);
             }
             else if (fileLength == programSize + dataSize)
             {
-                SetOption(registerMap, StringTable.LocalizedStrings.fmoSDZhA2i(116), true, true);
+                SetOption(registerMap, StringTable.LocalizedStrings.GetString(116), true, true);
             }
             else
             {
-                ShowMessage(FormatTwo(StringTable.LocalizedStrings.fmoSDZhA2i(1664), fullImageSize, programSize + dataSize));
+                ShowMessage(FormatTwo(StringTable.LocalizedStrings.GetString(1664), fullImageSize, programSize + dataSize));
                 // A size mismatch returns false, unlike a cancelled dialog, which returns true.
                 return false;
             }
@@ -245,7 +245,7 @@ namespace EcuProtocol
                 columnWidths = new uint[2] { 70u, 30u };
             }
             CoScriptUtilities utilities = new CoScriptUtilitiesClass();
-            string selection = (string)ShowCheckListDialog(utilities, StringTable.LocalizedStrings.fmoSDZhA2i(1832), StringTable.LocalizedStrings.fmoSDZhA2i(1878), columnWidths, itemNames, itemStates, true, StringTable.LocalizedStrings.fmoSDZhA2i(348));
+            string selection = (string)ShowCheckListDialog(utilities, StringTable.LocalizedStrings.GetString(1832), StringTable.LocalizedStrings.GetString(1878), columnWidths, itemNames, itemStates, true, StringTable.LocalizedStrings.GetString(348));
             if (IsEmptyString(selection))
             {
                 return true;
@@ -253,7 +253,7 @@ namespace EcuProtocol
             AddEntries(registerMap, SplitString(selection, new char[1] { '|' }));
             // Erasing uses 32768-byte chunks and writing uses 4096-byte chunks, so each erase
             // chunk covers eight write chunks.
-            return BuildWriteSequence(ref sequence, (RegisterMap)registerMap, (string)filePath, StringTable.LocalizedStrings.fmoSDZhA2i(64), 32768u, 4096u);
+            return BuildWriteSequence(ref sequence, (RegisterMap)registerMap, (string)filePath, StringTable.LocalizedStrings.GetString(64), 32768u, 4096u);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -268,14 +268,14 @@ namespace EcuProtocol
             }
             IExchangeStorage storage = new CoExchangeStorageClass();
             sequence.Add(storage);
-            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(354)))
+            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(354)))
             {
                 return false;
             }
             // Section commands go before the extents here, the reverse of the read path.
             if (CountStorages(sections) > 0)
             {
-                if (!CheckStorage(storageWriter, storage, ConcatThree(StringTable.LocalizedStrings.fmoSDZhA2i(414), blockName, StringTable.LocalizedStrings.fmoSDZhA2i(450))))
+                if (!CheckStorage(storageWriter, storage, ConcatThree(StringTable.LocalizedStrings.GetString(414), blockName, StringTable.LocalizedStrings.GetString(450))))
                 {
                     return false;
                 }
@@ -286,9 +286,9 @@ namespace EcuProtocol
                         // The arguments go in the order path, Width, the middle field, then Left.
                         // This is reversed from the read layout, so the format string's
                         // placeholders must follow this order.
-                        if (!CheckStorage(storageWriter, storage, FormatArgs(ConcatThree(StringTable.LocalizedStrings.fmoSDZhA2i(414), blockName, StringTable.LocalizedStrings.fmoSDZhA2i(1960)), new object[4]
+                        if (!CheckStorage(storageWriter, storage, FormatArgs(ConcatThree(StringTable.LocalizedStrings.GetString(414), blockName, StringTable.LocalizedStrings.GetString(1960)), new object[4]
                         {
-                            ReplaceText(section.SourcePath, StringTable.LocalizedStrings.fmoSDZhA2i(1512), StringTable.LocalizedStrings.fmoSDZhA2i(1518)),
+                            ReplaceText(section.SourcePath, StringTable.LocalizedStrings.GetString(1512), StringTable.LocalizedStrings.GetString(1518)),
                             option.Width,
                             option.QyUbyr2usD,
                             option.Left
@@ -299,7 +299,7 @@ namespace EcuProtocol
                     }
                 }
             }
-            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(2136)))
+            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(2136)))
             {
                 return false;
             }
@@ -326,7 +326,7 @@ namespace EcuProtocol
                             // For example, an extent of 0x10000 bytes erases as two 32768-byte
                             // chunks at +0 and +0x8000.
                             uint length = (extent.Length - eraseOffset >= eraseChunkSize) ? eraseChunkSize : (extent.Length - eraseOffset);
-                            if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(StringTable.LocalizedStrings.fmoSDZhA2i(2300), blockName, StringTable.LocalizedStrings.fmoSDZhA2i(508)), address, length)))
+                            if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(StringTable.LocalizedStrings.GetString(2300), blockName, StringTable.LocalizedStrings.GetString(508)), address, length)))
                             {
                                 return false;
                             }
@@ -340,7 +340,7 @@ namespace EcuProtocol
                     {
                         uint address = extent.Start + writeOffset;
                         uint length = (extent.Length - writeOffset >= writeChunkSize) ? writeChunkSize : (extent.Length - writeOffset);
-                        if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(StringTable.LocalizedStrings.fmoSDZhA2i(2334), blockName, StringTable.LocalizedStrings.fmoSDZhA2i(508)), address, length)))
+                        if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(StringTable.LocalizedStrings.GetString(2334), blockName, StringTable.LocalizedStrings.GetString(508)), address, length)))
                         {
                             return false;
                         }
@@ -348,41 +348,41 @@ namespace EcuProtocol
                     }
                 }
             }
-            return CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(1580));
+            return CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(1580));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool AppendSpecialBlockCommands(IExchangeStorage storage)
         {
-            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(2368)))
+            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(2368)))
             {
                 return false;
             }
-            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(2506)))
+            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(2506)))
             {
                 return false;
             }
-            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(2644)))
+            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(2644)))
             {
                 return false;
             }
-            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(2782)))
+            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(2782)))
             {
                 return false;
             }
-            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(2920)))
+            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(2920)))
             {
                 return false;
             }
-            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(3058)))
+            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(3058)))
             {
                 return false;
             }
-            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(3196)))
+            if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(3196)))
             {
                 return false;
             }
-            return CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.fmoSDZhA2i(3334));
+            return CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(3334));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -395,10 +395,10 @@ namespace EcuProtocol
             uint[] itemStates = null;
             // The dialog lists a single item and its result is ignored, so this always returns
             // true and adds nothing to the sequence.
-            string[] itemNames = new string[1] { StringTable.LocalizedStrings.fmoSDZhA2i(3472) };
+            string[] itemNames = new string[1] { StringTable.LocalizedStrings.GetString(3472) };
             uint[] columnWidths = new uint[1] { 100u };
             CoScriptUtilities utilities = new CoScriptUtilitiesClass();
-            ShowCheckListDialog(utilities, StringTable.LocalizedStrings.fmoSDZhA2i(3546), StringTable.LocalizedStrings.fmoSDZhA2i(3576), columnWidths, itemNames, itemStates, true, StringTable.LocalizedStrings.fmoSDZhA2i(348));
+            ShowCheckListDialog(utilities, StringTable.LocalizedStrings.GetString(3546), StringTable.LocalizedStrings.GetString(3576), columnWidths, itemNames, itemStates, true, StringTable.LocalizedStrings.GetString(348));
             return true;
         }
 

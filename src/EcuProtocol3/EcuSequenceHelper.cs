@@ -83,14 +83,14 @@ namespace EcuProtocol3
                 if (registerMap == null)
                 {
                     registerMap = new RegisterMap();
-                    LogMessage(registerMap, LocalizedStrings.fmoSDZhA2i(64));
-                    ConfigureTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(78), true, true, LocalizedStrings.fmoSDZhA2i(92));
-                    ConfigureBlockTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(104), regionStart, reserved1 - regionStart, 0u);
-                    ConfigureBlockTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(5780), reserved1, reserved2, reserved1 - regionStart);
-                    ConfigureTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(144), true, true, LocalizedStrings.fmoSDZhA2i(170));
-                    ConfigureBlockTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(104), regionEnd, calibrationSize, 0u);
-                    ConfigureTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(4990), true, false, null);
-                    ConfigureBlockTransfer(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(5780), reserved1, reserved2, reserved1 - regionStart);
+                    LogMessage(registerMap, LocalizedStrings.GetString(64));
+                    ConfigureTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(78), true, true, LocalizedStrings.GetString(92));
+                    ConfigureBlockTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(104), regionStart, reserved1 - regionStart, 0u);
+                    ConfigureBlockTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(5780), reserved1, reserved2, reserved1 - regionStart);
+                    ConfigureTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(144), true, true, LocalizedStrings.GetString(170));
+                    ConfigureBlockTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), regionEnd, calibrationSize, 0u);
+                    ConfigureTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(4990), true, false, null);
+                    ConfigureBlockTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), reserved1, reserved2, reserved1 - regionStart);
                 }
                 return true;
             }
@@ -185,13 +185,13 @@ namespace EcuProtocol3
                 {
                     return false;
                 }
-                SetEcuBit(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(5780), true);
-                SetEcuBit(registerMap, LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(5780), true);
-                WriteValue(registerMap, LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(104), 0u);
+                SetEcuBit(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5780), true);
+                SetEcuBit(registerMap, LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), true);
+                WriteValue(registerMap, LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), 0u);
                 // Block flags must be applied before CollectRegisterNames, because the names and
                 // the preselection are gathered from the map's current state.
                 SetConnectionState(registerMap, true, true);
-                SetOption(registerMap, LocalizedStrings.fmoSDZhA2i(4990), true, false);
+                SetOption(registerMap, LocalizedStrings.GetString(4990), true, false);
                 twoSteps = false;
                 selection = null;
                 names = ((RegisterMap)registerMap).CollectRegisterNames(ref twoSteps, ref selection);
@@ -213,14 +213,14 @@ namespace EcuProtocol3
                     };
                 }
                 coScriptUtilities = new CoScriptUtilitiesClass();
-                json = (string)ShowSelectionDialog(coScriptUtilities, LocalizedStrings.fmoSDZhA2i(222), LocalizedStrings.fmoSDZhA2i(268), step, names, selection, true, LocalizedStrings.fmoSDZhA2i(348));
+                json = (string)ShowSelectionDialog(coScriptUtilities, LocalizedStrings.GetString(222), LocalizedStrings.GetString(268), step, names, selection, true, LocalizedStrings.GetString(348));
                 // The dialog returns the chosen register names joined by '|'. An empty answer
                 // splits into a single empty name, which FilterRegisters receives as it is.
                 SetResultParts(registerMap, SplitString(json, new char[1]
                 {
                     '|'
                 }));
-                if (!AppendReadBlock(ref sequence, (RegisterMap)registerMap, (string)filePath, LocalizedStrings.fmoSDZhA2i(64), 4096u))
+                if (!AppendReadBlock(ref sequence, (RegisterMap)registerMap, (string)filePath, LocalizedStrings.GetString(64), 4096u))
                 {
                     return false;
                 }
@@ -250,13 +250,13 @@ namespace EcuProtocol3
                 // The storage is added before any command is written, so a failed write still
                 // leaves a partly filled entry in the sequence.
                 sequence.Add(storage);
-                if (!CheckStorageEntry(storageWriter, storage, LocalizedStrings.fmoSDZhA2i(354)))
+                if (!CheckStorageEntry(storageWriter, storage, LocalizedStrings.GetString(354)))
                 {
                     return false;
                 }
                 if (0 < GetBlockCount(extentTable.Extents))
                 {
-                    if (!CheckStorageEntry(storageWriter, storage, ConcatThreeStrings(LocalizedStrings.fmoSDZhA2i(414), blockName, LocalizedStrings.fmoSDZhA2i(450))))
+                    if (!CheckStorageEntry(storageWriter, storage, ConcatThreeStrings(LocalizedStrings.GetString(414), blockName, LocalizedStrings.GetString(450))))
                     {
                         return false;
                     }
@@ -270,7 +270,7 @@ namespace EcuProtocol3
                             // of length 10000 read in 4096-byte chunks gives 4096, 4096 and 1808,
                             // at addresses base, base+4096 and base+8192.
                             size = (extent.Length - offset >= chunkSize) ? chunkSize : (extent.Length - offset);
-                            if (!CheckStorageEntry(storageWriter, storage, FormatString(ConcatThreeStrings(LocalizedStrings.fmoSDZhA2i(476), blockName, LocalizedStrings.fmoSDZhA2i(508)), address, size)))
+                            if (!CheckStorageEntry(storageWriter, storage, FormatString(ConcatThreeStrings(LocalizedStrings.GetString(476), blockName, LocalizedStrings.GetString(508)), address, size)))
                             {
                                 return false;
                             }
@@ -284,17 +284,17 @@ namespace EcuProtocol3
                 {
                     foreach (ConfigRepository.Section section in sections)
                     {
-                        string text = LocalizedStrings.fmoSDZhA2i(598);
+                        string text = LocalizedStrings.GetString(598);
                         int index = 0;
                         foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
                         {
                             // Each option's entry is appended in dictionary enumeration order. The
                             // index tells the entries apart, so it must keep increasing by one per
                             // option.
-                            text = (string)ConcatTwoStrings(text, FormatStringArray(LocalizedStrings.fmoSDZhA2i(5134), new object[] { index, option.Left, option.QyUbyr2usD, option.Width }));
+                            text = (string)ConcatTwoStrings(text, FormatStringArray(LocalizedStrings.GetString(5134), new object[] { index, option.Left, option.QyUbyr2usD, option.Width }));
                             index++;
                         }
-                        if (!CheckStorageEntry(storageWriter, storage, ConcatFourStrings(text, FormatStringArray(ConcatThreeStrings(LocalizedStrings.fmoSDZhA2i(414), blockName, LocalizedStrings.fmoSDZhA2i(1182)), new object[0]), ReplaceText(section.OutputPath, LocalizedStrings.fmoSDZhA2i(1512), LocalizedStrings.fmoSDZhA2i(1518)), LocalizedStrings.fmoSDZhA2i(1526))))
+                        if (!CheckStorageEntry(storageWriter, storage, ConcatFourStrings(text, FormatStringArray(ConcatThreeStrings(LocalizedStrings.GetString(414), blockName, LocalizedStrings.GetString(1182)), new object[0]), ReplaceText(section.OutputPath, LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), LocalizedStrings.GetString(1526))))
                         {
                             return false;
                         }
@@ -302,7 +302,7 @@ namespace EcuProtocol3
                 }
                 // The closing command decides the result. If it fails, the whole block reports
                 // failure even though every data command succeeded.
-                if (CheckStorageEntry(storageWriter, storage, LocalizedStrings.fmoSDZhA2i(1580)))
+                if (CheckStorageEntry(storageWriter, storage, LocalizedStrings.GetString(1580)))
                 {
                     return true;
                 }
@@ -348,8 +348,8 @@ namespace EcuProtocol3
                 default:
                     return false;
                 }
-                SetEcuBit(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(5780), repairMode);
-                SetEcuBit(registerMap, LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(5780), repairMode);
+                SetEcuBit(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5780), repairMode);
+                SetEcuBit(registerMap, LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), repairMode);
                 // The length is taken from the file on disk, not from data. Sizes are matched
                 // against the file as stored.
                 fileLength = GetFileLength(new FileInfo((string)filePath));
@@ -363,14 +363,14 @@ namespace EcuProtocol3
                     // to the size checks with the real length.
                     if (fileLength > fullImageSize)
                     {
-                        ShowMessage(FormatString(LocalizedStrings.fmoSDZhA2i(10598), fileLength, fullImageSize));
+                        ShowMessage(FormatString(LocalizedStrings.GetString(10598), fileLength, fullImageSize));
                         fileLength = fullImageSize;
                     }
                     // A calibration image with its header still attached is counted as calibration
                     // only. Its header bytes are dropped from the length compared below.
                     if (fileLength == (long)(calibrationSize + headerSize))
                     {
-                        ShowMessage(FormatString(LocalizedStrings.fmoSDZhA2i(10598), fileLength, calibrationSize));
+                        ShowMessage(FormatString(LocalizedStrings.GetString(10598), fileLength, calibrationSize));
                         fileLength = calibrationSize;
                     }
                     break;
@@ -378,34 +378,34 @@ namespace EcuProtocol3
                 // Flags are cleared here, so the options set below are the only ones enabled for
                 // the write.
                 SetConnectionState(registerMap, false, false);
-                freeLength = GetNumericValue(registerMap, LocalizedStrings.fmoSDZhA2i(64));
+                freeLength = GetNumericValue(registerMap, LocalizedStrings.GetString(64));
                 // The order of these checks matters. If the free range happens to equal
                 // fullImageSize or calibrationSize, the earlier branch wins.
                 if (fileLength == fullImageSize)
                 {
-                    SetOption(registerMap, LocalizedStrings.fmoSDZhA2i(64), true, true);
-                    SetOption(registerMap, LocalizedStrings.fmoSDZhA2i(116), true, false);
+                    SetOption(registerMap, LocalizedStrings.GetString(64), true, true);
+                    SetOption(registerMap, LocalizedStrings.GetString(116), true, false);
                     // A full image also selects the offset block, and its value is set to
                     // regionEnd - regionStart in unsigned arithmetic. With a region from 0x10000
                     // to 0x30000 the value is 0x20000.
-                    WriteValue(registerMap, LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(104), regionEnd - regionStart);
+                    WriteValue(registerMap, LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), regionEnd - regionStart);
                 }
                 else if (fileLength == freeLength)
                 {
-                    SetOption(registerMap, LocalizedStrings.fmoSDZhA2i(64), true, true);
+                    SetOption(registerMap, LocalizedStrings.GetString(64), true, true);
                 }
                 else if (fileLength == calibrationSize)
                 {
-                    SetOption(registerMap, LocalizedStrings.fmoSDZhA2i(116), true, true);
+                    SetOption(registerMap, LocalizedStrings.GetString(116), true, true);
                     // A calibration-only write resets the offset value to 0, as the read path
                     // does.
-                    WriteValue(registerMap, LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(104), 0u);
+                    WriteValue(registerMap, LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), 0u);
                 }
                 else
                 {
                     // The message lists all three accepted sizes so the user can see which one the
                     // file missed.
-                    ShowMessage(FormatThreeArgs(LocalizedStrings.fmoSDZhA2i(10692), fullImageSize, freeLength, calibrationSize));
+                    ShowMessage(FormatThreeArgs(LocalizedStrings.GetString(10692), fullImageSize, freeLength, calibrationSize));
                     return false;
                 }
                 twoSteps = false;
@@ -427,14 +427,14 @@ namespace EcuProtocol3
                     };
                 }
                 coScriptUtilities = new CoScriptUtilitiesClass();
-                json = (string)ShowSelectionDialog(coScriptUtilities, LocalizedStrings.fmoSDZhA2i(1832), LocalizedStrings.fmoSDZhA2i(1878), step, names, selection, true, LocalizedStrings.fmoSDZhA2i(348));
+                json = (string)ShowSelectionDialog(coScriptUtilities, LocalizedStrings.GetString(1832), LocalizedStrings.GetString(1878), step, names, selection, true, LocalizedStrings.GetString(348));
                 SetResultParts(registerMap, SplitString(json, new char[1]
                 {
                     '|'
                 }));
                 // Erasing uses 32768-byte chunks and writing uses 4096-byte chunks, so each erased
                 // chunk takes up to eight write commands.
-                if (!AppendWriteBlock(ref sequence, (RegisterMap)registerMap, (string)filePath, LocalizedStrings.fmoSDZhA2i(64), 32768u, 4096u))
+                if (!AppendWriteBlock(ref sequence, (RegisterMap)registerMap, (string)filePath, LocalizedStrings.GetString(64), 32768u, 4096u))
                 {
                     return false;
                 }
@@ -460,7 +460,7 @@ namespace EcuProtocol3
                 }
                 storage = new CoExchangeStorageClass();
                 sequence.Add(storage);
-                if (!CheckStorageEntry(storageWriter, storage, LocalizedStrings.fmoSDZhA2i(354)))
+                if (!CheckStorageEntry(storageWriter, storage, LocalizedStrings.GetString(354)))
                 {
                     return false;
                 }
@@ -469,7 +469,7 @@ namespace EcuProtocol3
                 // replacement the read path uses.
                 if (0 < GetSectionCount(sections))
                 {
-                    if (!CheckStorageEntry(storageWriter, storage, ConcatThreeStrings(LocalizedStrings.fmoSDZhA2i(414), blockName, LocalizedStrings.fmoSDZhA2i(450))))
+                    if (!CheckStorageEntry(storageWriter, storage, ConcatThreeStrings(LocalizedStrings.GetString(414), blockName, LocalizedStrings.GetString(450))))
                     {
                         return false;
                     }
@@ -477,7 +477,7 @@ namespace EcuProtocol3
                     {
                         foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
                         {
-                            if (!CheckStorageEntry(storageWriter, storage, FormatStringArray(ConcatThreeStrings(LocalizedStrings.fmoSDZhA2i(414), blockName, LocalizedStrings.fmoSDZhA2i(1960)), new object[] { ReplaceText(section.SourcePath, LocalizedStrings.fmoSDZhA2i(1512), LocalizedStrings.fmoSDZhA2i(1518)), option.Width, option.QyUbyr2usD, option.Left })))
+                            if (!CheckStorageEntry(storageWriter, storage, FormatStringArray(ConcatThreeStrings(LocalizedStrings.GetString(414), blockName, LocalizedStrings.GetString(1960)), new object[] { ReplaceText(section.SourcePath, LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), option.Width, option.QyUbyr2usD, option.Left })))
                             {
                                 return false;
                             }
@@ -488,7 +488,7 @@ namespace EcuProtocol3
                 {
                     // This erase of a fixed address and length is queued once per block, ahead of
                     // every extent-specific erase, whenever the block has any extents.
-                    if (!CheckStorageEntry(storageWriter, storage, FormatString(ConcatThreeStrings(LocalizedStrings.fmoSDZhA2i(2300), blockName, LocalizedStrings.fmoSDZhA2i(508)), 12586752, 128)))
+                    if (!CheckStorageEntry(storageWriter, storage, FormatString(ConcatThreeStrings(LocalizedStrings.GetString(2300), blockName, LocalizedStrings.GetString(508)), 12586752, 128)))
                     {
                         return false;
                     }
@@ -506,7 +506,7 @@ namespace EcuProtocol3
                                 // 32768 and 7232, then write chunks of 4096 each, nine full ones
                                 // plus a last one of 3136.
                                 size = (extent.Length - offset >= eraseChunkSize) ? eraseChunkSize : (extent.Length - offset);
-                                if (!CheckStorageEntry(storageWriter, storage, FormatString(ConcatThreeStrings(LocalizedStrings.fmoSDZhA2i(2300), blockName, LocalizedStrings.fmoSDZhA2i(508)), address, size)))
+                                if (!CheckStorageEntry(storageWriter, storage, FormatString(ConcatThreeStrings(LocalizedStrings.GetString(2300), blockName, LocalizedStrings.GetString(508)), address, size)))
                                 {
                                     return false;
                                 }
@@ -520,7 +520,7 @@ namespace EcuProtocol3
                         {
                             address = extent.Start + offset;
                             size = (extent.Length - offset >= writeChunkSize) ? writeChunkSize : (extent.Length - offset);
-                            if (!CheckStorageEntry(storageWriter, storage, FormatString(ConcatThreeStrings(LocalizedStrings.fmoSDZhA2i(2334), blockName, LocalizedStrings.fmoSDZhA2i(508)), address, size)))
+                            if (!CheckStorageEntry(storageWriter, storage, FormatString(ConcatThreeStrings(LocalizedStrings.GetString(2334), blockName, LocalizedStrings.GetString(508)), address, size)))
                             {
                                 return false;
                             }
@@ -528,7 +528,7 @@ namespace EcuProtocol3
                         }
                     }
                 }
-                if (CheckStorageEntry(storageWriter, storage, LocalizedStrings.fmoSDZhA2i(1580)))
+                if (CheckStorageEntry(storageWriter, storage, LocalizedStrings.GetString(1580)))
                 {
                     return true;
                 }

@@ -65,13 +65,13 @@ namespace EcuProtocol4
 				return false;
 			}
 			IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)storage.get_Items(storage.count - 1U);
-			scriptableExchangeData.SetScriptEventByName(StringTable.LocalizedStrings.fmoSDZhA2i(4598), StringTable.LocalizedStrings.fmoSDZhA2i(4626) + timeout + StringTable.LocalizedStrings.fmoSDZhA2i(4720));
+			scriptableExchangeData.SetScriptEventByName(StringTable.LocalizedStrings.GetString(4598), StringTable.LocalizedStrings.GetString(4626) + timeout + StringTable.LocalizedStrings.GetString(4720));
 			if (!this.exchangeWriter.WriteToStorage(storage, 51, new byte[] { 2 }, new byte[] { 2 }, true))
 			{
 				return false;
 			}
 			scriptableExchangeData = (IScriptableExchangeData)storage.get_Items(storage.count - 1U);
-			scriptableExchangeData.SetScriptEventByName(StringTable.LocalizedStrings.fmoSDZhA2i(4726), StringTable.LocalizedStrings.fmoSDZhA2i(4754));
+			scriptableExchangeData.SetScriptEventByName(StringTable.LocalizedStrings.GetString(4726), StringTable.LocalizedStrings.GetString(4754));
 			return true;
 		}
 
@@ -147,7 +147,7 @@ namespace EcuProtocol4
 				return false;
 			}
 			IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)storage.get_Items(storage.count - 1U);
-			scriptableExchangeData.SetScriptEventByName(StringTable.LocalizedStrings.fmoSDZhA2i(4726), StringTable.LocalizedStrings.fmoSDZhA2i(4754));
+			scriptableExchangeData.SetScriptEventByName(StringTable.LocalizedStrings.GetString(4726), StringTable.LocalizedStrings.GetString(4754));
 			return true;
 		}
 
@@ -155,7 +155,7 @@ namespace EcuProtocol4
 		{
 			if (startAddress > endAddress || endAddress > 851967U || (startAddress >= 32768U && startAddress < 98304U) || (endAddress >= 32768U && endAddress < 98304U))
 			{
-				Trace.WriteLine(StringTable.LocalizedStrings.fmoSDZhA2i(4830));
+				Trace.WriteLine(StringTable.LocalizedStrings.GetString(4830));
 				return false;
 			}
 			return true;
@@ -182,7 +182,7 @@ namespace EcuProtocol4
 			}
 			if (((byte[])data).Length < (long)((ulong)(offset + length)))
 			{
-				throw new Exception(StringTable.LocalizedStrings.fmoSDZhA2i(4864));
+				throw new Exception(StringTable.LocalizedStrings.GetString(4864));
 			}
 			uint crc = uint.MaxValue;
 			for (uint position = 0U; position < length; position += 1U)

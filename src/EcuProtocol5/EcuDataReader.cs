@@ -50,16 +50,16 @@ namespace EcuProtocol5
             if (registerMap == null)
             {
                 registerMap = new RegisterMap();
-                registerMap.AddBlock(LocalizedStrings.fmoSDZhA2i(64));
-                registerMap.AddRegister(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(78), true, true, LocalizedStrings.fmoSDZhA2i(92));
-                registerMap.DefineFixedRange(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(104), 0x800000u, 0x70000u, 0u);
-                registerMap.AddRegister(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(144), true, true, LocalizedStrings.fmoSDZhA2i(170));
-                registerMap.DefineFixedRange(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(104), 0x870000u, 0x10000u, 0u);
-                registerMap.AddRegister(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(4990), true, false, null);
-                registerMap.DefineFixedRange(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(104), 0x880000u, 0x8000u, 0u);
-                registerMap.AddBlock(LocalizedStrings.fmoSDZhA2i(5058));
-                registerMap.AddRegister(LocalizedStrings.fmoSDZhA2i(5058), LocalizedStrings.fmoSDZhA2i(5076), LocalizedStrings.fmoSDZhA2i(5076), true, true, null);
-                registerMap.DefineFixedRange(LocalizedStrings.fmoSDZhA2i(5058), LocalizedStrings.fmoSDZhA2i(5076), LocalizedStrings.fmoSDZhA2i(104), 0u, 0x800u, 0u);
+                registerMap.AddBlock(LocalizedStrings.GetString(64));
+                registerMap.AddRegister(LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(78), true, true, LocalizedStrings.GetString(92));
+                registerMap.DefineFixedRange(LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(104), 0x800000u, 0x70000u, 0u);
+                registerMap.AddRegister(LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(144), true, true, LocalizedStrings.GetString(170));
+                registerMap.DefineFixedRange(LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), 0x870000u, 0x10000u, 0u);
+                registerMap.AddRegister(LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(4990), true, false, null);
+                registerMap.DefineFixedRange(LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(104), 0x880000u, 0x8000u, 0u);
+                registerMap.AddBlock(LocalizedStrings.GetString(5058));
+                registerMap.AddRegister(LocalizedStrings.GetString(5058), LocalizedStrings.GetString(5076), LocalizedStrings.GetString(5076), true, true, null);
+                registerMap.DefineFixedRange(LocalizedStrings.GetString(5058), LocalizedStrings.GetString(5076), LocalizedStrings.GetString(104), 0u, 0x800u, 0u);
             }
             return true;
         }
@@ -78,23 +78,23 @@ namespace EcuProtocol5
             }
 
             long fileLength = new FileInfo((string)csm).Length;
-            uint programLength = registerMap.GetFreeRangeLength(LocalizedStrings.fmoSDZhA2i(64));
-            uint calibrationLength = registerMap.GetFreeRangeLength(LocalizedStrings.fmoSDZhA2i(116));
+            uint programLength = registerMap.GetFreeRangeLength(LocalizedStrings.GetString(64));
+            uint calibrationLength = registerMap.GetFreeRangeLength(LocalizedStrings.GetString(116));
             registerMap.ApplyBlockFlags(false, false);
             if (fileLength == programLength + calibrationLength)
             {
-                registerMap.SetEntryFlags(LocalizedStrings.fmoSDZhA2i(64), true, true);
-                registerMap.SetEntryFlags(LocalizedStrings.fmoSDZhA2i(116), true, false);
-                registerMap.SetSliceValue(LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(104), programLength);
+                registerMap.SetEntryFlags(LocalizedStrings.GetString(64), true, true);
+                registerMap.SetEntryFlags(LocalizedStrings.GetString(116), true, false);
+                registerMap.SetSliceValue(LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), programLength);
             }
             else if (fileLength == calibrationLength)
             {
-                registerMap.SetEntryFlags(LocalizedStrings.fmoSDZhA2i(116), true, true);
-                registerMap.SetSliceValue(LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(104), 0);
+                registerMap.SetEntryFlags(LocalizedStrings.GetString(116), true, true);
+                registerMap.SetSliceValue(LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), 0);
             }
             else
             {
-                MessageBox.Show(string.Format(LocalizedStrings.fmoSDZhA2i(1664), programLength + calibrationLength, calibrationLength));
+                MessageBox.Show(string.Format(LocalizedStrings.GetString(1664), programLength + calibrationLength, calibrationLength));
                 return false;
             }
 
@@ -103,14 +103,14 @@ namespace EcuProtocol5
             string[] registerNames = registerMap.CollectRegisterNames(ref hasValues, ref selection);
             uint[] columnWidths = hasValues ? new uint[] { 70, 30 } : new uint[] { 100 };
             IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string selected = (string)scriptUtilities.ShowCheckList(LocalizedStrings.fmoSDZhA2i(1832), LocalizedStrings.fmoSDZhA2i(1878), columnWidths, registerNames, selection, true, LocalizedStrings.fmoSDZhA2i(348));
+            string selected = (string)scriptUtilities.ShowCheckList(LocalizedStrings.GetString(1832), LocalizedStrings.GetString(1878), columnWidths, registerNames, selection, true, LocalizedStrings.GetString(348));
             if (string.IsNullOrEmpty(selected))
             {
                 return true;
             }
             registerMap.FilterRegisters(selected.Split(new char[] { '|' }));
 
-            return ReadBlockTwoPass(ref storage, registerMap, (string)csm, LocalizedStrings.fmoSDZhA2i(64), 32768, 4096);
+            return ReadBlockTwoPass(ref storage, registerMap, (string)csm, LocalizedStrings.GetString(64), 32768, 4096);
         }
 
         public override bool GenerateReadSequence(ref List<IExchangeStorage> storage, object csm)
@@ -123,15 +123,15 @@ namespace EcuProtocol5
             // These slice values and flags are set before the names are collected, so the
             // checklist reflects them. The block checked next is only adjusted when the map
             // contains it.
-            registerMap.SetSliceValue(LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(104), 0);
-            registerMap.SetSliceValue(LocalizedStrings.fmoSDZhA2i(116), LocalizedStrings.fmoSDZhA2i(104), 0);
-            registerMap.SetSliceValue(LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(104), 0);
-            if (registerMap.HasBlock(LocalizedStrings.fmoSDZhA2i(5058)))
+            registerMap.SetSliceValue(LocalizedStrings.GetString(64), LocalizedStrings.GetString(104), 0);
+            registerMap.SetSliceValue(LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), 0);
+            registerMap.SetSliceValue(LocalizedStrings.GetString(4990), LocalizedStrings.GetString(104), 0);
+            if (registerMap.HasBlock(LocalizedStrings.GetString(5058)))
             {
-                registerMap.SetSliceValue(LocalizedStrings.fmoSDZhA2i(5076), LocalizedStrings.fmoSDZhA2i(104), 0);
+                registerMap.SetSliceValue(LocalizedStrings.GetString(5076), LocalizedStrings.GetString(104), 0);
             }
             registerMap.ApplyBlockFlags(true, true);
-            registerMap.SetEntryFlags(LocalizedStrings.fmoSDZhA2i(4990), true, false);
+            registerMap.SetEntryFlags(LocalizedStrings.GetString(4990), true, false);
 
             bool hasValues = false;
             uint[] selection = null;
@@ -150,7 +150,7 @@ namespace EcuProtocol5
 
             // let the user choose the registers to read
             IScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string selected = (string)scriptUtilities.ShowCheckList(LocalizedStrings.fmoSDZhA2i(222), LocalizedStrings.fmoSDZhA2i(268), columnWidths, registerNames, selection, true, LocalizedStrings.fmoSDZhA2i(348));
+            string selected = (string)scriptUtilities.ShowCheckList(LocalizedStrings.GetString(222), LocalizedStrings.GetString(268), columnWidths, registerNames, selection, true, LocalizedStrings.GetString(348));
             // An empty or cancelled selection ends the method with success without queuing any
             // read. The register map has already been changed by the steps above.
             if (string.IsNullOrEmpty(selected))
@@ -162,12 +162,12 @@ namespace EcuProtocol5
             // registers stay in the map for the reads below.
             registerMap.FilterRegisters(selected.Split(new char[] { '|' }));
 
-            if (!ReadBlock(ref storage, registerMap, (string)csm, LocalizedStrings.fmoSDZhA2i(64), 4096))
+            if (!ReadBlock(ref storage, registerMap, (string)csm, LocalizedStrings.GetString(64), 4096))
                 return false;
 
             // The second block uses 256-byte chunks where the first used 4096. If the first block
             // fails, the second is never attempted.
-            if (!ReadBlock(ref storage, registerMap, (string)csm, LocalizedStrings.fmoSDZhA2i(5058), 256))
+            if (!ReadBlock(ref storage, registerMap, (string)csm, LocalizedStrings.GetString(5058), 256))
                 return false;
 
             return true;
@@ -191,12 +191,12 @@ namespace EcuProtocol5
             // fails, the list still holds the partly filled object.
             IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
             storage.Add(exchangeStorage);
-            if (!storageWriter.SendExchangeData(exchangeStorage, LocalizedStrings.fmoSDZhA2i(354)))
+            if (!storageWriter.SendExchangeData(exchangeStorage, LocalizedStrings.GetString(354)))
                 return false;
 
             if (extents.Extents.Count > 0)
             {
-                if (!storageWriter.SendExchangeData(exchangeStorage, LocalizedStrings.fmoSDZhA2i(414) + address + LocalizedStrings.fmoSDZhA2i(450)))
+                if (!storageWriter.SendExchangeData(exchangeStorage, LocalizedStrings.GetString(414) + address + LocalizedStrings.GetString(450)))
                     return false;
 
                 foreach (ExtentTable.Extent extent in extents.Extents)
@@ -212,7 +212,7 @@ namespace EcuProtocol5
                         // 4096 and 1808 at offsets 0, 4096 and 8192. An extent of length 0 queues
                         // no chunk requests.
                         uint chunk = (extent.Length - offset >= max) ? max : extent.Length - offset;
-                        if (!storageWriter.SendExchangeData(exchangeStorage, string.Format(LocalizedStrings.fmoSDZhA2i(476) + address + LocalizedStrings.fmoSDZhA2i(508), start, chunk)))
+                        if (!storageWriter.SendExchangeData(exchangeStorage, string.Format(LocalizedStrings.GetString(476) + address + LocalizedStrings.GetString(508), start, chunk)))
                             return false;
                         offset += chunk;
                     }
@@ -223,24 +223,24 @@ namespace EcuProtocol5
             {
                 foreach (ConfigRepository.Section section in sections)
                 {
-                    string line = LocalizedStrings.fmoSDZhA2i(598);
+                    string line = LocalizedStrings.GetString(598);
                     int index = 0;
                     // The index counts options across this section only and restarts at 0 for each
                     // section, so each line numbers its options from zero.
                     foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
                     {
-                        line = line + string.Format(LocalizedStrings.fmoSDZhA2i(5134), new object[] { index, option.Left, option.QyUbyr2usD, option.Width });
+                        line = line + string.Format(LocalizedStrings.GetString(5134), new object[] { index, option.Left, option.QyUbyr2usD, option.Width });
                         index++;
                     }
 
-                    if (!storageWriter.SendExchangeData(exchangeStorage, line + string.Format(LocalizedStrings.fmoSDZhA2i(414) + address + LocalizedStrings.fmoSDZhA2i(1182), new object[0]) + section.OutputPath.Replace(LocalizedStrings.fmoSDZhA2i(1512), LocalizedStrings.fmoSDZhA2i(1518)) + LocalizedStrings.fmoSDZhA2i(1526)))
+                    if (!storageWriter.SendExchangeData(exchangeStorage, line + string.Format(LocalizedStrings.GetString(414) + address + LocalizedStrings.GetString(1182), new object[0]) + section.OutputPath.Replace(LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)) + LocalizedStrings.GetString(1526)))
                         return false;
                 }
             }
 
             // The closing request is sent only if every earlier request was queued. Any failure
             // returns false straight away and leaves this storage without it.
-            return storageWriter.SendExchangeData(exchangeStorage, LocalizedStrings.fmoSDZhA2i(1580));
+            return storageWriter.SendExchangeData(exchangeStorage, LocalizedStrings.GetString(1580));
         }
 
         private bool ReadBlockTwoPass(ref List<IExchangeStorage> storage, RegisterMap ecu, string csm, string address, uint firstChunk, uint secondChunk)
@@ -257,7 +257,7 @@ namespace EcuProtocol5
 
             IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
             storage.Add(exchangeStorage);
-            if (!storageWriter.SendExchangeData(exchangeStorage, LocalizedStrings.fmoSDZhA2i(354)))
+            if (!storageWriter.SendExchangeData(exchangeStorage, LocalizedStrings.GetString(354)))
                 return false;
 
             // This queues the sections before the extents, the reverse of the order ReadBlock
@@ -265,14 +265,14 @@ namespace EcuProtocol5
             // line per section.
             if (sections.Count > 0)
             {
-                if (!storageWriter.SendExchangeData(exchangeStorage, LocalizedStrings.fmoSDZhA2i(414) + address + LocalizedStrings.fmoSDZhA2i(450)))
+                if (!storageWriter.SendExchangeData(exchangeStorage, LocalizedStrings.GetString(414) + address + LocalizedStrings.GetString(450)))
                     return false;
 
                 foreach (ConfigRepository.Section section in sections)
                 {
                     foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
                     {
-                        if (!storageWriter.SendExchangeData(exchangeStorage, string.Format(LocalizedStrings.fmoSDZhA2i(414) + address + LocalizedStrings.fmoSDZhA2i(1960), new object[] { section.SourcePath.Replace(LocalizedStrings.fmoSDZhA2i(1512), LocalizedStrings.fmoSDZhA2i(1518)), option.Width, option.QyUbyr2usD, option.Left })))
+                        if (!storageWriter.SendExchangeData(exchangeStorage, string.Format(LocalizedStrings.GetString(414) + address + LocalizedStrings.GetString(1960), new object[] { section.SourcePath.Replace(LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), option.Width, option.QyUbyr2usD, option.Left })))
                             return false;
                     }
                 }
@@ -291,7 +291,7 @@ namespace EcuProtocol5
                         {
                             uint start = extent.Start + offset;
                             uint chunk = (extent.Length - offset >= firstChunk) ? firstChunk : extent.Length - offset;
-                            if (!storageWriter.SendExchangeData(exchangeStorage, string.Format(LocalizedStrings.fmoSDZhA2i(2300) + address + LocalizedStrings.fmoSDZhA2i(508), start, chunk)))
+                            if (!storageWriter.SendExchangeData(exchangeStorage, string.Format(LocalizedStrings.GetString(2300) + address + LocalizedStrings.GetString(508), start, chunk)))
                                 return false;
                             offset += chunk;
                         }
@@ -304,14 +304,14 @@ namespace EcuProtocol5
                     {
                         uint start = extent.Start + position;
                         uint chunk = (extent.Length - position >= secondChunk) ? secondChunk : extent.Length - position;
-                        if (!storageWriter.SendExchangeData(exchangeStorage, string.Format(LocalizedStrings.fmoSDZhA2i(2334) + address + LocalizedStrings.fmoSDZhA2i(508), start, chunk)))
+                        if (!storageWriter.SendExchangeData(exchangeStorage, string.Format(LocalizedStrings.GetString(2334) + address + LocalizedStrings.GetString(508), start, chunk)))
                             return false;
                         position += chunk;
                     }
                 }
             }
 
-            return storageWriter.SendExchangeData(exchangeStorage, LocalizedStrings.fmoSDZhA2i(1580));
+            return storageWriter.SendExchangeData(exchangeStorage, LocalizedStrings.GetString(1580));
         }
     }
 }

@@ -71,33 +71,33 @@ namespace EcuStorage
             IExchangeStorage storage = new CoExchangeStorageClass();
             storages.Add(storage);
 
-            if (!exchst_imp_write.SendExchangeData(storage, StringTable.LocalizedStrings.fmoSDZhA2i(354)))
+            if (!exchst_imp_write.SendExchangeData(storage, StringTable.LocalizedStrings.GetString(354)))
                 return false;
 
             if (extentTable.Extents.Count > 0)
             {
                 if (!exchst_imp_write.SendExchangeData(storage,
-                        StringTable.LocalizedStrings.fmoSDZhA2i(414) + blockName + StringTable.LocalizedStrings.fmoSDZhA2i(450)))
+                        StringTable.LocalizedStrings.GetString(414) + blockName + StringTable.LocalizedStrings.GetString(450)))
                     return false;
 
                 // Only this block gets the memory blocks written first, ahead of any extent read
                 // requests.
-                if (blockName == StringTable.LocalizedStrings.fmoSDZhA2i(5058))
+                if (blockName == StringTable.LocalizedStrings.GetString(5058))
                     if (!WriteMemoryBlocks(storage, exchst_baseaddress, exchst_blockdata, 240))
                         return false;
 
                 foreach (ExtentTable.Extent extent in extentTable.Extents)
                 {
                     if (!exchst_imp_write.SendExchangeData(storage,
-                            StringTable.LocalizedStrings.fmoSDZhA2i(7654) + blockName +
-                            StringTable.LocalizedStrings.fmoSDZhA2i(7716) +
-                            String.Format(StringTable.LocalizedStrings.fmoSDZhA2i(6236), extent.Start, extent.Length) +
-                            StringTable.LocalizedStrings.fmoSDZhA2i(7790) +
-                            String.Format(StringTable.LocalizedStrings.fmoSDZhA2i(6494), extent.Start, extent.Length - 1) +
-                            StringTable.LocalizedStrings.fmoSDZhA2i(6624)))
+                            StringTable.LocalizedStrings.GetString(7654) + blockName +
+                            StringTable.LocalizedStrings.GetString(7716) +
+                            String.Format(StringTable.LocalizedStrings.GetString(6236), extent.Start, extent.Length) +
+                            StringTable.LocalizedStrings.GetString(7790) +
+                            String.Format(StringTable.LocalizedStrings.GetString(6494), extent.Start, extent.Length - 1) +
+                            StringTable.LocalizedStrings.GetString(6624)))
                         return false;
 
-                    if (blockName == StringTable.LocalizedStrings.fmoSDZhA2i(5058))
+                    if (blockName == StringTable.LocalizedStrings.GetString(5058))
                         if (!FK9IuDIBN3(storage, exchst_baseaddress, 225, extent.Start, extent.Length, 0, 0, 0, 0))
                             return false;
 
@@ -126,7 +126,7 @@ namespace EcuStorage
                         // unshifted address.
                         uint requestAddress = address;
 
-                        if (blockName == StringTable.LocalizedStrings.fmoSDZhA2i(5058))
+                        if (blockName == StringTable.LocalizedStrings.GetString(5058))
                             requestAddress += 0xFFB000u;
 
                         // KWP2000 ReadMemoryByAddress (0x23) takes a 3-byte big-endian address and
@@ -141,13 +141,13 @@ namespace EcuStorage
                         // Takes the last item, on the assumption that WriteToStorage has just
                         // appended the request written above.
                         var item = (IScriptableExchangeData)storage.get_Items(storage.count - 1);
-                        item.SetScriptEventByName(StringTable.LocalizedStrings.fmoSDZhA2i(7984),
-                            StringTable.LocalizedStrings.fmoSDZhA2i(414) + blockName +
-                            StringTable.LocalizedStrings.fmoSDZhA2i(8018) +
-                            String.Format(StringTable.LocalizedStrings.fmoSDZhA2i(5762), address) +
-                            StringTable.LocalizedStrings.fmoSDZhA2i(8048) +
-                            String.Format(StringTable.LocalizedStrings.fmoSDZhA2i(5762), chunk) +
-                            StringTable.LocalizedStrings.fmoSDZhA2i(8118));
+                        item.SetScriptEventByName(StringTable.LocalizedStrings.GetString(7984),
+                            StringTable.LocalizedStrings.GetString(414) + blockName +
+                            StringTable.LocalizedStrings.GetString(8018) +
+                            String.Format(StringTable.LocalizedStrings.GetString(5762), address) +
+                            StringTable.LocalizedStrings.GetString(8048) +
+                            String.Format(StringTable.LocalizedStrings.GetString(5762), chunk) +
+                            StringTable.LocalizedStrings.GetString(8118));
 
                         offset += chunk;
                     }
@@ -158,13 +158,13 @@ namespace EcuStorage
             {
                 foreach (ConfigRepository.Section section in sections)
                 {
-                    string layout = StringTable.LocalizedStrings.fmoSDZhA2i(598);
+                    string layout = StringTable.LocalizedStrings.GetString(598);
                     int index = 0;
                     // Options are numbered from 0 in the order the dictionary's Values enumerates
                     // them.
                     foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
                     {
-                        layout += String.Format(StringTable.LocalizedStrings.fmoSDZhA2i(5134), index,
+                        layout += String.Format(StringTable.LocalizedStrings.GetString(5134), index,
                             option.Left,
                             option.QyUbyr2usD,
                             option.Width
@@ -174,9 +174,9 @@ namespace EcuStorage
 
                     if (!exchst_imp_write.SendExchangeData(storage,
                             layout +
-                            String.Format(StringTable.LocalizedStrings.fmoSDZhA2i(414) + blockName + StringTable.LocalizedStrings.fmoSDZhA2i(1182)) +
-                            section.OutputPath.Replace(StringTable.LocalizedStrings.fmoSDZhA2i(1512), StringTable.LocalizedStrings.fmoSDZhA2i(1518)) +
-                            StringTable.LocalizedStrings.fmoSDZhA2i(1526)))
+                            String.Format(StringTable.LocalizedStrings.GetString(414) + blockName + StringTable.LocalizedStrings.GetString(1182)) +
+                            section.OutputPath.Replace(StringTable.LocalizedStrings.GetString(1512), StringTable.LocalizedStrings.GetString(1518)) +
+                            StringTable.LocalizedStrings.GetString(1526)))
                     {
                         return false;
                     }
@@ -185,7 +185,7 @@ namespace EcuStorage
 
             // The closing entry decides the overall result, even after all earlier sends
             // succeeded.
-            if (exchst_imp_write.SendExchangeData(storage, StringTable.LocalizedStrings.fmoSDZhA2i(1580)))
+            if (exchst_imp_write.SendExchangeData(storage, StringTable.LocalizedStrings.GetString(1580)))
                 return true;
 
             return false;

@@ -60,12 +60,12 @@ namespace EcuStorage
             if (registerMap == null)
             {
                 registerMap = new RegisterMap();
-                registerMap.AddBlock(StringTable.LocalizedStrings.fmoSDZhA2i(64));
-                registerMap.AddRegister(StringTable.LocalizedStrings.fmoSDZhA2i(64), StringTable.LocalizedStrings.fmoSDZhA2i(64), StringTable.LocalizedStrings.fmoSDZhA2i(78), true, true, StringTable.LocalizedStrings.fmoSDZhA2i(92));
-                registerMap.DefineFixedRange(StringTable.LocalizedStrings.fmoSDZhA2i(64), StringTable.LocalizedStrings.fmoSDZhA2i(64), StringTable.LocalizedStrings.fmoSDZhA2i(104), 0, FlashSize, 0);
-                registerMap.AddBlock(StringTable.LocalizedStrings.fmoSDZhA2i(5058));
-                registerMap.AddRegister(StringTable.LocalizedStrings.fmoSDZhA2i(5058), StringTable.LocalizedStrings.fmoSDZhA2i(5076), StringTable.LocalizedStrings.fmoSDZhA2i(5076), true, true, null);
-                registerMap.DefineFixedRange(StringTable.LocalizedStrings.fmoSDZhA2i(5058), StringTable.LocalizedStrings.fmoSDZhA2i(5076), StringTable.LocalizedStrings.fmoSDZhA2i(104), 0, exchst_countofrw_size, FlashSize);
+                registerMap.AddBlock(StringTable.LocalizedStrings.GetString(64));
+                registerMap.AddRegister(StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(78), true, true, StringTable.LocalizedStrings.GetString(92));
+                registerMap.DefineFixedRange(StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(104), 0, FlashSize, 0);
+                registerMap.AddBlock(StringTable.LocalizedStrings.GetString(5058));
+                registerMap.AddRegister(StringTable.LocalizedStrings.GetString(5058), StringTable.LocalizedStrings.GetString(5076), StringTable.LocalizedStrings.GetString(5076), true, true, null);
+                registerMap.DefineFixedRange(StringTable.LocalizedStrings.GetString(5058), StringTable.LocalizedStrings.GetString(5076), StringTable.LocalizedStrings.GetString(104), 0, exchst_countofrw_size, FlashSize);
             }
             return true;
         }
@@ -80,14 +80,14 @@ namespace EcuStorage
                 return false;
 
             registerMap.ApplyBlockFlags(true, true);
-            string selection = ShowRegisterChecklist(StringTable.LocalizedStrings.fmoSDZhA2i(222), StringTable.LocalizedStrings.fmoSDZhA2i(268));
+            string selection = ShowRegisterChecklist(StringTable.LocalizedStrings.GetString(222), StringTable.LocalizedStrings.GetString(268));
             if (String.IsNullOrEmpty(selection))
                 return true;
             registerMap.FilterRegisters(selection.Split(new char[] { '|' }));
 
-            if (!BuildWriteStorage(ref storages, registerMap, (string)fileName, StringTable.LocalizedStrings.fmoSDZhA2i(64), exchst_rwbs))
+            if (!BuildWriteStorage(ref storages, registerMap, (string)fileName, StringTable.LocalizedStrings.GetString(64), exchst_rwbs))
                 return false;
-            return BuildWriteStorage(ref storages, registerMap, (string)fileName, StringTable.LocalizedStrings.fmoSDZhA2i(5058), exchst_rwbs);
+            return BuildWriteStorage(ref storages, registerMap, (string)fileName, StringTable.LocalizedStrings.GetString(5058), exchst_rwbs);
         }
 
         /// <summary>
@@ -101,30 +101,30 @@ namespace EcuStorage
                 return false;
 
             long fileLength = new FileInfo((string)fileName).Length;
-            uint flashLength = registerMap.GetFreeRangeLength(StringTable.LocalizedStrings.fmoSDZhA2i(64));
+            uint flashLength = registerMap.GetFreeRangeLength(StringTable.LocalizedStrings.GetString(64));
             if (fileLength != flashLength)
             {
-                MessageBox.Show(String.Format(StringTable.LocalizedStrings.fmoSDZhA2i(1664), flashLength, fileLength));
+                MessageBox.Show(String.Format(StringTable.LocalizedStrings.GetString(1664), flashLength, fileLength));
                 return false;
             }
 
             registerMap.ApplyBlockFlags(false, false);
-            registerMap.SetEntryFlags(StringTable.LocalizedStrings.fmoSDZhA2i(64), true, true);
-            string selection = ShowRegisterChecklist(StringTable.LocalizedStrings.fmoSDZhA2i(1832), StringTable.LocalizedStrings.fmoSDZhA2i(1878));
+            registerMap.SetEntryFlags(StringTable.LocalizedStrings.GetString(64), true, true);
+            string selection = ShowRegisterChecklist(StringTable.LocalizedStrings.GetString(1832), StringTable.LocalizedStrings.GetString(1878));
             if (String.IsNullOrEmpty(selection))
                 return true;
             registerMap.FilterRegisters(selection.Split(new char[] { '|' }));
 
             ExtentTable extentTable = null;
             List<ConfigRepository.Section> sections = null;
-            registerMap.GetRegisterInfo(StringTable.LocalizedStrings.fmoSDZhA2i(64), (string)fileName, out extentTable, out sections);
+            registerMap.GetRegisterInfo(StringTable.LocalizedStrings.GetString(64), (string)fileName, out extentTable, out sections);
             if (extentTable.Extents.Count <= 0)
                 return true;
 
             IExchangeStorage storage = new CoExchangeStorageClass();
             storages.Add(storage);
 
-            if (!exchst_imp_write.SendExchangeData(storage, StringTable.LocalizedStrings.fmoSDZhA2i(354)))
+            if (!exchst_imp_write.SendExchangeData(storage, StringTable.LocalizedStrings.GetString(354)))
                 return false;
             if (!WriteMemoryBlocks(storage, exchst_baseaddress, exchst_blockdata, 240))
                 return false;
@@ -148,7 +148,7 @@ namespace EcuStorage
                     return false;
             }
 
-            return exchst_imp_write.SendExchangeData(storage, StringTable.LocalizedStrings.fmoSDZhA2i(1580));
+            return exchst_imp_write.SendExchangeData(storage, StringTable.LocalizedStrings.GetString(1580));
         }
 
         /// <summary>The checklist of the shown registers, preset with their checked states.</summary>
@@ -159,7 +159,7 @@ namespace EcuStorage
             string[] names = registerMap.CollectRegisterNames(ref twoColumns, ref states);
             uint[] columnWidths = twoColumns ? new uint[] { 70, 30 } : new uint[] { 100 };
             ScriptAPILib.IScriptUtilities utilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            return (string)utilities.ShowCheckList(title, prompt, columnWidths, names, states, true, StringTable.LocalizedStrings.fmoSDZhA2i(348));
+            return (string)utilities.ShowCheckList(title, prompt, columnWidths, names, states, true, StringTable.LocalizedStrings.GetString(348));
         }
 
         /// <summary>

@@ -61,11 +61,11 @@ namespace EcuStorageExchange
 			if (registerMap == null)
 			{
 				registerMap = new RegisterMap();
-				AppendLog(registerMap, LocalizedStrings.fmoSDZhA2i(64));
-				ConfigureSession(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(5832), LocalizedStrings.fmoSDZhA2i(144), true, true, LocalizedStrings.fmoSDZhA2i(170));
-				SetSequenceRange(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(5832), LocalizedStrings.fmoSDZhA2i(104), registerValue1, registerValue2, registerValue4);
-				ConfigureSession(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(78), true, true, LocalizedStrings.fmoSDZhA2i(92));
-				SetSequenceRange(registerMap, LocalizedStrings.fmoSDZhA2i(64), LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(5780), registerValue3, registerValue4, 0u);
+				AppendLog(registerMap, LocalizedStrings.GetString(64));
+				ConfigureSession(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5832), LocalizedStrings.GetString(144), true, true, LocalizedStrings.GetString(170));
+				SetSequenceRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), registerValue1, registerValue2, registerValue4);
+				ConfigureSession(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(78), true, true, LocalizedStrings.GetString(92));
+				SetSequenceRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), registerValue3, registerValue4, 0u);
 			}
 			return true;
 		}
@@ -85,18 +85,18 @@ namespace EcuStorageExchange
 			SetModes(registerMap, false, false);
 			if (fileLength == registerValue2)
 			{
-				SetOptions(registerMap, LocalizedStrings.fmoSDZhA2i(5832), true, true);
-				SendDataBlock(registerMap, LocalizedStrings.fmoSDZhA2i(5832), LocalizedStrings.fmoSDZhA2i(104), 0u);
+				SetOptions(registerMap, LocalizedStrings.GetString(5832), true, true);
+				SendDataBlock(registerMap, LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), 0u);
 			}
 			else if (fileLength == registerValue4 + registerValue2)
 			{
-				SetOptions(registerMap, LocalizedStrings.fmoSDZhA2i(4990), true, true);
-				SetOptions(registerMap, LocalizedStrings.fmoSDZhA2i(5832), true, true);
-				SendDataBlock(registerMap, LocalizedStrings.fmoSDZhA2i(5832), LocalizedStrings.fmoSDZhA2i(104), registerValue4);
+				SetOptions(registerMap, LocalizedStrings.GetString(4990), true, true);
+				SetOptions(registerMap, LocalizedStrings.GetString(5832), true, true);
+				SendDataBlock(registerMap, LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), registerValue4);
 			}
 			else
 			{
-				ShowMessage(FormatTwo(LocalizedStrings.fmoSDZhA2i(1664), registerValue4 + registerValue2, registerValue2));
+				ShowMessage(FormatTwo(LocalizedStrings.GetString(1664), registerValue4 + registerValue2, registerValue2));
 				return false;
 			}
 			bool twoColumns = false;
@@ -104,13 +104,13 @@ namespace EcuStorageExchange
 			string[] registerNames = ((RegisterMap)registerMap).CollectRegisterNames(ref twoColumns, ref registerValues);
 			uint[] columnWidths = twoColumns ? new uint[] { 70u, 30u } : new uint[] { 100u };
 			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
-			string selection = (string)ShowCheckListDialog(utilities, LocalizedStrings.fmoSDZhA2i(1832), LocalizedStrings.fmoSDZhA2i(1878), columnWidths, registerNames, registerValues, true, LocalizedStrings.fmoSDZhA2i(348));
+			string selection = (string)ShowCheckListDialog(utilities, LocalizedStrings.GetString(1832), LocalizedStrings.GetString(1878), columnWidths, registerNames, registerValues, true, LocalizedStrings.GetString(348));
 			if (IsEmptyString(selection))
 			{
 				return true;
 			}
 			AddLines(registerMap, SplitString(selection, new char[] { '|' }));
-			return AppendSectionCommands(ref storages, (RegisterMap)registerMap, (string)parameter, LocalizedStrings.fmoSDZhA2i(64), 512u);
+			return AppendSectionCommands(ref storages, (RegisterMap)registerMap, (string)parameter, LocalizedStrings.GetString(64), 512u);
 		}
 
 		public override ECUFunctions[] ecuFunctions
@@ -142,8 +142,8 @@ namespace EcuStorageExchange
 			}
 			// The register map is prepared before its names are collected, so the dialog shows the
 			// map in this state.
-			SendDataBlock(registerMap, LocalizedStrings.fmoSDZhA2i(5832), LocalizedStrings.fmoSDZhA2i(104), 0u);
-			SendCommand(registerMap, LocalizedStrings.fmoSDZhA2i(4990), LocalizedStrings.fmoSDZhA2i(5780), true);
+			SendDataBlock(registerMap, LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), 0u);
+			SendCommand(registerMap, LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), true);
 			SetModes(registerMap, true, true);
 			bool twoColumns = false;
 			uint[] registerValues = null;
@@ -159,7 +159,7 @@ namespace EcuStorageExchange
 				columnWidths[1] = 30u;
 			}
 			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
-			string selection = (string)ShowCheckListDialog(utilities, LocalizedStrings.fmoSDZhA2i(222), LocalizedStrings.fmoSDZhA2i(268), columnWidths, registerNames, registerValues, true, LocalizedStrings.fmoSDZhA2i(348));
+			string selection = (string)ShowCheckListDialog(utilities, LocalizedStrings.GetString(222), LocalizedStrings.GetString(268), columnWidths, registerNames, registerValues, true, LocalizedStrings.GetString(348));
 			// An empty selection means there is nothing to read. This is treated as success, not
 			// an error.
 			if (IsEmptyString(selection))
@@ -170,7 +170,7 @@ namespace EcuStorageExchange
 			// map before the commands are built.
 			AddLines(registerMap, SplitString(selection, new char[] { '|' }));
 			// Reads are split into blocks of at most 512 bytes.
-			return AppendReadCommands(ref storages, (RegisterMap)registerMap, (string)parameter, LocalizedStrings.fmoSDZhA2i(64), 512u);
+			return AppendReadCommands(ref storages, (RegisterMap)registerMap, (string)parameter, LocalizedStrings.GetString(64), 512u);
 		}
 
 		/// <summary>
@@ -193,10 +193,10 @@ namespace EcuStorageExchange
 			// The storage joins the caller's list before any command is checked. A later failure
 			// therefore leaves a partly built storage in the list.
 			storages.Add(storage);
-			SetScriptEvent(storage, LocalizedStrings.fmoSDZhA2i(5890), LocalizedStrings.fmoSDZhA2i(5926));
+			SetScriptEvent(storage, LocalizedStrings.GetString(5890), LocalizedStrings.GetString(5926));
 			// This opening command has to be accepted before any extent or section command can be
 			// sent.
-			if (!CheckStorage(storageWriter, storage, LocalizedStrings.fmoSDZhA2i(6084)))
+			if (!CheckStorage(storageWriter, storage, LocalizedStrings.GetString(6084)))
 			{
 				return false;
 			}
@@ -204,7 +204,7 @@ namespace EcuStorageExchange
 			{
 				// This header is sent once before any extent is described, and only when extents
 				// exist.
-				if (!CheckStorage(storageWriter, storage, ConcatThree(LocalizedStrings.fmoSDZhA2i(414), prefix, LocalizedStrings.fmoSDZhA2i(450))))
+				if (!CheckStorage(storageWriter, storage, ConcatThree(LocalizedStrings.GetString(414), prefix, LocalizedStrings.GetString(450))))
 				{
 					return false;
 				}
@@ -212,15 +212,15 @@ namespace EcuStorageExchange
 				{
 					if (!CheckStorage(storageWriter, storage, ConcatArray(new string[]
 					{
-						LocalizedStrings.fmoSDZhA2i(6142),
+						LocalizedStrings.GetString(6142),
 						prefix,
-						LocalizedStrings.fmoSDZhA2i(6188),
-						(string)FormatTwo(LocalizedStrings.fmoSDZhA2i(6236), extent.Start, extent.Length),
-						LocalizedStrings.fmoSDZhA2i(6272),
+						LocalizedStrings.GetString(6188),
+						(string)FormatTwo(LocalizedStrings.GetString(6236), extent.Start, extent.Length),
+						LocalizedStrings.GetString(6272),
 						prefix,
-						LocalizedStrings.fmoSDZhA2i(6462),
-						(string)FormatTwo(LocalizedStrings.fmoSDZhA2i(6494), extent.Start, extent.Length - 1u),
-						LocalizedStrings.fmoSDZhA2i(6624)
+						LocalizedStrings.GetString(6462),
+						(string)FormatTwo(LocalizedStrings.GetString(6494), extent.Start, extent.Length - 1u),
+						LocalizedStrings.GetString(6624)
 					})))
 					{
 						// Each command must be accepted before the next is sent, so the first
@@ -238,7 +238,7 @@ namespace EcuStorageExchange
 						// remainder. With blockSize 512 and Length 1300, blocks start at offsets
 						// 0, 512 and 1024 with sizes 512, 512 and 276.
 						uint size = (extent.Length - offset >= blockSize) ? blockSize : (extent.Length - offset);
-						if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(LocalizedStrings.fmoSDZhA2i(476), prefix, LocalizedStrings.fmoSDZhA2i(508)), address, size)))
+						if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(LocalizedStrings.GetString(476), prefix, LocalizedStrings.GetString(508)), address, size)))
 						{
 							return false;
 						}
@@ -252,25 +252,25 @@ namespace EcuStorageExchange
 				{
 					// The layout text is rebuilt for each section, so one section's options never
 					// carry over into the next.
-					string layout = LocalizedStrings.fmoSDZhA2i(598);
+					string layout = LocalizedStrings.GetString(598);
 					int index = 0;
 					// The index counts options within this section only and starts again at 0 for
 					// the next section.
 					foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
 					{
-						layout = (string)ConcatStrings(layout, FormatWithArgs(LocalizedStrings.fmoSDZhA2i(5134), new object[] { index, option.Left, option.QyUbyr2usD, option.Width }));
+						layout = (string)ConcatStrings(layout, FormatWithArgs(LocalizedStrings.GetString(5134), new object[] { index, option.Left, option.QyUbyr2usD, option.Width }));
 						index++;
 					}
 					// One command per section holds its accumulated layout together with the
 					// output path after text replacement.
-					if (!CheckStorage(storageWriter, storage, ConcatFour(layout, FormatWithArgs(ConcatThree(LocalizedStrings.fmoSDZhA2i(414), prefix, LocalizedStrings.fmoSDZhA2i(1182)), new object[0]), ReplaceText(section.OutputPath, LocalizedStrings.fmoSDZhA2i(1512), LocalizedStrings.fmoSDZhA2i(1518)), LocalizedStrings.fmoSDZhA2i(1526))))
+					if (!CheckStorage(storageWriter, storage, ConcatFour(layout, FormatWithArgs(ConcatThree(LocalizedStrings.GetString(414), prefix, LocalizedStrings.GetString(1182)), new object[0]), ReplaceText(section.OutputPath, LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), LocalizedStrings.GetString(1526))))
 					{
 						return false;
 					}
 				}
 			}
 			// The closing command's result becomes the result of the whole method.
-			return CheckStorage(storageWriter, storage, LocalizedStrings.fmoSDZhA2i(1580));
+			return CheckStorage(storageWriter, storage, LocalizedStrings.GetString(1580));
 		}
 
 		/// <summary>
@@ -289,14 +289,14 @@ namespace EcuStorageExchange
 			}
 			IExchangeStorage storage = new CoExchangeStorageClass();
 			storages.Add(storage);
-			SetScriptEvent(storage, LocalizedStrings.fmoSDZhA2i(5890), LocalizedStrings.fmoSDZhA2i(5926));
-			if (!CheckStorage(storageWriter, storage, LocalizedStrings.fmoSDZhA2i(6978)))
+			SetScriptEvent(storage, LocalizedStrings.GetString(5890), LocalizedStrings.GetString(5926));
+			if (!CheckStorage(storageWriter, storage, LocalizedStrings.GetString(6978)))
 			{
 				return false;
 			}
 			if (GetModuleCount(sections) > 0)
 			{
-				if (!CheckStorage(storageWriter, storage, ConcatThree(LocalizedStrings.fmoSDZhA2i(414), prefix, LocalizedStrings.fmoSDZhA2i(450))))
+				if (!CheckStorage(storageWriter, storage, ConcatThree(LocalizedStrings.GetString(414), prefix, LocalizedStrings.GetString(450))))
 				{
 					return false;
 				}
@@ -304,7 +304,7 @@ namespace EcuStorageExchange
 				{
 					foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
 					{
-						if (!CheckStorage(storageWriter, storage, FormatWithArgs(ConcatThree(LocalizedStrings.fmoSDZhA2i(414), prefix, LocalizedStrings.fmoSDZhA2i(7142)), new object[] { ReplaceText(section.SourcePath, LocalizedStrings.fmoSDZhA2i(1512), LocalizedStrings.fmoSDZhA2i(1518)), option.Width, option.QyUbyr2usD, option.Left })))
+						if (!CheckStorage(storageWriter, storage, FormatWithArgs(ConcatThree(LocalizedStrings.GetString(414), prefix, LocalizedStrings.GetString(7142)), new object[] { ReplaceText(section.SourcePath, LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), option.Width, option.QyUbyr2usD, option.Left })))
 						{
 							return false;
 						}
@@ -315,7 +315,7 @@ namespace EcuStorageExchange
 			{
 				foreach (ExtentTable.Extent extent in extents.Extents)
 				{
-					if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(LocalizedStrings.fmoSDZhA2i(2300), prefix, LocalizedStrings.fmoSDZhA2i(508)), extent.Start, extent.Length)))
+					if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(LocalizedStrings.GetString(2300), prefix, LocalizedStrings.GetString(508)), extent.Start, extent.Length)))
 					{
 						return false;
 					}
@@ -326,7 +326,7 @@ namespace EcuStorageExchange
 						// The block split here is the same as for reads: full blockSize chunks,
 						// then the remainder.
 						uint size = (extent.Length - offset >= blockSize) ? blockSize : (extent.Length - offset);
-						if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(LocalizedStrings.fmoSDZhA2i(2334), prefix, LocalizedStrings.fmoSDZhA2i(508)), address, size)))
+						if (!CheckStorage(storageWriter, storage, FormatTwo(ConcatThree(LocalizedStrings.GetString(2334), prefix, LocalizedStrings.GetString(508)), address, size)))
 						{
 							return false;
 						}
@@ -334,7 +334,7 @@ namespace EcuStorageExchange
 					}
 				}
 			}
-			return CheckStorage(storageWriter, storage, LocalizedStrings.fmoSDZhA2i(7316));
+			return CheckStorage(storageWriter, storage, LocalizedStrings.GetString(7316));
 		}
 
 		internal static void RaiseErrorEvent(object OP_0, object OP_1)

@@ -22,7 +22,7 @@ namespace ExchangeStorageClient
             // A null or empty event value adds the data item with no script event set.
             if (IsEmptyString((eventValue)) == false)
             {
-                SetScriptEvent(exchangeData, StringTable.LocalizedStrings.fmoSDZhA2i(4598), (eventValue));
+                SetScriptEvent(exchangeData, StringTable.LocalizedStrings.GetString(4598), (eventValue));
             }
 
             // The item is added whether or not a script event was set.

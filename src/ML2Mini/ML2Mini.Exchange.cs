@@ -13,14 +13,14 @@ namespace ML2Mini
 			{
 				case ConnectionState.STATE_CONNECTING:
 					{
-						statusLabel2.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14646);
+						statusLabel2.Text = StringTable.LocalizedStrings.GetString(14646);
 						ClearDataPoints();
 						break;
 					}
 				case ConnectionState.STATE_CONNECTED:
 					{
-						statusLabel2.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14672);
-						B_SaveFile.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14696);
+						statusLabel2.Text = StringTable.LocalizedStrings.GetString(14672);
+						B_SaveFile.Text = StringTable.LocalizedStrings.GetString(14696);
 						ecuComboBox.Visible = false;
 
 						string strError;
@@ -42,28 +42,28 @@ namespace ML2Mini
 					}
 				case ConnectionState.STATE_INITIALIZING:
 					{
-						statusLabel2.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14718);
+						statusLabel2.Text = StringTable.LocalizedStrings.GetString(14718);
 						break;
 					}
 				case ConnectionState.STATE_IDENTIFYING:
 					{
-						statusLabel2.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14738);
+						statusLabel2.Text = StringTable.LocalizedStrings.GetString(14738);
 						break;
 					}
 				case ConnectionState.STATE_READING_DESCRIPTION:
 					{
-						statusLabel2.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14766);
+						statusLabel2.Text = StringTable.LocalizedStrings.GetString(14766);
 						break;
 					}
 				case ConnectionState.STATE_READY:
 					{
-						statusLabel2.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14790);
+						statusLabel2.Text = StringTable.LocalizedStrings.GetString(14790);
 						break;
 					}
 				case ConnectionState.STATE_CONNECTION_BROKEN:
 					{
-						statusLabel2.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14824);
-						B_SaveFile.Text = StringTable.LocalizedStrings.fmoSDZhA2i(14846);
+						statusLabel2.Text = StringTable.LocalizedStrings.GetString(14824);
+						B_SaveFile.Text = StringTable.LocalizedStrings.GetString(14846);
 						ecuComboBox.Visible = true;
 						break;
 					}
@@ -135,7 +135,7 @@ namespace ML2Mini
 			// outcome through ResetSession.
 			if (bPerformOK)
 			{
-				detailLabel.Text = string.Concat(attemptCount + 1, StringTable.LocalizedStrings.fmoSDZhA2i(14950), exchangeStorages.Count);
+				detailLabel.Text = string.Concat(attemptCount + 1, StringTable.LocalizedStrings.GetString(14950), exchangeStorages.Count);
 				isRunning = true;
 				return;
 			}
@@ -144,11 +144,11 @@ namespace ML2Mini
 			string strError = (string)carApi.LastError;
 			MessageBox.Show(string.Concat(new object[]
 			{
-				StringTable.LocalizedStrings.fmoSDZhA2i(14870),
+				StringTable.LocalizedStrings.GetString(14870),
 				attemptCount + 1,
-				StringTable.LocalizedStrings.fmoSDZhA2i(14928),
+				StringTable.LocalizedStrings.GetString(14928),
 				exchangeStorages.Count,
-				"" == strError ? "" : string.Format(StringTable.LocalizedStrings.fmoSDZhA2i(14940), strError)
+				"" == strError ? "" : string.Format(StringTable.LocalizedStrings.GetString(14940), strError)
 			}));
 
 			// Flush the exchange list
@@ -158,7 +158,7 @@ namespace ML2Mini
 
 		private bool CheckKwp2000Exchange()
 		{
-			string strServiceFunction = StringTable.LocalizedStrings.fmoSDZhA2i(14956);
+			string strServiceFunction = StringTable.LocalizedStrings.GetString(14956);
 
 			bool bRetCode = false;
 			CarAPILib.IKWP2000 eProto = (IKWP2000)connectionControl;
@@ -173,7 +173,7 @@ namespace ML2Mini
 
 		private bool CheckIso15765Exchange()
 		{
-			string strServiceFunction = StringTable.LocalizedStrings.fmoSDZhA2i(14956);
+			string strServiceFunction = StringTable.LocalizedStrings.GetString(14956);
 
 			bool bRetCode = false;
 			CarAPILib.IISO15765 eProto = (IISO15765)connectionControl;
@@ -188,7 +188,7 @@ namespace ML2Mini
 
 		private bool CheckScriptExchange()
 		{
-			string strServiceFunction = StringTable.LocalizedStrings.fmoSDZhA2i(14956);
+			string strServiceFunction = StringTable.LocalizedStrings.GetString(14956);
 
 			CarAPILib.IScript eProto = (IScript)connectionControl;
 			CarAPILib.IScriptExchange e = (IScriptExchange)connectionControl.ExchangeInterface;
@@ -208,7 +208,7 @@ namespace ML2Mini
 
 			// Callbacks tagged with any other service function string are ignored, so only this
 			// form's exchanges update the UI.
-			if (StringTable.LocalizedStrings.fmoSDZhA2i(14956) != ((string)o))
+			if (StringTable.LocalizedStrings.GetString(14956) != ((string)o))
 				return;
 
 			// Invoke marshals the update onto the UI thread and blocks the caller until it
@@ -222,7 +222,7 @@ namespace ML2Mini
 			context.succeeded = fn_b__0;
 			context.form = this;
 
-			if (StringTable.LocalizedStrings.fmoSDZhA2i(14956) != ((string)o))
+			if (StringTable.LocalizedStrings.GetString(14956) != ((string)o))
 				return;
 
 			Invoke(new MethodInvoker(context.NotifyResult));
@@ -238,11 +238,11 @@ namespace ML2Mini
 			statusLabel2.Text = string.Concat(new object[]
 			{
 				nDone,
-				StringTable.LocalizedStrings.fmoSDZhA2i(14970),
+				StringTable.LocalizedStrings.GetString(14970),
 				fn_dwDone,
-				StringTable.LocalizedStrings.fmoSDZhA2i(14950),
+				StringTable.LocalizedStrings.GetString(14950),
 				fn_dwTotal,
-				StringTable.LocalizedStrings.fmoSDZhA2i(14554)
+				StringTable.LocalizedStrings.GetString(14554)
 			});
 		}
 
@@ -271,7 +271,7 @@ namespace ML2Mini
 					stopwatch.Stop();
 					pollTimer.Enabled = false;
 					StopPolling();
-					MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(15096));
+					MessageBox.Show(StringTable.LocalizedStrings.GetString(15096));
 					return;
 				}
 
@@ -279,7 +279,7 @@ namespace ML2Mini
 				isRunning = false;
 				detailLabel.Text = "";
 				StopPolling();
-				MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(15096));
+				MessageBox.Show(StringTable.LocalizedStrings.GetString(15096));
 				return;
 			}
 
@@ -292,16 +292,16 @@ namespace ML2Mini
 			{
 				string strMsg = string.Concat(new object[]
 				{
-					StringTable.LocalizedStrings.fmoSDZhA2i(14870),
+					StringTable.LocalizedStrings.GetString(14870),
 					attemptCount + 1,
-					StringTable.LocalizedStrings.fmoSDZhA2i(14928),
+					StringTable.LocalizedStrings.GetString(14928),
 					exchangeStorages.Count,
-					"" == strError ? "" : string.Format(StringTable.LocalizedStrings.fmoSDZhA2i(14940), strError),
-					StringTable.LocalizedStrings.fmoSDZhA2i(14980)
+					"" == strError ? "" : string.Format(StringTable.LocalizedStrings.GetString(14940), strError),
+					StringTable.LocalizedStrings.GetString(14980)
 				});
 				// Answering Yes runs the service routine on the current connection before the
 				// exchange list is cleared.
-				if (MessageBox.Show(strMsg, StringTable.LocalizedStrings.fmoSDZhA2i(4500), MessageBoxButtons.YesNo) == DialogResult.Yes)
+				if (MessageBox.Show(strMsg, StringTable.LocalizedStrings.GetString(4500), MessageBoxButtons.YesNo) == DialogResult.Yes)
 				{
 					Service service = new Service(true, connectionControl);
 					service.SaveAndOpenLogFile();
@@ -309,7 +309,7 @@ namespace ML2Mini
 			}
 			else
 			{
-				MessageBox.Show(string.Format(StringTable.LocalizedStrings.fmoSDZhA2i(15040), "" == strError ? "" : string.Format(StringTable.LocalizedStrings.fmoSDZhA2i(14940), strError)));
+				MessageBox.Show(string.Format(StringTable.LocalizedStrings.GetString(15040), "" == strError ? "" : string.Format(StringTable.LocalizedStrings.GetString(14940), strError)));
 			}
 
 			// Flush the exchange list

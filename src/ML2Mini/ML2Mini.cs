@@ -16,7 +16,7 @@ namespace ML2Mini
 
 		private static bool isInitialized;
 
-		private string statusMessage = StringTable.LocalizedStrings.Get(10916);
+		private string statusMessage = StringTable.LocalizedStrings.GetString(10916);
 		private CoLogHelper logHelper = new CoLogHelperClass();
 		private System.Diagnostics.Stopwatch stopwatch = new Stopwatch();
 		private ECUHelper ecuHelper;
@@ -55,7 +55,7 @@ namespace ML2Mini
 		{
 			this.InitializeComponent();
 
-			string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + StringTable.LocalizedStrings.Get(10994);
+			string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + StringTable.LocalizedStrings.GetString(10994);
 			XmlDocument xml = new XmlDocument();
 			// With no resolver, the loader does not fetch external DTDs or entities referenced by
 			// the settings file. Only the local file content is used.
@@ -66,13 +66,13 @@ namespace ML2Mini
 				// SelectSingleNode returns null and InnerText throws) falls through to the catch,
 				// so the form still opens.
 				xml.Load(path);
-				this.statusMessage = StringTable.LocalizedStrings.Get(11058) + xml.SelectSingleNode(StringTable.LocalizedStrings.Get(11096)).InnerText;
+				this.statusMessage = StringTable.LocalizedStrings.GetString(11058) + xml.SelectSingleNode(StringTable.LocalizedStrings.GetString(11096)).InnerText;
 			}
 			catch (Exception)
 			{
 				// Restores the default text from the field initializer, in case the first string
 				// was assigned before a later step threw.
-				this.statusMessage = StringTable.LocalizedStrings.Get(10916);
+				this.statusMessage = StringTable.LocalizedStrings.GetString(10916);
 			}
 
 			// The log and the window title always show the same text: the adapter name read from
@@ -104,73 +104,73 @@ namespace ML2Mini
 			// Group header rows use 65535 as the third argument, while selectable rows use small
 			// values from 0 to 8. The header object is kept in item so the rows below can
 			// reference it as their parent.
-			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(11214), ECUHelper.ECUType.GROUP_M_opE_17_9_7_op1, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
+			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(11214), ECUHelper.ECUType.GROUP_M_opE_17_9_7_op1, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
 			// Only header rows have Visible set here. Member rows keep whatever default
 			// ComboBoxItem gives them.
 			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(11292), ECUHelper.ECUType.ME17_9_7_VAZ, 0, false, StringTable.LocalizedStrings.Get(11320), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(11402), ECUHelper.ECUType.ME17_9_7_UAZ_M_E3, 0, false, StringTable.LocalizedStrings.Get(11320), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(11434), ECUHelper.ECUType.ME17_9_7_UAZ_ME_E3, 0, false, StringTable.LocalizedStrings.Get(11320), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(11468), ECUHelper.ECUType.ME17_9_7_UAZ_M_ME_E4, 0, false, StringTable.LocalizedStrings.Get(11320), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(11506), ECUHelper.ECUType.ME17_9_7_Repair, 0, false, StringTable.LocalizedStrings.Get(11564), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(11652), ECUHelper.ECUType.ME17_9_71, 4, false, StringTable.LocalizedStrings.Get(11674), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(11292), ECUHelper.ECUType.ME17_9_7_VAZ, 0, false, StringTable.LocalizedStrings.GetString(11320), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(11402), ECUHelper.ECUType.ME17_9_7_UAZ_M_E3, 0, false, StringTable.LocalizedStrings.GetString(11320), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(11434), ECUHelper.ECUType.ME17_9_7_UAZ_ME_E3, 0, false, StringTable.LocalizedStrings.GetString(11320), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(11468), ECUHelper.ECUType.ME17_9_7_UAZ_M_ME_E4, 0, false, StringTable.LocalizedStrings.GetString(11320), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(11506), ECUHelper.ECUType.ME17_9_7_Repair, 0, false, StringTable.LocalizedStrings.GetString(11564), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(11652), ECUHelper.ECUType.ME17_9_71, 4, false, StringTable.LocalizedStrings.GetString(11674), item));
 			// A null parent puts this row outside any group, even though it is added after the
 			// first group's members.
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(11732), ECUHelper.ECUType.M7_9_7, 1, false, StringTable.LocalizedStrings.Get(11750), null));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(11830), ECUHelper.ECUType.EMS3132, 2, false, StringTable.LocalizedStrings.Get(11848), null));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(11732), ECUHelper.ECUType.M7_9_7, 1, false, StringTable.LocalizedStrings.GetString(11750), null));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(11830), ECUHelper.ECUType.EMS3132, 2, false, StringTable.LocalizedStrings.GetString(11848), null));
 
 			// item is reassigned for each new group. Rows that were added earlier keep the
 			// reference to their own header.
-			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(11908), ECUHelper.ECUType.GROUP_M_opG_7_9_8, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
+			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(11908), ECUHelper.ECUType.GROUP_M_opG_7_9_8, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
 			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
 			// The group header and this member use the same display string (11908). They differ
 			// only in ECU type and the third argument.
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(11908), ECUHelper.ECUType.M7_9_8, 3, false, StringTable.LocalizedStrings.Get(11930), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(11990), ECUHelper.ECUType.M7_9_8_Repair, 3, false, StringTable.LocalizedStrings.Get(12040), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12100), ECUHelper.ECUType.M7_9_8_Repair, 3, false, StringTable.LocalizedStrings.Get(12152), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(11908), ECUHelper.ECUType.M7_9_8, 3, false, StringTable.LocalizedStrings.GetString(11930), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(11990), ECUHelper.ECUType.M7_9_8_Repair, 3, false, StringTable.LocalizedStrings.GetString(12040), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12100), ECUHelper.ECUType.M7_9_8_Repair, 3, false, StringTable.LocalizedStrings.GetString(12152), item));
 
-			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(12214), ECUHelper.ECUType.GROUP_M74_op5_opCAN, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
+			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(12214), ECUHelper.ECUType.GROUP_M74_op5_opCAN, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
 			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12258), ECUHelper.ECUType.M74_orCAN, 5, false, StringTable.LocalizedStrings.Get(12278), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12334), ECUHelper.ECUType.M74_5, 5, false, StringTable.LocalizedStrings.Get(12348), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12412), ECUHelper.ECUType.M74_5_CAN, 5, false, StringTable.LocalizedStrings.Get(12348), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12434), ECUHelper.ECUType.M74_5_Repair, 5, false, StringTable.LocalizedStrings.Get(12482), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12258), ECUHelper.ECUType.M74_orCAN, 5, false, StringTable.LocalizedStrings.GetString(12278), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12334), ECUHelper.ECUType.M74_5, 5, false, StringTable.LocalizedStrings.GetString(12348), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12412), ECUHelper.ECUType.M74_5_CAN, 5, false, StringTable.LocalizedStrings.GetString(12348), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12434), ECUHelper.ECUType.M74_5_Repair, 5, false, StringTable.LocalizedStrings.GetString(12482), item));
 
-			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(10224), ECUHelper.ECUType.GROUP_M75, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
+			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(10224), ECUHelper.ECUType.GROUP_M75, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
 			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
 			// This member uses the same display string as its header (10224). The same pattern
 			// appears in the Mikas12 group.
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(10224), ECUHelper.ECUType.M75, 6, false, StringTable.LocalizedStrings.Get(12560), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12610), ECUHelper.ECUType.M75_Repair, 6, false, StringTable.LocalizedStrings.Get(12654), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(10224), ECUHelper.ECUType.M75, 6, false, StringTable.LocalizedStrings.GetString(12560), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12610), ECUHelper.ECUType.M75_Repair, 6, false, StringTable.LocalizedStrings.GetString(12654), item));
 
-			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(12712), ECUHelper.ECUType.GROUP_Mikas12, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
+			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(12712), ECUHelper.ECUType.GROUP_Mikas12, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
 			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12712), ECUHelper.ECUType.Mikas12, 6, false, StringTable.LocalizedStrings.Get(12732), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12784), ECUHelper.ECUType.Mikas12_Repair, 6, false, StringTable.LocalizedStrings.Get(12838), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12712), ECUHelper.ECUType.Mikas12, 6, false, StringTable.LocalizedStrings.GetString(12732), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12784), ECUHelper.ECUType.Mikas12_Repair, 6, false, StringTable.LocalizedStrings.GetString(12838), item));
 
-			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(10252), ECUHelper.ECUType.GROUP_M86, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
+			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(10252), ECUHelper.ECUType.GROUP_M86, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
 			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12904), ECUHelper.ECUType.M86_NoProtect, 6, false, StringTable.LocalizedStrings.Get(12936), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(12980), ECUHelper.ECUType.M86_Protect, 6, false, StringTable.LocalizedStrings.Get(12936), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(13012), ECUHelper.ECUType.M86_Protect_Repair, 6, false, StringTable.LocalizedStrings.Get(13056), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12904), ECUHelper.ECUType.M86_NoProtect, 6, false, StringTable.LocalizedStrings.GetString(12936), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12980), ECUHelper.ECUType.M86_Protect, 6, false, StringTable.LocalizedStrings.GetString(12936), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13012), ECUHelper.ECUType.M86_Protect_Repair, 6, false, StringTable.LocalizedStrings.GetString(13056), item));
 
 			// Every member of this group passes 7 or 8 as the third argument, so one group can
 			// hold rows with different values there.
-			item = new ComboBoxItem(StringTable.LocalizedStrings.Get(13114), ECUHelper.ECUType.GROUP_Delphi, 65535, false, StringTable.LocalizedStrings.Get(11244), null);
+			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(13114), ECUHelper.ECUType.GROUP_Delphi, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
 			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(13130), ECUHelper.ECUType.Delphi_MR140, 7, false, StringTable.LocalizedStrings.Get(13144), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(13192), ECUHelper.ECUType.Delphi_HV240, 7, false, StringTable.LocalizedStrings.Get(13206), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(13254), ECUHelper.ECUType.Delphi_MR140_Repair, 7, false, StringTable.LocalizedStrings.Get(13302), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(13364), ECUHelper.ECUType.Delphi_HV240_Repair, 7, false, StringTable.LocalizedStrings.Get(13412), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(13474), ECUHelper.ECUType.Delphi_MT05_opdot2, 8, false, StringTable.LocalizedStrings.Get(13494), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.Get(13554), ECUHelper.ECUType.Delphi_MT05_opdot2, 8, false, StringTable.LocalizedStrings.Get(13608), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13130), ECUHelper.ECUType.Delphi_MR140, 7, false, StringTable.LocalizedStrings.GetString(13144), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13192), ECUHelper.ECUType.Delphi_HV240, 7, false, StringTable.LocalizedStrings.GetString(13206), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13254), ECUHelper.ECUType.Delphi_MR140_Repair, 7, false, StringTable.LocalizedStrings.GetString(13302), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13364), ECUHelper.ECUType.Delphi_HV240_Repair, 7, false, StringTable.LocalizedStrings.GetString(13412), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13474), ECUHelper.ECUType.Delphi_MT05_opdot2, 8, false, StringTable.LocalizedStrings.GetString(13494), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13554), ECUHelper.ECUType.Delphi_MT05_opdot2, 8, false, StringTable.LocalizedStrings.GetString(13608), item));
 		}
 	}
 }

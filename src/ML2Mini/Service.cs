@@ -68,7 +68,7 @@ namespace ML2Mini
 			//
 			// saveFileDialog1
 			//
-			this.saveFileDialog1.DefaultExt = StringTable.LocalizedStrings.fmoSDZhA2i(16864);
+			this.saveFileDialog1.DefaultExt = StringTable.LocalizedStrings.GetString(16864);
 			//
 			// OptionsControl
 			//
@@ -202,7 +202,7 @@ namespace ML2Mini
 			this.ClientSize = new System.Drawing.Size(486, 126);
 			this.Controls.Add(this.OptionsControl);
 			this.Name = "Service";
-			this.Text = StringTable.LocalizedStrings.fmoSDZhA2i(16438);
+			this.Text = StringTable.LocalizedStrings.GetString(16438);
 			this.Load += new System.EventHandler(this.ServiceForm_Load);
 			this.OptionsControl.ResumeLayout(false);
 			this.deviceTab.ResumeLayout(false);
@@ -269,12 +269,12 @@ namespace ML2Mini
 		private void ReadDongleState()
 		{
 			IDevice device = new CoDiscoAPIClass();
-			string name = StringTable.LocalizedStrings.fmoSDZhA2i(13682);
-			string version = StringTable.LocalizedStrings.fmoSDZhA2i(13696);
+			string name = StringTable.LocalizedStrings.GetString(13682);
+			string version = StringTable.LocalizedStrings.GetString(13696);
 
 			if (!device.InitEx(ref name, ref version, DeviceOpenMode.ReadOnly, DeviceUpdateMode.NoUpdate))
 			{
-				MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(17642) + name + StringTable.LocalizedStrings.fmoSDZhA2i(17706), StringTable.LocalizedStrings.fmoSDZhA2i(4500), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				MessageBox.Show(StringTable.LocalizedStrings.GetString(17642) + name + StringTable.LocalizedStrings.GetString(17706), StringTable.LocalizedStrings.GetString(4500), MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				return;
 			}
 			// The GUID must be copied before Uninit. The device is opened only to get this GUID
@@ -287,13 +287,13 @@ namespace ML2Mini
 			{
 				if (!dng.Open(guid))
 				{
-					MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(13702));
+					MessageBox.Show(StringTable.LocalizedStrings.GetString(13702));
 					return;
 				}
 			}
 			catch (Exception)
 			{
-				MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(13924));
+				MessageBox.Show(StringTable.LocalizedStrings.GetString(13924));
 				return;
 			}
 
@@ -302,24 +302,24 @@ namespace ML2Mini
 			switch (dng.LicenseFileState)
 			{
 				case LicenseFileStateInfo.Invalid:
-					LabelDongleConnectionStatusA.Text = StringTable.LocalizedStrings.fmoSDZhA2i(17908);
+					LabelDongleConnectionStatusA.Text = StringTable.LocalizedStrings.GetString(17908);
 					showSerial = true;
 					break;
 				case LicenseFileStateInfo.Expired:
-					LabelDongleConnectionStatusA.Text = StringTable.LocalizedStrings.fmoSDZhA2i(17844);
+					LabelDongleConnectionStatusA.Text = StringTable.LocalizedStrings.GetString(17844);
 					showSerial = true;
 					break;
 				case LicenseFileStateInfo.VersionMismatch:
-					LabelDongleConnectionStatusA.Text = StringTable.LocalizedStrings.fmoSDZhA2i(17772);
+					LabelDongleConnectionStatusA.Text = StringTable.LocalizedStrings.GetString(17772);
 					showSerial = true;
 					break;
 				case LicenseFileStateInfo.Outdated:
-					LabelDongleConnectionStatusA.Text = StringTable.LocalizedStrings.fmoSDZhA2i(17962);
-					updateInfo = StringTable.LocalizedStrings.fmoSDZhA2i(18022) + dng.LicenseFileUpdateIndex;
+					LabelDongleConnectionStatusA.Text = StringTable.LocalizedStrings.GetString(17962);
+					updateInfo = StringTable.LocalizedStrings.GetString(18022) + dng.LicenseFileUpdateIndex;
 					showSerial = true;
 					break;
 				default:
-					LabelDongleConnectionStatusA.Text = StringTable.LocalizedStrings.fmoSDZhA2i(18028);
+					LabelDongleConnectionStatusA.Text = StringTable.LocalizedStrings.GetString(18028);
 					showSerial = false;
 					break;
 			}
@@ -329,7 +329,7 @@ namespace ML2Mini
 				byte[] serial = (byte[])dng.deviceSerial;
 				// Each serial byte is formatted separately and joined with no separator. For
 				// Outdated, the update text and index are appended after it.
-				LabelDongleConnectionStatusB.Text = string.Join(string.Empty, Array.ConvertAll(serial, b => b.ToString(StringTable.LocalizedStrings.fmoSDZhA2i(19164)))) + updateInfo;
+				LabelDongleConnectionStatusB.Text = string.Join(string.Empty, Array.ConvertAll(serial, b => b.ToString(StringTable.LocalizedStrings.GetString(19164)))) + updateInfo;
 			}
 			else
 			{
@@ -377,13 +377,13 @@ namespace ML2Mini
 			// and the value set in ReadDongleState, or copying would pick up the placeholder.
 			if ("DongleConnectionStatus" == LabelDongleConnectionStatusB.Text)
 			{
-				MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(18074));
+				MessageBox.Show(StringTable.LocalizedStrings.GetString(18074));
 				return;
 			}
 
-			string serialText = StringTable.LocalizedStrings.fmoSDZhA2i(18158) + LabelDongleConnectionStatusB.Text + StringTable.LocalizedStrings.fmoSDZhA2i(18182);
+			string serialText = StringTable.LocalizedStrings.GetString(18158) + LabelDongleConnectionStatusB.Text + StringTable.LocalizedStrings.GetString(18182);
 			Clipboard.SetText(serialText);
-			MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(18188) + serialText);
+			MessageBox.Show(StringTable.LocalizedStrings.GetString(18188) + serialText);
 		}
 
 
@@ -397,11 +397,11 @@ namespace ML2Mini
 				return;
 
 			device = new CoDiscoAPIClass();
-			name = StringTable.LocalizedStrings.fmoSDZhA2i(13682);
-			version = StringTable.LocalizedStrings.fmoSDZhA2i(13696);
+			name = StringTable.LocalizedStrings.GetString(13682);
+			version = StringTable.LocalizedStrings.GetString(13696);
 			if (!device.InitEx(ref name, ref version, DeviceOpenMode.ReadOnly, DeviceUpdateMode.NoUpdate))
 			{
-				MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(17642) + name + StringTable.LocalizedStrings.fmoSDZhA2i(17706), StringTable.LocalizedStrings.fmoSDZhA2i(4500), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				MessageBox.Show(StringTable.LocalizedStrings.GetString(17642) + name + StringTable.LocalizedStrings.GetString(17706), StringTable.LocalizedStrings.GetString(4500), MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				return;
 			}
 			guid = (byte[])device.GUID;
@@ -413,13 +413,13 @@ namespace ML2Mini
 			{
 				if (!dng.Open(guid))
 				{
-					MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(13702));
+					MessageBox.Show(StringTable.LocalizedStrings.GetString(13702));
 					return;
 				}
 			}
 			catch (Exception)
 			{
-				MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(13924));
+				MessageBox.Show(StringTable.LocalizedStrings.GetString(13924));
 				return;
 			}
 
@@ -432,7 +432,7 @@ namespace ML2Mini
 			}
 			catch (Exception)
 			{
-				MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(18448));
+				MessageBox.Show(StringTable.LocalizedStrings.GetString(18448));
 				// Once the dongle is open, every exit path must call Close.
 				dng.Close();
 				return;
@@ -444,16 +444,16 @@ namespace ML2Mini
 				case LicenseFileStateInfo.Outdated:
 					break;
 				case LicenseFileStateInfo.Invalid:
-					MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(18504));
+					MessageBox.Show(StringTable.LocalizedStrings.GetString(18504));
 					break;
 				case LicenseFileStateInfo.VersionMismatch:
-					MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(18596));
+					MessageBox.Show(StringTable.LocalizedStrings.GetString(18596));
 					break;
 				case LicenseFileStateInfo.Suspended:
-					MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(18690));
+					MessageBox.Show(StringTable.LocalizedStrings.GetString(18690));
 					break;
 				default:
-					MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(18766));
+					MessageBox.Show(StringTable.LocalizedStrings.GetString(18766));
 					break;
 			}
 
@@ -470,7 +470,7 @@ namespace ML2Mini
 			// Rereads the dongle so the labels show the state after the upload. In device mode
 			// this only reselects the parameter tab.
 			ServiceForm_Load(null, null);
-			MessageBox.Show(StringTable.LocalizedStrings.fmoSDZhA2i(18844));
+			MessageBox.Show(StringTable.LocalizedStrings.GetString(18844));
 		}
 
 
@@ -492,7 +492,7 @@ namespace ML2Mini
 
 			ExportDatabaseToFile(fileName);
 			string msg = "ExportDatabaseToFile: " + fileName;
-			MessageBox.Show(msg, StringTable.LocalizedStrings.fmoSDZhA2i(18984));
+			MessageBox.Show(msg, StringTable.LocalizedStrings.GetString(18984));
 		}
   }
 }

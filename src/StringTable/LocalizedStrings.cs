@@ -10,15 +10,5 @@ namespace StringTable
         {
             return "#" + id;
         }
-
-        public static string Get(int id)
-        {
-            return GetString(id);
-        }
-
-        public static string fmoSDZhA2i(int id)
-        {
-            return GetString(id);
-        }
     }
 }
