@@ -61,8 +61,8 @@ namespace ML2Mini.Tests
             ConfigRepository.Section section = Assert.Single(sections);
             Assert.Equal("file.bin", section.OutputPath);
             Assert.Equal("file.bin", section.SourcePath);
-            ConfigRepository.LayoutOption option = section.anibVAGDC4["low"];
-            Assert.Equal(new uint[] { 0x80, 0x1080, 0x10 }, new[] { option.Left, option.QyUbyr2usD, option.Width });
+            ConfigRepository.LayoutOption option = section.Options["low"];
+            Assert.Equal(new uint[] { 0x80, 0x1080, 0x10 }, new[] { option.Left, option.Top, option.Width });
 
             map.GetRegisterInfo("missing", "file.bin", out extents, out sections);
             Assert.Empty(extents.Extents);
@@ -83,7 +83,7 @@ namespace ML2Mini.Tests
             map.SetSliceValue("all", "low", 0x40);
             map.GetRegisterInfo("flash", "f", out extents, out sections);
             Assert.Equal(0x40u, Assert.Single(extents.Extents).Label);
-            Assert.Single(Assert.Single(sections).anibVAGDC4);
+            Assert.Single(Assert.Single(sections).Options);
         }
 
         [Fact]

@@ -10,14 +10,14 @@ namespace Caching
         {
             public string OutputPath;
             public string SourcePath;
-            public Dictionary<string, LayoutOption> anibVAGDC4 = new Dictionary<string, LayoutOption>();
+            public Dictionary<string, LayoutOption> Options = new Dictionary<string, LayoutOption>();
         }
 
-        /// <summary>A range: its offset in the file (Left), its address (QyUbyr2usD) and its size (Width).</summary>
+        /// <summary>A range: its offset in the file (Left), its address (Top) and its size (Width).</summary>
         internal class LayoutOption
         {
             public uint Left;
-            public uint QyUbyr2usD;
+            public uint Top;
             public uint Width;
         }
     }

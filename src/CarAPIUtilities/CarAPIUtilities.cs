@@ -29,7 +29,7 @@ namespace CarAPIUtilities
 		public void CloseDevice()
 		{
 			// Runs before ReleaseDevices, while both device fields are still set.
-			CZ9bfWAE2x();
+			DetachDevices();
 			ReleaseDevices();
 		}
 
@@ -73,7 +73,7 @@ namespace CarAPIUtilities
 		/// interface, before the devices themselves are released.
 		/// </summary>
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private void CZ9bfWAE2x()
+		private void DetachDevices()
 		{
 			DetachProtocolDiagnostics(protocolManager);
 			DetachSecurityDiagnostics(GetSecurityManager(protocolManager));

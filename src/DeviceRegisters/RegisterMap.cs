@@ -137,9 +137,9 @@ namespace DeviceRegisters
                 foreach (Slice slice in register.Slices.Where(s => s.TakesPart))
                 {
                     extents.InsertExtent(slice.Address, slice.Size, slice.FileOffset, false);
-                    section.anibVAGDC4[slice.Name] = new ConfigRepository.LayoutOption { Left = slice.FileOffset, QyUbyr2usD = slice.Address, Width = slice.Size };
+                    section.Options[slice.Name] = new ConfigRepository.LayoutOption { Left = slice.FileOffset, Top = slice.Address, Width = slice.Size };
                 }
-                if (section.anibVAGDC4.Count > 0)
+                if (section.Options.Count > 0)
                     sections.Add(section);
             }
         }

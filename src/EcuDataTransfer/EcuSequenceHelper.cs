@@ -58,7 +58,7 @@ namespace EcuDataTransfer
 
         public override string GetProtocolData()
         {
-            return ML2Mini.Properties.Resources.VglWLIQTO();
+            return ML2Mini.Properties.Resources.ME17_9_7RepairProtocol();
         }
 
         public override bool OnECUConnected(out string securityAccessError)
@@ -178,9 +178,9 @@ namespace EcuDataTransfer
                     int i = 0;
                     // Each layout option gets its own index i, counting from zero within one
                     // section.
-                    foreach (ConfigRepository.LayoutOption option in writeStorageDefinition.anibVAGDC4.Values)
+                    foreach (ConfigRepository.LayoutOption option in writeStorageDefinition.Options.Values)
                     {
-                        code += string.Format(LocalizedStrings.GetString(976), new object[] { i, option.Left, option.QyUbyr2usD, option.Width });
+                        code += string.Format(LocalizedStrings.GetString(976), new object[] { i, option.Left, option.Top, option.Width });
                         i++;
                     }
                     // One command per section combines the option list, the block header and the
@@ -272,9 +272,9 @@ namespace EcuDataTransfer
                 }
                 foreach (ConfigRepository.Section sectionDefinition in sectionDefinitions)
                 {
-                    foreach (ConfigRepository.LayoutOption option in sectionDefinition.anibVAGDC4.Values)
+                    foreach (ConfigRepository.LayoutOption option in sectionDefinition.Options.Values)
                     {
-                        if (!_storageWriter.SendExchangeData(storageObject, string.Format(LocalizedStrings.GetString(414) + blockName + LocalizedStrings.GetString(1960), new object[] { sectionDefinition.SourcePath.Replace(LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), option.Width, option.QyUbyr2usD, option.Left })))
+                        if (!_storageWriter.SendExchangeData(storageObject, string.Format(LocalizedStrings.GetString(414) + blockName + LocalizedStrings.GetString(1960), new object[] { sectionDefinition.SourcePath.Replace(LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), option.Width, option.Top, option.Left })))
                         {
                             return false;
                         }

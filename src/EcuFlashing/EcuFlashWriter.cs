@@ -246,7 +246,7 @@ namespace EcuFlashing
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object LoadProtocolResource()
 		{
-			return Resources.wJ0KuHKtn();
+			return Resources.M7_9_8Protocol();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -186,13 +186,13 @@ namespace EcuProtocol
                     // The index counts options within one section and restarts at 0 for each
                     // section.
                     int index = 0;
-                    foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
+                    foreach (ConfigRepository.LayoutOption option in section.Options.Values)
                     {
                         layout = (string)ConcatTwo(layout, FormatArgs(StringTable.LocalizedStrings.GetString(976), new object[4]
                         {
                             index,
                             option.Left,
-                            option.QyUbyr2usD,
+                            option.Top,
                             option.Width
                         }));
                         index++;
@@ -281,7 +281,7 @@ namespace EcuProtocol
                 }
                 foreach (ConfigRepository.Section section in sections)
                 {
-                    foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
+                    foreach (ConfigRepository.LayoutOption option in section.Options.Values)
                     {
                         // The arguments go in the order path, Width, the middle field, then Left.
                         // This is reversed from the read layout, so the format string's
@@ -290,7 +290,7 @@ namespace EcuProtocol
                         {
                             ReplaceText(section.SourcePath, StringTable.LocalizedStrings.GetString(1512), StringTable.LocalizedStrings.GetString(1518)),
                             option.Width,
-                            option.QyUbyr2usD,
+                            option.Top,
                             option.Left
                         })))
                         {
@@ -405,7 +405,7 @@ namespace EcuProtocol
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object LoadProtocolResource()
         {
-            return ML2Mini.Properties.Resources.KSIgr0F11();
+            return ML2Mini.Properties.Resources.ME17_9_71Protocol();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

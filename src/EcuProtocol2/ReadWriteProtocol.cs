@@ -197,13 +197,13 @@ namespace EcuProtocol2
 					// The index numbers the options in the order the dictionary yields them,
 					// starting at zero for each section.
 					int index = 0;
-					foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
+					foreach (ConfigRepository.LayoutOption option in section.Options.Values)
 					{
 						text = (string)ConcatPair(text, FormatStringArray(StringTable.LocalizedStrings.GetString(5134), new object[]
                         {
                             index,
                             option.Left,
-                            option.QyUbyr2usD,
+                            option.Top,
                             option.Width
                         }));
 						index++;
@@ -317,13 +317,13 @@ namespace EcuProtocol2
 				}
 				foreach (ConfigRepository.Section section in sections)
 				{
-					foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
+					foreach (ConfigRepository.LayoutOption option in section.Options.Values)
 					{
 						if (!CheckEntry(this.exchangeWriter, storage, FormatStringArray(ConcatStrings(StringTable.LocalizedStrings.GetString(414), SequenceName, StringTable.LocalizedStrings.GetString(1960)), new object[]
                         {
                             ReplaceText(section.SourcePath, StringTable.LocalizedStrings.GetString(1512), StringTable.LocalizedStrings.GetString(1518)),
                             option.Width,
-                            option.QyUbyr2usD,
+                            option.Top,
                             option.Left
                         })))
 						{

@@ -12,7 +12,6 @@ using System.Windows.Forms;
 using ExtentManagement;
 using Caching;
 using LocalizedStrings = StringTable.LocalizedStrings;
-using WnycAkeFRGuixOqqTA;
 using ExchangeStorageClient;
 
 
@@ -94,11 +93,10 @@ namespace EcuProtocol3
                 }
                 return true;
             }
-            static internal void InitializeHelpers() {   HubInstance.MGTvj4lzhuWjE();  }
             static internal void RaiseErrorEvent(object helper, object args) {   ((ML2Mini.ECUHelper)helper).FireOnError((ML2Mini.ErrorEventArgs)args);  }
-            static internal object GetM74Resource() {   return Resources.jHRwaHHlu();  }
-            static internal object GetM74CanResource() {   return Resources.kQdeekXgK();  }
-            static internal object GetRepairResource() {   return Resources.DeeRxUY9v();  }
+            static internal object GetM74Resource() {   return Resources.M74Protocol();  }
+            static internal object GetM74CanResource() {   return Resources.M74CanProtocol();  }
+            static internal object GetRepairResource() {   return Resources.M74RepairProtocol();  }
             static internal object GetManagerProtocol(object manager) {   return ((IProtocolManager)manager).Protocol;  }
             static internal object GetProtocolScript(object protocol) {   return ((ECUConfiguratorLib.IProtocol)protocol).Script;  }
             static internal object GetScriptHost(object script) {   return ((ECUConfiguratorLib.IScript)script).ScriptHost;  }
@@ -286,12 +284,12 @@ namespace EcuProtocol3
                     {
                         string text = LocalizedStrings.GetString(598);
                         int index = 0;
-                        foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
+                        foreach (ConfigRepository.LayoutOption option in section.Options.Values)
                         {
                             // Each option's entry is appended in dictionary enumeration order. The
                             // index tells the entries apart, so it must keep increasing by one per
                             // option.
-                            text = (string)ConcatTwoStrings(text, FormatStringArray(LocalizedStrings.GetString(5134), new object[] { index, option.Left, option.QyUbyr2usD, option.Width }));
+                            text = (string)ConcatTwoStrings(text, FormatStringArray(LocalizedStrings.GetString(5134), new object[] { index, option.Left, option.Top, option.Width }));
                             index++;
                         }
                         if (!CheckStorageEntry(storageWriter, storage, ConcatFourStrings(text, FormatStringArray(ConcatThreeStrings(LocalizedStrings.GetString(414), blockName, LocalizedStrings.GetString(1182)), new object[0]), ReplaceText(section.OutputPath, LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), LocalizedStrings.GetString(1526))))
@@ -475,9 +473,9 @@ namespace EcuProtocol3
                     }
                     foreach (ConfigRepository.Section section in sections)
                     {
-                        foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
+                        foreach (ConfigRepository.LayoutOption option in section.Options.Values)
                         {
-                            if (!CheckStorageEntry(storageWriter, storage, FormatStringArray(ConcatThreeStrings(LocalizedStrings.GetString(414), blockName, LocalizedStrings.GetString(1960)), new object[] { ReplaceText(section.SourcePath, LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), option.Width, option.QyUbyr2usD, option.Left })))
+                            if (!CheckStorageEntry(storageWriter, storage, FormatStringArray(ConcatThreeStrings(LocalizedStrings.GetString(414), blockName, LocalizedStrings.GetString(1960)), new object[] { ReplaceText(section.SourcePath, LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), option.Width, option.Top, option.Left })))
                             {
                                 return false;
                             }

@@ -26,7 +26,7 @@ namespace EcuProtocol4
 
 		public override string GetProtocolData()
 		{
-			return Resources.QkeEHDGhA();
+			return Resources.M7_9_7Protocol();
 		}
 
 		public override bool GenerateWriteSequence(ref List<IExchangeStorage> storage, byte[] binImage, object blIncF)

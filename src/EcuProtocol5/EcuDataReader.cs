@@ -34,7 +34,7 @@ namespace EcuProtocol5
             storageWriter = new ExchangeStorageWriter();
         }
 
-        public override string GetProtocolData() { return ML2Mini.Properties.Resources.hrA5vm8R1(); }
+        public override string GetProtocolData() { return ML2Mini.Properties.Resources.M74OrCanProtocol(); }
 
         /// <summary>
         /// The flash block holds the program (0x70000 bytes from 0x800000), the calibration after
@@ -227,9 +227,9 @@ namespace EcuProtocol5
                     int index = 0;
                     // The index counts options across this section only and restarts at 0 for each
                     // section, so each line numbers its options from zero.
-                    foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
+                    foreach (ConfigRepository.LayoutOption option in section.Options.Values)
                     {
-                        line = line + string.Format(LocalizedStrings.GetString(5134), new object[] { index, option.Left, option.QyUbyr2usD, option.Width });
+                        line = line + string.Format(LocalizedStrings.GetString(5134), new object[] { index, option.Left, option.Top, option.Width });
                         index++;
                     }
 
@@ -270,9 +270,9 @@ namespace EcuProtocol5
 
                 foreach (ConfigRepository.Section section in sections)
                 {
-                    foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
+                    foreach (ConfigRepository.LayoutOption option in section.Options.Values)
                     {
-                        if (!storageWriter.SendExchangeData(exchangeStorage, string.Format(LocalizedStrings.GetString(414) + address + LocalizedStrings.GetString(1960), new object[] { section.SourcePath.Replace(LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), option.Width, option.QyUbyr2usD, option.Left })))
+                        if (!storageWriter.SendExchangeData(exchangeStorage, string.Format(LocalizedStrings.GetString(414) + address + LocalizedStrings.GetString(1960), new object[] { section.SourcePath.Replace(LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), option.Width, option.Top, option.Left })))
                             return false;
                     }
                 }

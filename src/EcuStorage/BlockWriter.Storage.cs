@@ -39,7 +39,7 @@ namespace EcuStorage
 
         public override string GetProtocolData()
         {
-            return ML2Mini.Properties.Resources.OXFBnhaYt();
+            return ML2Mini.Properties.Resources.DelphiProtocol();
         }
 
         public override ECUFunctions[] ecuFunctions
@@ -98,7 +98,7 @@ namespace EcuStorage
                         return false;
 
                     if (blockName == StringTable.LocalizedStrings.GetString(5058))
-                        if (!FK9IuDIBN3(storage, exchst_baseaddress, 225, extent.Start, extent.Length, 0, 0, 0, 0))
+                        if (!RunLoaderCommand(storage, exchst_baseaddress, 225, extent.Start, extent.Length, 0, 0, 0, 0))
                             return false;
 
                     uint length = extent.Length;
@@ -162,11 +162,11 @@ namespace EcuStorage
                     int index = 0;
                     // Options are numbered from 0 in the order the dictionary's Values enumerates
                     // them.
-                    foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
+                    foreach (ConfigRepository.LayoutOption option in section.Options.Values)
                     {
                         layout += String.Format(StringTable.LocalizedStrings.GetString(5134), index,
                             option.Left,
-                            option.QyUbyr2usD,
+                            option.Top,
                             option.Width
                             );
                         index++;

@@ -137,13 +137,13 @@ namespace EcuStorage
                 byte[] block = new byte[extent.Length];
                 Array.Copy(data, extent.Label, block, 0L, extent.Length);
 
-                if (!FK9IuDIBN3(storage, exchst_baseaddress, (byte)exchst_Cmdr1, extent.Start, extent.Length, 0, 0, 0, 0))
+                if (!RunLoaderCommand(storage, exchst_baseaddress, (byte)exchst_Cmdr1, extent.Start, extent.Length, 0, 0, 0, 0))
                     return false;
                 if (!WriteMemoryBlocks(storage, extent.Start, block, (byte)exchst_rwbs))
                     return false;
 
                 uint crc = ComputeCrc32(block);
-                if (!FK9IuDIBN3(storage, exchst_baseaddress, (byte)exchst_Cmdr2, extent.Start, extent.Length,
+                if (!RunLoaderCommand(storage, exchst_baseaddress, (byte)exchst_Cmdr2, extent.Start, extent.Length,
                         GetByte(crc, 3), GetByte(crc, 2), GetByte(crc, 1), GetByte(crc, 0)))
                     return false;
             }
@@ -167,7 +167,7 @@ namespace EcuStorage
         /// base, the loader's command, the range's 3-byte address and 3-byte length, then four
         /// parameter bytes.
         /// </summary>
-        bool FK9IuDIBN3(IExchangeStorage storage, uint baseAddress, byte command, uint address, uint length, byte p0, byte p1, byte p2, byte p3)
+        bool RunLoaderCommand(IExchangeStorage storage, uint baseAddress, byte command, uint address, uint length, byte p0, byte p1, byte p2, byte p3)
         {
             byte[] request = new byte[] {
                 GetByte(baseAddress, 2), GetByte(baseAddress, 1), GetByte(baseAddress, 0),

@@ -256,9 +256,9 @@ namespace EcuStorageExchange
 					int index = 0;
 					// The index counts options within this section only and starts again at 0 for
 					// the next section.
-					foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
+					foreach (ConfigRepository.LayoutOption option in section.Options.Values)
 					{
-						layout = (string)ConcatStrings(layout, FormatWithArgs(LocalizedStrings.GetString(5134), new object[] { index, option.Left, option.QyUbyr2usD, option.Width }));
+						layout = (string)ConcatStrings(layout, FormatWithArgs(LocalizedStrings.GetString(5134), new object[] { index, option.Left, option.Top, option.Width }));
 						index++;
 					}
 					// One command per section holds its accumulated layout together with the
@@ -302,9 +302,9 @@ namespace EcuStorageExchange
 				}
 				foreach (ConfigRepository.Section section in sections)
 				{
-					foreach (ConfigRepository.LayoutOption option in section.anibVAGDC4.Values)
+					foreach (ConfigRepository.LayoutOption option in section.Options.Values)
 					{
-						if (!CheckStorage(storageWriter, storage, FormatWithArgs(ConcatThree(LocalizedStrings.GetString(414), prefix, LocalizedStrings.GetString(7142)), new object[] { ReplaceText(section.SourcePath, LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), option.Width, option.QyUbyr2usD, option.Left })))
+						if (!CheckStorage(storageWriter, storage, FormatWithArgs(ConcatThree(LocalizedStrings.GetString(414), prefix, LocalizedStrings.GetString(7142)), new object[] { ReplaceText(section.SourcePath, LocalizedStrings.GetString(1512), LocalizedStrings.GetString(1518)), option.Width, option.Top, option.Left })))
 						{
 							return false;
 						}

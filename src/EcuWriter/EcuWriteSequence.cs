@@ -24,7 +24,7 @@ namespace EcuWriter
 
         public override String GetProtocolData()
         {
-            return ML2Mini.Properties.Resources.prob33424;
+            return ML2Mini.Properties.Resources.ME17_9_7Protocol;
         }
 
         public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchangeStorageCopies,

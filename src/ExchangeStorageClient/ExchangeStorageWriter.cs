@@ -6,11 +6,6 @@ namespace ExchangeStorageClient
 {   
     partial class ExchangeStorageWriter
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public ExchangeStorageWriter()
-        {   
-            WarmUpRuntime();
-        }
-
         /// <summary>
         /// Always returns true; a failure in the store calls surfaces as an exception rather than a
         /// false result.
@@ -28,11 +23,6 @@ namespace ExchangeStorageClient
             // The item is added whether or not a script event was set.
             AddExchangeItem(storage, exchangeData);
             return true;
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)] internal static void WarmUpRuntime()
-        {   
-            WnycAkeFRGuixOqqTA.HubInstance.MGTvj4lzhuWjE();
         }
 
         /// <summary>

@@ -12,7 +12,6 @@ namespace ExtentManagement
 
         [MethodImpl(MethodImplOptions.NoInlining)] public ExtentTable()
         {   
-            WarmUpRuntime();
             Extents = new List<Extent>();
         }
 
@@ -128,11 +127,6 @@ namespace ExtentManagement
             added.IsFree = isFree;
 
             Extents.Add(added);
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)] internal static void WarmUpRuntime()
-        {
-            WnycAkeFRGuixOqqTA.HubInstance.MGTvj4lzhuWjE();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)] internal static int CountExtents(object extents)

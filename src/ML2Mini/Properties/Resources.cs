@@ -6,27 +6,27 @@ namespace ML2Mini.Properties
     /// </summary>
     internal static class Resources
     {
-        internal static string prob33424 => "#" + nameof(prob33424);
+        internal static string ME17_9_7Protocol => "#" + nameof(ME17_9_7Protocol);
 
-        internal static string VglWLIQTO() { return "#" + nameof(VglWLIQTO); }
+        internal static string ME17_9_7RepairProtocol() { return "#" + nameof(ME17_9_7RepairProtocol); }
 
-        internal static string wJ0KuHKtn() { return "#" + nameof(wJ0KuHKtn); }
+        internal static string M7_9_8Protocol() { return "#" + nameof(M7_9_8Protocol); }
 
-        internal static string QkeEHDGhA() { return "#" + nameof(QkeEHDGhA); }
+        internal static string M7_9_7Protocol() { return "#" + nameof(M7_9_7Protocol); }
 
-        internal static string KSIgr0F11() { return "#" + nameof(KSIgr0F11); }
+        internal static string ME17_9_71Protocol() { return "#" + nameof(ME17_9_71Protocol); }
 
         internal static string GetProtocolData() { return "#" + nameof(GetProtocolData); }
 
-        internal static string jHRwaHHlu() { return "#" + nameof(jHRwaHHlu); }
+        internal static string M74Protocol() { return "#" + nameof(M74Protocol); }
 
-        internal static string kQdeekXgK() { return "#" + nameof(kQdeekXgK); }
+        internal static string M74CanProtocol() { return "#" + nameof(M74CanProtocol); }
 
-        internal static string DeeRxUY9v() { return "#" + nameof(DeeRxUY9v); }
+        internal static string M74RepairProtocol() { return "#" + nameof(M74RepairProtocol); }
 
-        internal static string hrA5vm8R1() { return "#" + nameof(hrA5vm8R1); }
+        internal static string M74OrCanProtocol() { return "#" + nameof(M74OrCanProtocol); }
 
-        internal static string OXFBnhaYt() { return "#" + nameof(OXFBnhaYt); }
+        internal static string DelphiProtocol() { return "#" + nameof(DelphiProtocol); }
 
         internal static string GetProtocolTemplate() { return "#" + nameof(GetProtocolTemplate); }
     }
