@@ -101,7 +101,7 @@ namespace CarAPIUtilities
 		{
 			if ((object)diagDevice != null)
 			{
-				DetachDevice2(diagDevice);
+				DetachDevice(diagDevice);
 				if (securityDiagDevice == diagDevice)
 				{
 					securityDiagDevice = null;
@@ -112,7 +112,7 @@ namespace CarAPIUtilities
 			// The second block is then skipped because the second field was cleared with the first.
 			if ((object)securityDiagDevice != null)
 			{
-				DetachDevice2(securityDiagDevice);
+				DetachDevice(securityDiagDevice);
 				securityDiagDevice = null;
 			}
 		}
@@ -129,7 +129,7 @@ namespace CarAPIUtilities
 					// both fields may refer to the same object.
 					securityDiagDevice = diagDevice;
 				}
-				if (!AttachDevice2(diagDevice, CarAPILib.DeviceType.dtUSB, port, settings))
+				if (!AttachDevice(diagDevice, CarAPILib.DeviceType.dtUSB, port, settings))
 				{
 					// The fields are cleared without detaching, because the attach did not
 					// succeed. A security device that was attached before this call is kept.
@@ -165,7 +165,7 @@ namespace CarAPIUtilities
 					securityDiagDevice = new CarAPILib.CoDiagnosticsDevice_SMClass();
 					// COM and serial adapters need a separate USB adapter for the security device.
 					// It is attached first, and opening stops if it is missing.
-					if (!AttachDevice2(securityDiagDevice, CarAPILib.DeviceType.dtUSB, StringTable.LocalizedStrings.GetString(13696), StringTable.LocalizedStrings.GetString(13696)))
+					if (!AttachDevice(securityDiagDevice, CarAPILib.DeviceType.dtUSB, StringTable.LocalizedStrings.GetString(13696), StringTable.LocalizedStrings.GetString(13696)))
 					{
 						securityDiagDevice = null;
 						ShowMessage(StringTable.LocalizedStrings.GetString(23432));
@@ -175,7 +175,7 @@ namespace CarAPIUtilities
 				// The security device attached here is kept if the COM attach fails later, but
 				// ReleaseDevices on the failure paths detaches it along with diagDevice.
 				diagDevice = new CarAPILib.CoDiagnosticsDevice_COMClass();
-				if (!AttachDevice2(diagDevice, CarAPILib.DeviceType.dtCOM, port, ""))
+				if (!AttachDevice(diagDevice, CarAPILib.DeviceType.dtCOM, port, ""))
 				{
 					ReleaseDevices();
 					return false;
@@ -203,7 +203,7 @@ namespace CarAPIUtilities
 				if ((object)securityDiagDevice == null)
 				{
 					securityDiagDevice = new CarAPILib.CoDiagnosticsDevice_SMClass();
-					if (!AttachDevice2(securityDiagDevice, CarAPILib.DeviceType.dtUSB, StringTable.LocalizedStrings.GetString(13696), StringTable.LocalizedStrings.GetString(13696)))
+					if (!AttachDevice(securityDiagDevice, CarAPILib.DeviceType.dtUSB, StringTable.LocalizedStrings.GetString(13696), StringTable.LocalizedStrings.GetString(13696)))
 					{
 						securityDiagDevice = null;
 						ShowMessage(StringTable.LocalizedStrings.GetString(23432));
@@ -211,7 +211,7 @@ namespace CarAPIUtilities
 					}
 				}
 				diagDevice = new CarAPILib.CoDiagnosticsDevice_ELM327Class();
-				if (!AttachDevice2(diagDevice, CarAPILib.DeviceType.dtSerial, port, ""))
+				if (!AttachDevice(diagDevice, CarAPILib.DeviceType.dtSerial, port, ""))
 				{
 					ReleaseDevices();
 					return false;
@@ -248,7 +248,7 @@ namespace CarAPIUtilities
 				{
 					securityDiagDevice = diagDevice;
 				}
-				if (!AttachDevice2(diagDevice, CarAPILib.DeviceType.dtCAN, port, settings))
+				if (!AttachDevice(diagDevice, CarAPILib.DeviceType.dtCAN, port, settings))
 				{
 					if (securityDiagDevice == diagDevice)
 					{
@@ -322,7 +322,7 @@ namespace CarAPIUtilities
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static bool AttachDevice2(object device, CarAPILib.DeviceType type, object port, object settings)
+		internal static bool AttachDevice(object device, CarAPILib.DeviceType type, object port, object settings)
 		{
 			// Port and settings are cast to string, so passing any non-string object throws
 			// InvalidCastException.
@@ -360,7 +360,7 @@ namespace CarAPIUtilities
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void DetachDevice2(object device)
+		internal static void DetachDevice(object device)
 		{
 			((CarAPILib.IDiagnosticsDevice)device).DetachDevice();
 		}

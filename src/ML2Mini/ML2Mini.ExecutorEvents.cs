@@ -44,7 +44,7 @@ namespace ML2Mini
         /// </summary>
         private void ConfigureConnection()
         {
-            object group = GetGroupByName2(GetParameterGroups(GetProtocolParameters(GetProtocol(carApi.protocolManager))), StringTable.LocalizedStrings.GetString(14440));
+            object group = GetGroupByName(GetParameterGroups(GetProtocolParameters(GetProtocol(carApi.protocolManager))), StringTable.LocalizedStrings.GetString(14440));
             if (group == null)
                 return;
             object units = GetUnitsList(group);

@@ -313,7 +313,7 @@ namespace ML2Mini
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetGroupByName2(object e, object o)
+        internal static object GetGroupByName(object e, object o)
         {
             return ((ECUConfiguratorLib.IExchangeGroupsList)e).GetGroupByName((string)o);
         }
