@@ -15,7 +15,6 @@ namespace CarAPIUtilities
 
 		private double lastVoltage;
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public bool DeviceOpened()
 		{
 			if ((object)diagDevice == null)
@@ -25,7 +24,6 @@ namespace CarAPIUtilities
 			return true;
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void CloseDevice()
 		{
 			// Runs before ReleaseDevices, while both device fields are still set.
@@ -37,7 +35,6 @@ namespace CarAPIUtilities
 		/// Opens the adapter of the given type, then attaches it to the protocol manager and its
 		/// security device to the security manager. The Adapter is the CAN device.
 		/// </summary>
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public bool OpenDevice(CarAPILib.DeviceType type, string port, string settings)
 		{
 			bool opened;
@@ -72,7 +69,6 @@ namespace CarAPIUtilities
 		/// Detaches the devices from the protocol and security managers and gives back the power
 		/// interface, before the devices themselves are released.
 		/// </summary>
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void DetachDevices()
 		{
 			DetachProtocolDiagnostics(protocolManager);
@@ -96,7 +92,6 @@ namespace CarAPIUtilities
 			get { return protocolManager.LastError; }
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void ReleaseDevices()
 		{
 			if ((object)diagDevice != null)
@@ -117,7 +112,6 @@ namespace CarAPIUtilities
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private bool OpenUsbDevice(string port, string settings)
 		{
 			try
@@ -155,7 +149,6 @@ namespace CarAPIUtilities
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private bool OpenComDevice(string port, string settings)
 		{
 			try
@@ -195,7 +188,6 @@ namespace CarAPIUtilities
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private bool OpenSerialDevice(string port, string settings)
 		{
 			try
@@ -232,7 +224,6 @@ namespace CarAPIUtilities
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private bool OpenCanDevice(string port, string settings)
 		{
 			try
@@ -268,7 +259,6 @@ namespace CarAPIUtilities
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public string CheckPowerSupply()
 		{
 			// DeviceOpened checks only diagDevice, not powerManager. powerManager is set only by
@@ -311,7 +301,6 @@ namespace CarAPIUtilities
 			return (string)ConcatStrings(StringTable.LocalizedStrings.GetString(23778), text);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public CarAPIUtilities()
 		{
 			protocolManager = new CarAPILib.CoProtocolManagerClass();
@@ -321,7 +310,6 @@ namespace CarAPIUtilities
 			lastVoltage = -1.0;
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static bool AttachDevice(object device, CarAPILib.DeviceType type, object port, object settings)
 		{
 			// Port and settings are cast to string, so passing any non-string object throws
@@ -329,73 +317,61 @@ namespace CarAPIUtilities
 			return ((CarAPILib.IDiagnosticsDevice)device).AttachDevice(type, (string)port, (string)settings);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static object ConcatStrings(object first, object second)
 		{
 			return (string)first + (string)second;
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static System.Windows.Forms.DialogResult ShowMessage(object text)
 		{
 			return System.Windows.Forms.MessageBox.Show((string)text);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static object GetSecurityManager(object manager)
 		{
 			return ((CarAPILib.IProtocolManager)manager).SecurityManager;
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static bool AttachDiagnosticsToSecurity(object manager, object device)
 		{
 			return ((CarAPILib.ISecurityManager)manager).AttachDiagnostics((CarAPILib.IDiagnosticsDevice)device);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static bool AttachDiagnosticsToProtocol(object manager, object device)
 		{
 			return ((CarAPILib.IProtocolManager)manager).AttachDiagnostics((CarAPILib.IDiagnosticsDevice)device);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void DetachDevice(object device)
 		{
 			((CarAPILib.IDiagnosticsDevice)device).DetachDevice();
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void ReleaseDevicePointer(object device, CarAPILib.DeviceFunctionality functionality, object pointer)
 		{
 			((CarAPILib.IDiagnosticsDevice)device).ReleaseInternalDevicePointer(functionality, pointer);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void DetachProtocolDiagnostics(object manager)
 		{
 			((CarAPILib.IProtocolManager)manager).DetachDiagnostics();
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void DetachSecurityDiagnostics(object manager)
 		{
 			((CarAPILib.ISecurityManager)manager).DetachDiagnostics();
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static bool IsFunctionalityAvailable(object device, CarAPILib.DeviceFunctionality functionality)
 		{
 			return ((CarAPILib.IDiagnosticsDevice)device).IsDeviceFunctionalityAvailableForOpening(functionality);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void OpenFunctionality(object device, CarAPILib.DeviceFunctionality functionality)
 		{
 			((CarAPILib.IDiagnosticsDevice)device).OpenDeviceFunctionality(functionality);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static bool StringsDiffer(object first, object second)
 		{
 			// Compares by string value, not by reference; a null and an empty string count as
@@ -403,25 +379,21 @@ namespace CarAPIUtilities
 			return (string)first != (string)second;
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static object CatchDevicePointer(object device, CarAPILib.DeviceFunctionality functionality)
 		{
 			return ((CarAPILib.IDiagnosticsDevice)device).CatchInternalDevicePointer(functionality);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static object ReadAdcValue(object manager, object channel)
 		{
 			return ((CarAPILib.IPowerManagment)manager).GetADCValue((string)channel);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static double AbsoluteValue(double value)
 		{
 			return Math.Abs(value);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void PostLogString(object helper, ServiceAPILib.LogStringType type, object text)
 		{
 			((ServiceAPILib.ILogHelper)helper).PostString(type, (string)text);

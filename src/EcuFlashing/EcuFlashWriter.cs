@@ -20,20 +20,17 @@ namespace EcuFlashing
 
 		public override ECUFunctions[] ecuFunctions
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
 				return new ECUFunctions[] { ECUFunctions.Write };
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override string GetProtocolData()
 		{
 			return (string)LoadProtocolResource();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override bool GenerateWriteSequence(ref List<IExchangeStorage> storages, byte[] image, object options)
 		{
 			if (storages == null)
@@ -49,7 +46,6 @@ namespace EcuFlashing
 			return WriteFlashImage(ref storages, image);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool WriteFlashImage(ref List<IExchangeStorage> storages, byte[] image)
 		{
 			if (storages == null)
@@ -127,7 +123,6 @@ namespace EcuFlashing
 			return ResetEcu(storage);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool EraseRange(IExchangeStorage storage, uint start, uint end, double timeout)
 		{
 			ushort blockId = 0;
@@ -155,7 +150,6 @@ namespace EcuFlashing
 			return true;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool WriteRange(IExchangeStorage storage, uint start, uint end, byte[] image, uint imageOffset, uint blockSize)
 		{
 			// The end address is inclusive, so 655360..786431 gives 131072 bytes.
@@ -207,7 +201,6 @@ namespace EcuFlashing
 			return SendExchangeCommand(exchangeWriter, storage, 55, new byte[0], new byte[0], updateState: false);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool ResetEcu(IExchangeStorage storage)
 		{
 			if (!SendExchangeCommand(exchangeWriter, storage, 17, new byte[1] { 1 }, new byte[0], updateState: false))
@@ -217,7 +210,6 @@ namespace EcuFlashing
 			return true;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool TryGetBlockId(uint start, uint end, ref ushort blockId)
 		{
 			if (start == 0u && end == 32767u)
@@ -243,55 +235,46 @@ namespace EcuFlashing
 			return false;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object LoadProtocolResource()
 		{
 			return Resources.M7_9_8Protocol();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static DialogResult ShowMessage(object text, object caption)
 		{
 			return MessageBox.Show((string)text, (string)caption);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static DialogResult ShowQuestion(object text, object caption, MessageBoxButtons buttons)
 		{
 			return MessageBox.Show((string)text, (string)caption, buttons);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static bool SendExchangeCommand(object writer, object storage, byte serviceId, object request, object expectedResponse, bool updateState)
 		{
 			return ((IsoTpExchangeWriter)writer).WriteToStorage((IExchangeStorage)storage, serviceId, (byte[])request, (byte[])expectedResponse, updateState);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static uint GetItemCount(object storage)
 		{
 			return ((IExchangeStorage)storage).count;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetItemAt(object storage, uint index)
 		{
 			return ((IExchangeStorage)storage).get_Items(index);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object JoinParts(object first, object second, object third)
 		{
 			return string.Concat(first, second, third);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void SetScriptEvent(object item, object eventName, object script)
 		{
 			((IScriptableExchangeData)item).SetScriptEventByName((string)eventName, (string)script);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void CopyArray(object source, long sourceIndex, object destination, long destinationIndex, long length)
 		{
 			Array.Copy((Array)source, sourceIndex, (Array)destination, destinationIndex, length);

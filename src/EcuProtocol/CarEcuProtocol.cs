@@ -57,19 +57,16 @@ namespace EcuProtocol
             ML2Mini.ECUHelper.ECUFunctions.Utilities
         };
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void RaiseError(object helper, object args)
         {
             ((ML2Mini.ECUHelper)helper).FireOnError((ML2Mini.ErrorEventArgs)args);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override string GetProtocolData()
         {
             return (string)LoadProtocolResource();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool OnECUConnected(out string message)
         {
             // The out value is set before any return so callers always see it assigned. This
@@ -98,7 +95,6 @@ namespace EcuProtocol
             return true;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool GenerateReadSequence(ref List<IExchangeStorage> sequence, object parameter)
         {
             if (sequence == null)
@@ -132,7 +128,6 @@ namespace EcuProtocol
             return BuildReadSequence(ref sequence, (RegisterMap)registerMap, (string)parameter, StringTable.LocalizedStrings.GetString(64), 4096u);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool BuildReadSequence(ref List<IExchangeStorage> sequence, RegisterMap map, string sourcePath, string blockName, uint chunkSize)
         {
             ExtentTable extentTable = null;
@@ -208,7 +203,6 @@ namespace EcuProtocol
             return CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(1580));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool GenerateWriteSequence(ref List<IExchangeStorage> sequence, byte[] data, object filePath)
         {
             if (sequence == null)
@@ -256,7 +250,6 @@ namespace EcuProtocol
             return BuildWriteSequence(ref sequence, (RegisterMap)registerMap, (string)filePath, StringTable.LocalizedStrings.GetString(64), 32768u, 4096u);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool BuildWriteSequence(ref List<IExchangeStorage> sequence, RegisterMap map, string filePath, string blockName, uint eraseChunkSize, uint writeChunkSize)
         {
             ExtentTable extentTable = null;
@@ -351,7 +344,6 @@ namespace EcuProtocol
             return CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(1580));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool AppendSpecialBlockCommands(IExchangeStorage storage)
         {
             if (!CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(2368)))
@@ -385,7 +377,6 @@ namespace EcuProtocol
             return CheckStorage(storageWriter, storage, StringTable.LocalizedStrings.GetString(3334));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool GenerateUtilitiesSequence(ref List<IExchangeStorage> sequence, object parameter)
         {
             if (sequence == null)
@@ -402,37 +393,31 @@ namespace EcuProtocol
             return true;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object LoadProtocolResource()
         {
             return ML2Mini.Properties.Resources.ME17_9_71Protocol();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void SetHostString(object map, object blockName)
         {
             ((RegisterMap)map).AddBlock((string)blockName);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void ConfigureLink(object map, object blockName, object groupName, object registerName, bool first, bool second, object description)
         {
             ((RegisterMap)map).AddRegister((string)blockName, (string)groupName, (string)registerName, first, second, (string)description);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void WriteBlock(object map, object blockName, object groupName, object rangeName, uint address, uint size, uint extra)
         {
             ((RegisterMap)map).DefineFixedRange((string)blockName, (string)groupName, (string)rangeName, address, size, extra);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void SetFlags(object map, bool first, bool second)
         {
             ((RegisterMap)map).ApplyBlockFlags(first, second);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object ShowCheckListDialog(object utilities, object title, object prompt, object columnWidths, object items, object states, bool flag, object separator)
         {
             // This is the COM call behind both checklist dialogs. The widths, items and states are
@@ -440,26 +425,22 @@ namespace EcuProtocol
             return ((IScriptUtilities)utilities).ShowCheckList((string)title, (string)prompt, columnWidths, items, states, flag, (string)separator);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool IsEmptyString(object value)
         {
             // Treats both null and "" as no selection.
             return string.IsNullOrEmpty((string)value);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object SplitString(object value, object separators)
         {
             return ((string)value).Split((char[])separators);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void AddEntries(object map, object names)
         {
             ((RegisterMap)map).FilterRegisters((string[])names);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static int CountEntries(object extents)
         {
             // Casts to a concrete list type. A different collection type throws
@@ -467,69 +448,58 @@ namespace EcuProtocol
             return ((List<ExtentTable.Extent>)extents).Count;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static int CountStorages(object sections)
         {
             return ((List<ConfigRepository.Section>)sections).Count;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool CheckStorage(object writer, object storage, object command)
         {
             // Its return value is the only failure signal the sequence builders act on.
             return ((ExchangeStorageWriter)writer).SendExchangeData((IExchangeStorage)storage, (string)command);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object ConcatThree(object first, object second, object third)
         {
             return string.Concat((string)first, (string)second, (string)third);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object FormatTwo(object format, object first, object second)
         {
             return string.Format((string)format, first, second);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object FormatArgs(object format, object args)
         {
             return string.Format((string)format, (object[])args);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object ConcatTwo(object first, object second)
         {
             return string.Concat((string)first, (string)second);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object ReplaceText(object value, object oldValue, object newValue)
         {
             return ((string)value).Replace((string)oldValue, (string)newValue);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object ConcatFour(object first, object second, object third, object fourth)
         {
             return string.Concat((string)first, (string)second, (string)third, (string)fourth);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static long GetFileLength(object file)
         {
             // FileInfo.Length throws FileNotFoundException when the file does not exist.
             return ((FileInfo)file).Length;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void SetOption(object map, object blockName, bool first, bool second)
         {
             ((RegisterMap)map).SetEntryFlags((string)blockName, first, second);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static DialogResult ShowMessage(object text)
         {
             return MessageBox.Show((string)text);

@@ -379,177 +379,142 @@ namespace EcuProtocol2
 			}
 			return CheckEntry(this.exchangeWriter, storage, StringTable.LocalizedStrings.GetString(1580));
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void RaiseError(object obj, object obj2)
 		{
 			((ECUHelper)obj).FireOnError((ML2Mini.ErrorEventArgs)obj2);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object LoadProtocolResource()
 		{
 			return Resources.GetProtocolData();
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetProtocol(object obj)
 		{
 			return ((CarAPILib.IProtocolManager)obj).Protocol;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetScript(object obj)
 		{
 			return ((ECUConfiguratorLib.IProtocol)obj).Script;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetScriptHost(object obj)
 		{
 			return ((ECUConfiguratorLib.IScript)obj).ScriptHost;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object EvaluateScript(object obj, object obj2, double num)
 		{
 			return ((ScriptAPILib.IScriptHost)obj).Evaluate((string)obj2, num);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object ParseXml(object obj)
 		{
 			return XDocument.Parse((string)obj);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetXmlRoot(object obj)
 		{
 			return ((XDocument)obj).Root;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object ToXName(object obj)
 		{
 			return (XName)(string)obj;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetAttribute(object obj, object obj2)
 		{
 			return ((XElement)obj).Attribute((XName)obj2);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetAttributeValue(object obj)
 		{
 			return ((XAttribute)obj).Value;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static uint ParseUIntWithBase(object obj, int num)
 		{
 			return Convert.ToUInt32((string)obj, num);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static bool AreStringsEqual(object obj, object obj2)
 		{
 			return (string)obj == (string)obj2;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void SetFileName(object obj, object obj2)
 		{
 			((RegisterMap)obj).AddBlock((string)obj2);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void StartTransfer(object obj, object obj2, object obj3, object obj4, bool flag, bool flag2, object obj5)
 		{
 			((RegisterMap)obj).AddRegister((string)obj2, (string)obj3, (string)obj4, flag, flag2, (string)obj5);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void TransferBlock(object obj, object obj2, object obj3, object obj4, uint num, uint num2, uint num3)
 		{
 			((RegisterMap)obj).DefineFixedRange((string)obj2, (string)obj3, (string)obj4, num, num2, num3);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void WriteValue(object obj, object obj2, object obj3, uint num)
 		{
 			((RegisterMap)obj).SetSliceValue((string)obj2, (string)obj3, num);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void SetMode(object obj, bool flag, bool flag2)
 		{
 			((RegisterMap)obj).ApplyBlockFlags(flag, flag2);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void SendRequest(object obj, object obj2, bool flag, bool flag2)
 		{
 			((RegisterMap)obj).SetEntryFlags((string)obj2, flag, flag2);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object ShowCheckListDialog(object obj, object obj2, object obj3, object obj4, object obj5, object obj6, bool flag, object obj7)
 		{
 			return ((ScriptAPILib.IScriptUtilities)obj).ShowCheckList((string)obj2, (string)obj3, obj4, obj5, obj6, flag, (string)obj7);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static bool IsEmptyString(object obj)
 		{
 			return string.IsNullOrEmpty((string)obj);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object SplitString(object obj, object obj2)
 		{
 			return ((string)obj).Split((char[])obj2);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void AppendParts(object obj, object obj2)
 		{
 			((RegisterMap)obj).FilterRegisters((string[])obj2);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int GetEntryCount(object obj)
 		{
 			return ((List<ExtentTable.Extent>)obj).Count;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int GetGroupCount(object obj)
 		{
 			return ((List<ConfigRepository.Section>)obj).Count;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static bool CheckEntry(object obj, object obj2, object obj3)
 		{
 			return ((ExchangeStorageWriter)obj).SendExchangeData((CarExchangeStorageLib.IExchangeStorage)obj2, (string)obj3);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object ConcatStrings(object obj, object obj2, object obj3)
 		{
 			return string.Concat((string)obj, (string)obj2, (string)obj3);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object FormatString(object obj, object obj2, object obj3)
 		{
 			return string.Format((string)obj, obj2, obj3);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object FormatStringArray(object obj, object obj2)
 		{
 			return string.Format((string)obj, (object[])obj2);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object ConcatPair(object obj, object obj2)
 		{
 			return string.Concat((string)obj, (string)obj2);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object ReplaceText(object obj, object obj2, object obj3)
 		{
 			return ((string)obj).Replace((string)obj2, (string)obj3);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object ConcatFour(object obj, object obj2, object obj3, object obj4)
 		{
 			return string.Concat((string)obj, (string)obj2, (string)obj3, (string)obj4);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static long GetFileLength(object obj)
 		{
 			return ((FileInfo)obj).Length;
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object FormatMessage(object obj, object obj2, object obj3, object obj4)
 		{
 			return string.Format((string)obj, obj2, obj3, obj4);
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static DialogResult ShowMessageBox(object obj)
 		{
 			return MessageBox.Show((string)obj);

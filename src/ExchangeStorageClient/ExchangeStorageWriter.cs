@@ -10,7 +10,7 @@ namespace ExchangeStorageClient
         /// Always returns true; a failure in the store calls surfaces as an exception rather than a
         /// false result.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool SendExchangeData(CarExchangeStorageLib.IExchangeStorage storage, string eventValue)
+        public bool SendExchangeData(CarExchangeStorageLib.IExchangeStorage storage, string eventValue)
         {   
             CarExchangeStorageLib.CoScriptableExchangeData exchangeData = new CarExchangeStorageLib.CoScriptableExchangeDataClass();
 
@@ -28,17 +28,17 @@ namespace ExchangeStorageClient
         /// <summary>
         /// Throws InvalidCastException if the value is not a string; null gives true.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)] internal static bool IsEmptyString(object value)
+        internal static bool IsEmptyString(object value)
         {
             return String.IsNullOrEmpty((string)value);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] internal static void SetScriptEvent(object exchangeData, object eventName, object eventValue)
+        internal static void SetScriptEvent(object exchangeData, object eventName, object eventValue)
         {
             ((CarExchangeStorageLib.IScriptableExchangeData)exchangeData).SetScriptEventByName((string)eventName, (string)eventValue);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] internal static void AddExchangeItem(object storage, object exchangeData)
+        internal static void AddExchangeItem(object storage, object exchangeData)
         {
             ((CarExchangeStorageLib.IExchangeStorage)storage).AddItem((CarExchangeStorageLib.IExchangeData)exchangeData);
         }

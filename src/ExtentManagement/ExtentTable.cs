@@ -10,7 +10,7 @@ namespace ExtentManagement
     {
         public List<Extent> Extents;
 
-        [MethodImpl(MethodImplOptions.NoInlining)] public ExtentTable()
+        public ExtentTable()
         {   
             Extents = new List<Extent>();
         }
@@ -19,7 +19,7 @@ namespace ExtentManagement
         /// Each range from the source goes through InsertExtent, so the same overlap checks,
         /// nesting and merging apply.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)] public void ReinsertExtents(ExtentTable source)  // List copy
+        public void ReinsertExtents(ExtentTable source)  // List copy
         {   
             foreach (Extent extent in source.Extents)
             {   
@@ -27,7 +27,7 @@ namespace ExtentManagement
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] public void InsertExtent(uint start, uint length, uint label, bool isFree) // Stuff a region into list
+        public void InsertExtent(uint start, uint length, uint label, bool isFree) // Stuff a region into list
         {
             // End is inclusive; a zero length gives end = start - 1, and a start near
             // uint.MaxValue can wrap around.
@@ -129,12 +129,12 @@ namespace ExtentManagement
             Extents.Add(added);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] internal static int CountExtents(object extents)
+        internal static int CountExtents(object extents)
         {
             return ((List<Extent>)extents).Count;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] internal static void RemoveExtentAt(object extents, int index)
+        internal static void RemoveExtentAt(object extents, int index)
         {
             ((List<Extent>)extents).RemoveAt(index);
         }

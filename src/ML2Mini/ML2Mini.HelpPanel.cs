@@ -7,13 +7,11 @@ namespace ML2Mini
 {
 	public partial class ML2Mini : Form
 	{
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void ToggleLinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
 		{
 			ApplyCompactLayout(!browser.Visible);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void ApplyCompactLayout(bool bVisible)
 		{
 			int ySize;
@@ -40,7 +38,6 @@ namespace ML2Mini
 			downloadLink.Text = StringTable.LocalizedStrings.GetString(15518);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void NavigateToItem(ComboBoxItem cbItem)
 		{
 			string url;
@@ -62,7 +59,6 @@ namespace ML2Mini
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void SetElementValue(string value)
 		{
 			HtmlElement element;
@@ -74,14 +70,12 @@ namespace ML2Mini
 			element.InnerText = value;
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void ApplySelectedIndex(object sender)
 		{
 			Properties.Settings.Default.SelectedEcu = ((ComboBoxItem)sender).ID;
 			Properties.Settings.Default.Save();
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void PopulateItems()
 		{
 			int ID;
@@ -97,7 +91,6 @@ namespace ML2Mini
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void UpdateUptimeLabel(object sender, EventArgs e)
 		{
 			TimeSpan ts = stopwatch.Elapsed;
@@ -106,7 +99,6 @@ namespace ML2Mini
 			statusLabel.Text = string.Format(StringTable.LocalizedStrings.GetString(15686), ts.Hours, ts.Minutes, ts.Seconds);
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		protected override void Dispose(bool disposing)
 		{
 			if (disposing && (components != null))

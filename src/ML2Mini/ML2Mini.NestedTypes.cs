@@ -37,12 +37,10 @@ namespace ML2Mini
 
             public string HelpPath
             {
-                [MethodImpl(MethodImplOptions.NoInlining)]
                 get
                 {
                     return this.helpPath;
                 }
-                [MethodImpl(MethodImplOptions.NoInlining)]
                 set
                 {
                     this.helpPath = value;
@@ -57,12 +55,10 @@ namespace ML2Mini
 
             public bool Available
             {
-                [MethodImpl(MethodImplOptions.NoInlining)]
                 get
                 {
                     return this.available;
                 }
-                [MethodImpl(MethodImplOptions.NoInlining)]
                 set
                 {
                     this.available = value;
@@ -70,12 +66,10 @@ namespace ML2Mini
             }
             public bool PermanentlyAvailable
             {
-                [MethodImpl(MethodImplOptions.NoInlining)]
                 get
                 {
                     return this.permanentlyAvailable;
                 }
-                [MethodImpl(MethodImplOptions.NoInlining)]
                 set
                 {
                     this.permanentlyAvailable = value;
@@ -85,12 +79,10 @@ namespace ML2Mini
 
             public ML2Mini.ComboBoxItem Parent
             {
-                [MethodImpl(MethodImplOptions.NoInlining)]
                 get
                 {
                     return this.parent;
                 }
-                [MethodImpl(MethodImplOptions.NoInlining)]
                 set
                 {
                     this.parent = value;
@@ -118,7 +110,6 @@ namespace ML2Mini
         /// </summary>
         private sealed class ConnectionProgressNotifier
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             public void NotifyProgress()
             {
                 form.ML2Mini_ConnectionStateChanged(this.connectionState, this.progress);
@@ -137,7 +128,6 @@ namespace ML2Mini
         /// </summary>
         private sealed class StepContext
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             public void NotifySequence()
             {
                 form.UpdateProgressPercent(currentStepIndex, sequenceSize);
@@ -155,7 +145,6 @@ namespace ML2Mini
         /// </summary>
         private sealed class ResultContext
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             public void NotifyResult()
             {
                 form.ResetSession(this.succeeded);
@@ -173,7 +162,6 @@ namespace ML2Mini
         /// </summary>
         private sealed class ComboBoxSelector
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             public void ResetSelection()
             {
                 // Start 0 and length 0 put the caret at the front with no text selected, which
@@ -181,7 +169,6 @@ namespace ML2Mini
                 SelectRange((System.Windows.Forms.ComboBox)sender, 0, 0);
             }
 
-            [MethodImpl(MethodImplOptions.NoInlining)]
             internal static void SelectRange(object control, int start, int length)
             {
                 ((System.Windows.Forms.ComboBox)control).Select(start, length);
