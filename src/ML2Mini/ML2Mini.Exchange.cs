@@ -199,16 +199,16 @@ namespace ML2Mini
 			return true;
 		}
 
-		private void SetStepProgress(CarAPILib.IExchangeStorage e, object o, uint fn__0, uint fn__1)
+		private void SetStepProgress(CarAPILib.IExchangeStorage storage, object serviceFunction, uint stepIndex, uint stepCount)
 		{
 			StepContext context = new StepContext();
-			context.currentStepIndex = fn__0;
-			context.sequenceSize = fn__1;
+			context.currentStepIndex = stepIndex;
+			context.sequenceSize = stepCount;
 			context.form = this;
 
 			// Callbacks tagged with any other service function string are ignored, so only this
 			// form's exchanges update the UI.
-			if (StringTable.LocalizedStrings.GetString(14956) != ((string)o))
+			if (StringTable.LocalizedStrings.GetString(14956) != (string)serviceFunction)
 				return;
 
 			// Invoke marshals the update onto the UI thread and blocks the caller until it
@@ -216,32 +216,32 @@ namespace ML2Mini
 			Invoke(new MethodInvoker(context.NotifySequence));
 		}
 
-		private void ReportResult(CarAPILib.IExchangeStorage e, object o, bool fn_b__0)
+		private void ReportResult(CarAPILib.IExchangeStorage storage, object serviceFunction, bool succeeded)
 		{
 			ResultContext context = new ResultContext();
-			context.succeeded = fn_b__0;
+			context.succeeded = succeeded;
 			context.form = this;
 
-			if (StringTable.LocalizedStrings.GetString(14956) != ((string)o))
+			if (StringTable.LocalizedStrings.GetString(14956) != (string)serviceFunction)
 				return;
 
 			Invoke(new MethodInvoker(context.NotifyResult));
 		}
 
-		private void UpdateProgressPercent(uint fn_dwDone, uint fn_dwTotal)
+		private void UpdateProgressPercent(uint done, uint total)
 		{
 			// The multiply happens in uint before dividing, e.g. 3 of 12 gives 300/12 = 25. A
 			// total of zero throws, and a done count above about 42.9 million overflows.
-			int nDone = (int)((fn_dwDone * 100u) / fn_dwTotal);
+			int nDone = (int)((done * 100u) / total);
 			progressBar.Value = nDone;
 
 			statusLabel2.Text = string.Concat(new object[]
 			{
 				nDone,
 				StringTable.LocalizedStrings.GetString(14970),
-				fn_dwDone,
+				done,
 				StringTable.LocalizedStrings.GetString(14950),
-				fn_dwTotal,
+				total,
 				StringTable.LocalizedStrings.GetString(14554)
 			});
 		}

@@ -47,10 +47,7 @@ namespace ML2Mini
                 }
             }
 
-            public ushort LicenseIndex { get => ((Func<ushort>)(() =>licenseIndex))(); set => ((Action<ushort>)(delegate (ushort P_1)
-            {
-                licenseIndex = P_1;
-            })).Invoke(value); }
+            public ushort LicenseIndex { get => licenseIndex; set => licenseIndex = value; }
 
 
             public bool Available
@@ -89,10 +86,7 @@ namespace ML2Mini
                 }
             }
 
-            public bool GroupItem { get => ((Func<bool>)(() =>groupItem))(); set => ((Action<bool>)(delegate (bool P_1)
-            {
-                groupItem = P_1;
-            })).Invoke(value); }
+            public bool GroupItem { get => groupItem; set => groupItem = value; }
 
 
             /// <summary>
