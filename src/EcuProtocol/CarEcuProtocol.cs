@@ -81,16 +81,16 @@ namespace EcuProtocol
             if (registerMap == null)
             {
                 registerMap = new RegisterMap();
-                SetHostString(registerMap, StringTable.LocalizedStrings.GetString(64));
-                ConfigureLink(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(78), true, true, StringTable.LocalizedStrings.GetString(92));
+                AddBlock(registerMap, StringTable.LocalizedStrings.GetString(64));
+                AddRegister(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(78), true, true, StringTable.LocalizedStrings.GetString(92));
                 // Ranges are defined after their group's ConfigureLink call, under the same block
                 // and group names as that call.
-                WriteBlock(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(104), fullImageAddress, fullImageSize, 0u);
-                ConfigureLink(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(144), true, true, StringTable.LocalizedStrings.GetString(170));
-                WriteBlock(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(194), programAddress, programSize, 0u);
+                DefineFixedRange(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(104), fullImageAddress, fullImageSize, 0u);
+                AddRegister(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(144), true, true, StringTable.LocalizedStrings.GetString(170));
+                DefineFixedRange(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(194), programAddress, programSize, 0u);
                 // This is the only range given a nonzero last argument (32768). The other two pass
                 // 0.
-                WriteBlock(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(208), dataAddress, dataSize, 32768u);
+                DefineFixedRange(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(208), dataAddress, dataSize, 32768u);
             }
             return true;
         }
@@ -103,7 +103,7 @@ namespace EcuProtocol
             }
             // Flags are reset on the whole map before the dialog, so a selection from an earlier
             // run does not carry over.
-            SetFlags(registerMap, true, true);
+            ApplyBlockFlags(registerMap, true, true);
             bool twoColumns = false;
             uint[] itemStates = null;
             string[] itemNames = ((RegisterMap)registerMap).CollectRegisterNames(ref twoColumns, ref itemStates);
@@ -123,7 +123,7 @@ namespace EcuProtocol
             }
             // The dialog returns the chosen names joined by '|'. Splitting on that character feeds
             // the names back to narrow the map.
-            AddEntries(registerMap, SplitString(selection, new char[1] { '|' }));
+            FilterRegisters(registerMap, SplitString(selection, new char[1] { '|' }));
             // Reads are issued in 4096-byte chunks.
             return BuildReadSequence(ref sequence, (RegisterMap)registerMap, (string)parameter, StringTable.LocalizedStrings.GetString(64), 4096u);
         }
@@ -214,15 +214,15 @@ namespace EcuProtocol
             long fileLength = GetFileLength(new FileInfo((string)filePath));
             // Unlike the read path, both flags are cleared first. Only the block matched by size
             // is then set back.
-            SetFlags(registerMap, false, false);
+            ApplyBlockFlags(registerMap, false, false);
             // An exact match on the full image size selects the whole block.
             if (fileLength == fullImageSize)
             {
-                SetOption(registerMap, StringTable.LocalizedStrings.GetString(64), true, true);
+                SetEntryFlags(registerMap, StringTable.LocalizedStrings.GetString(64), true, true);
             }
             else if (fileLength == programSize + dataSize)
             {
-                SetOption(registerMap, StringTable.LocalizedStrings.GetString(116), true, true);
+                SetEntryFlags(registerMap, StringTable.LocalizedStrings.GetString(116), true, true);
             }
             else
             {
@@ -244,7 +244,7 @@ namespace EcuProtocol
             {
                 return true;
             }
-            AddEntries(registerMap, SplitString(selection, new char[1] { '|' }));
+            FilterRegisters(registerMap, SplitString(selection, new char[1] { '|' }));
             // Erasing uses 32768-byte chunks and writing uses 4096-byte chunks, so each erase
             // chunk covers eight write chunks.
             return BuildWriteSequence(ref sequence, (RegisterMap)registerMap, (string)filePath, StringTable.LocalizedStrings.GetString(64), 32768u, 4096u);
@@ -398,22 +398,22 @@ namespace EcuProtocol
             return ML2Mini.Properties.Resources.ME17_9_71Protocol();
         }
 
-        internal static void SetHostString(object map, object blockName)
+        internal static void AddBlock(object map, object blockName)
         {
             ((RegisterMap)map).AddBlock((string)blockName);
         }
 
-        internal static void ConfigureLink(object map, object blockName, object groupName, object registerName, bool first, bool second, object description)
+        internal static void AddRegister(object map, object blockName, object groupName, object registerName, bool first, bool second, object description)
         {
             ((RegisterMap)map).AddRegister((string)blockName, (string)groupName, (string)registerName, first, second, (string)description);
         }
 
-        internal static void WriteBlock(object map, object blockName, object groupName, object rangeName, uint address, uint size, uint extra)
+        internal static void DefineFixedRange(object map, object blockName, object groupName, object rangeName, uint address, uint size, uint extra)
         {
             ((RegisterMap)map).DefineFixedRange((string)blockName, (string)groupName, (string)rangeName, address, size, extra);
         }
 
-        internal static void SetFlags(object map, bool first, bool second)
+        internal static void ApplyBlockFlags(object map, bool first, bool second)
         {
             ((RegisterMap)map).ApplyBlockFlags(first, second);
         }
@@ -436,7 +436,7 @@ namespace EcuProtocol
             return ((string)value).Split((char[])separators);
         }
 
-        internal static void AddEntries(object map, object names)
+        internal static void FilterRegisters(object map, object names)
         {
             ((RegisterMap)map).FilterRegisters((string[])names);
         }
@@ -495,7 +495,7 @@ namespace EcuProtocol
             return ((FileInfo)file).Length;
         }
 
-        internal static void SetOption(object map, object blockName, bool first, bool second)
+        internal static void SetEntryFlags(object map, object blockName, bool first, bool second)
         {
             ((RegisterMap)map).SetEntryFlags((string)blockName, first, second);
         }

@@ -55,13 +55,13 @@ namespace EcuProtocol2
 			if (registerMap == null)
 			{
 				registerMap = new RegisterMap();
-				SetFileName(registerMap, StringTable.LocalizedStrings.GetString(64));
-				StartTransfer(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(78), true, true, StringTable.LocalizedStrings.GetString(92));
-				TransferBlock(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(104), rangeStart, rangeEnd - rangeStart, 0u);
-				StartTransfer(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(144), true, true, StringTable.LocalizedStrings.GetString(170));
-				TransferBlock(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(104), rangeEnd, partialImageSize, 0u);
-				StartTransfer(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(4990), StringTable.LocalizedStrings.GetString(4990), true, false, null);
-				TransferBlock(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(4990), StringTable.LocalizedStrings.GetString(104), extraStart, extraSize, extraStart - rangeStart);
+				AddBlock(registerMap, StringTable.LocalizedStrings.GetString(64));
+				AddRegister(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(78), true, true, StringTable.LocalizedStrings.GetString(92));
+				DefineFixedRange(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(104), rangeStart, rangeEnd - rangeStart, 0u);
+				AddRegister(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(144), true, true, StringTable.LocalizedStrings.GetString(170));
+				DefineFixedRange(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(104), rangeEnd, partialImageSize, 0u);
+				AddRegister(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(4990), StringTable.LocalizedStrings.GetString(4990), true, false, null);
+				DefineFixedRange(registerMap, StringTable.LocalizedStrings.GetString(64), StringTable.LocalizedStrings.GetString(4990), StringTable.LocalizedStrings.GetString(104), extraStart, extraSize, extraStart - rangeStart);
 			}
 			return true;
 		}
@@ -93,9 +93,9 @@ namespace EcuProtocol2
 			{
 				return false;
 			}
-			WriteValue(this.registerMap, StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(104), 0u);
-			SetMode(this.registerMap, true, true);
-			SendRequest(this.registerMap, StringTable.LocalizedStrings.GetString(4990), true, false);
+			SetSliceValue(this.registerMap, StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(104), 0u);
+			ApplyBlockFlags(this.registerMap, true, true);
+			SetEntryFlags(this.registerMap, StringTable.LocalizedStrings.GetString(4990), true, false);
 			bool bitMode = false;
 			uint[] array = null;
 			string[] array2 = ((RegisterMap)this.registerMap).CollectRegisterNames(ref bitMode, ref array);
@@ -127,7 +127,7 @@ namespace EcuProtocol2
 			}
 			// The checklist result is a '|'-separated list of ticked names, which narrows the
 			// register map before blocks are built.
-			AppendParts(this.registerMap, SplitString(selection, new char[]
+			FilterRegisters(this.registerMap, SplitString(selection, new char[]
             {
                 '|'
             }));
@@ -229,24 +229,24 @@ namespace EcuProtocol2
 			}
 			long fileLength = GetFileLength(new FileInfo((string)fileToProcess));
 			// Both mode flags are cleared before writing; the read path sets both.
-			SetMode(this.registerMap, false, false);
+			ApplyBlockFlags(this.registerMap, false, false);
 			// The file size must match one of the two accepted image sizes exactly; any other size
 			// shows a message with both sizes and queues nothing. The long comparison avoids sign
 			// problems from widening the uint fields.
 			if (fileLength == (long)((ulong)this.fullImageSize))
 			{
-				SendRequest(this.registerMap, StringTable.LocalizedStrings.GetString(64), true, true);
-				SendRequest(this.registerMap, StringTable.LocalizedStrings.GetString(116), true, false);
+				SetEntryFlags(this.registerMap, StringTable.LocalizedStrings.GetString(64), true, true);
+				SetEntryFlags(this.registerMap, StringTable.LocalizedStrings.GetString(116), true, false);
 				// For a full image the written value is the span rangeEnd minus rangeStart. If
 				// rangeEnd is below rangeStart the unsigned difference wraps to a very large
 				// number.
-				WriteValue(this.registerMap, StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(104), this.rangeEnd - this.rangeStart);
+				SetSliceValue(this.registerMap, StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(104), this.rangeEnd - this.rangeStart);
 			}
 			else if (fileLength == (long)((ulong)this.partialImageSize))
 			{
-				SendRequest(this.registerMap, StringTable.LocalizedStrings.GetString(116), true, true);
+				SetEntryFlags(this.registerMap, StringTable.LocalizedStrings.GetString(116), true, true);
 				// For a partial image the same entry is set to zero instead of a span.
-				WriteValue(this.registerMap, StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(104), 0u);
+				SetSliceValue(this.registerMap, StringTable.LocalizedStrings.GetString(116), StringTable.LocalizedStrings.GetString(104), 0u);
 			}
 			else
 			{
@@ -280,7 +280,7 @@ namespace EcuProtocol2
 			{
 				return true;
 			}
-			AppendParts(this.registerMap, SplitString(selection, new char[]
+			FilterRegisters(this.registerMap, SplitString(selection, new char[]
             {
                 '|'
             }));
@@ -431,27 +431,27 @@ namespace EcuProtocol2
 		{
 			return (string)obj == (string)obj2;
 		}
-		internal static void SetFileName(object obj, object obj2)
+		internal static void AddBlock(object obj, object obj2)
 		{
 			((RegisterMap)obj).AddBlock((string)obj2);
 		}
-		internal static void StartTransfer(object obj, object obj2, object obj3, object obj4, bool flag, bool flag2, object obj5)
+		internal static void AddRegister(object obj, object obj2, object obj3, object obj4, bool flag, bool flag2, object obj5)
 		{
 			((RegisterMap)obj).AddRegister((string)obj2, (string)obj3, (string)obj4, flag, flag2, (string)obj5);
 		}
-		internal static void TransferBlock(object obj, object obj2, object obj3, object obj4, uint num, uint num2, uint num3)
+		internal static void DefineFixedRange(object obj, object obj2, object obj3, object obj4, uint num, uint num2, uint num3)
 		{
 			((RegisterMap)obj).DefineFixedRange((string)obj2, (string)obj3, (string)obj4, num, num2, num3);
 		}
-		internal static void WriteValue(object obj, object obj2, object obj3, uint num)
+		internal static void SetSliceValue(object obj, object obj2, object obj3, uint num)
 		{
 			((RegisterMap)obj).SetSliceValue((string)obj2, (string)obj3, num);
 		}
-		internal static void SetMode(object obj, bool flag, bool flag2)
+		internal static void ApplyBlockFlags(object obj, bool flag, bool flag2)
 		{
 			((RegisterMap)obj).ApplyBlockFlags(flag, flag2);
 		}
-		internal static void SendRequest(object obj, object obj2, bool flag, bool flag2)
+		internal static void SetEntryFlags(object obj, object obj2, bool flag, bool flag2)
 		{
 			((RegisterMap)obj).SetEntryFlags((string)obj2, flag, flag2);
 		}
@@ -467,7 +467,7 @@ namespace EcuProtocol2
 		{
 			return ((string)obj).Split((char[])obj2);
 		}
-		internal static void AppendParts(object obj, object obj2)
+		internal static void FilterRegisters(object obj, object obj2)
 		{
 			((RegisterMap)obj).FilterRegisters((string[])obj2);
 		}

@@ -82,14 +82,14 @@ namespace EcuProtocol3
                 if (registerMap == null)
                 {
                     registerMap = new RegisterMap();
-                    LogMessage(registerMap, LocalizedStrings.GetString(64));
-                    ConfigureTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(78), true, true, LocalizedStrings.GetString(92));
-                    ConfigureBlockTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(104), regionStart, reserved1 - regionStart, 0u);
-                    ConfigureBlockTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(5780), reserved1, reserved2, reserved1 - regionStart);
-                    ConfigureTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(144), true, true, LocalizedStrings.GetString(170));
-                    ConfigureBlockTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), regionEnd, calibrationSize, 0u);
-                    ConfigureTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(4990), true, false, null);
-                    ConfigureBlockTransfer(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), reserved1, reserved2, reserved1 - regionStart);
+                    AddBlock(registerMap, LocalizedStrings.GetString(64));
+                    AddRegister(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(78), true, true, LocalizedStrings.GetString(92));
+                    DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(104), regionStart, reserved1 - regionStart, 0u);
+                    DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(5780), reserved1, reserved2, reserved1 - regionStart);
+                    AddRegister(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(144), true, true, LocalizedStrings.GetString(170));
+                    DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), regionEnd, calibrationSize, 0u);
+                    AddRegister(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(4990), true, false, null);
+                    DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), reserved1, reserved2, reserved1 - regionStart);
                 }
                 return true;
             }
@@ -109,16 +109,16 @@ namespace EcuProtocol3
             static internal object GetAttributeValue(object attribute) {   return ((System.Xml.Linq.XAttribute)attribute).Value;  }
             static internal uint ParseHexUInt(object text, int fromBase) {   return System.Convert.ToUInt32((string)text, fromBase);  }
             static internal bool StringEquals(object first, object second) {   return (string)first == (string)second;  }
-            static internal void LogMessage(object map, object name) {   ((RegisterMap)map).AddBlock((string)name);  }
-            static internal void ConfigureTransfer(object map, object block, object name, object value, bool first, bool second, object extra) {   ((RegisterMap)map).AddRegister((string)block, (string)name, (string)value, first, second, (string)extra);  }
-            static internal void ConfigureBlockTransfer(object map, object block, object name, object value, uint start, uint length, uint step) {   ((RegisterMap)map).DefineFixedRange((string)block, (string)name, (string)value, start, length, step);  }
-            static internal void SetEcuBit(object map, object block, object slice, bool value) {   ((RegisterMap)map).SetSliceFlag((string)block, (string)slice, value);  }
-            static internal void WriteValue(object map, object block, object slice, uint value) {   ((RegisterMap)map).SetSliceValue((string)block, (string)slice, value);  }
-            static internal void SetConnectionState(object map, bool first, bool second) {   ((RegisterMap)map).ApplyBlockFlags(first, second);  }
-            static internal void SetOption(object map, object name, bool first, bool second) {   ((RegisterMap)map).SetEntryFlags((string)name, first, second);  }
+            static internal void AddBlock(object map, object name) {   ((RegisterMap)map).AddBlock((string)name);  }
+            static internal void AddRegister(object map, object block, object name, object value, bool first, bool second, object extra) {   ((RegisterMap)map).AddRegister((string)block, (string)name, (string)value, first, second, (string)extra);  }
+            static internal void DefineFixedRange(object map, object block, object name, object value, uint start, uint length, uint step) {   ((RegisterMap)map).DefineFixedRange((string)block, (string)name, (string)value, start, length, step);  }
+            static internal void SetSliceFlag(object map, object block, object slice, bool value) {   ((RegisterMap)map).SetSliceFlag((string)block, (string)slice, value);  }
+            static internal void SetSliceValue(object map, object block, object slice, uint value) {   ((RegisterMap)map).SetSliceValue((string)block, (string)slice, value);  }
+            static internal void ApplyBlockFlags(object map, bool first, bool second) {   ((RegisterMap)map).ApplyBlockFlags(first, second);  }
+            static internal void SetEntryFlags(object map, object name, bool first, bool second) {   ((RegisterMap)map).SetEntryFlags((string)name, first, second);  }
             static internal object ShowSelectionDialog(object utilities, object title, object caption, object steps, object names, object selection, bool flag, object separator) {   return ((ScriptAPILib.IScriptUtilities)utilities).ShowCheckList((string)title, (string)caption, steps, names, selection, flag, (string)separator);  }
             static internal object SplitString(object text, object separators) {   return ((string)text).Split((char[])separators);  }
-            static internal void SetResultParts(object map, object parts) {   ((RegisterMap)map).FilterRegisters((string[])parts);  }
+            static internal void FilterRegisters(object map, object parts) {   ((RegisterMap)map).FilterRegisters((string[])parts);  }
             static internal int GetBlockCount(object extents) {   return ((List<ExtentTable.Extent>)extents).Count;  }
             static internal int GetSectionCount(object sections) {   return ((List<ConfigRepository.Section>)sections).Count;  }
             static internal bool CheckStorageEntry(object writer, object storage, object command) {   return ((ExchangeStorageWriter)writer).SendExchangeData((IExchangeStorage)storage, (string)command);  }
@@ -129,7 +129,7 @@ namespace EcuProtocol3
             static internal object ConcatFourStrings(object first, object second, object third, object fourth) {   return string.Concat((string)first, (string)second, (string)third, (string)fourth);  }
             static internal long GetFileLength(object file) {   return ((FileInfo)file).Length;  }
             static internal DialogResult ShowMessage(object text) {   return MessageBox.Show((string)text);  }
-            static internal uint GetNumericValue(object map, object name) {   return ((RegisterMap)map).GetFreeRangeLength((string)name);  }
+            static internal uint GetFreeRangeLength(object map, object name) {   return ((RegisterMap)map).GetFreeRangeLength((string)name);  }
             static internal object FormatThreeArgs(object format, object first, object second, object third) {   return string.Format((string)format, first, second, third);  }
             /// <summary>
             /// Several families share one resource. The non-repair M74_5, M75 and Mikas12 share
@@ -183,13 +183,13 @@ namespace EcuProtocol3
                 {
                     return false;
                 }
-                SetEcuBit(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5780), true);
-                SetEcuBit(registerMap, LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), true);
-                WriteValue(registerMap, LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), 0u);
+                SetSliceFlag(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5780), true);
+                SetSliceFlag(registerMap, LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), true);
+                SetSliceValue(registerMap, LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), 0u);
                 // Block flags must be applied before CollectRegisterNames, because the names and
                 // the preselection are gathered from the map's current state.
-                SetConnectionState(registerMap, true, true);
-                SetOption(registerMap, LocalizedStrings.GetString(4990), true, false);
+                ApplyBlockFlags(registerMap, true, true);
+                SetEntryFlags(registerMap, LocalizedStrings.GetString(4990), true, false);
                 twoSteps = false;
                 selection = null;
                 names = ((RegisterMap)registerMap).CollectRegisterNames(ref twoSteps, ref selection);
@@ -214,7 +214,7 @@ namespace EcuProtocol3
                 json = (string)ShowSelectionDialog(coScriptUtilities, LocalizedStrings.GetString(222), LocalizedStrings.GetString(268), step, names, selection, true, LocalizedStrings.GetString(348));
                 // The dialog returns the chosen register names joined by '|'. An empty answer
                 // splits into a single empty name, which FilterRegisters receives as it is.
-                SetResultParts(registerMap, SplitString(json, new char[1]
+                FilterRegisters(registerMap, SplitString(json, new char[1]
                 {
                     '|'
                 }));
@@ -346,8 +346,8 @@ namespace EcuProtocol3
                 default:
                     return false;
                 }
-                SetEcuBit(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5780), repairMode);
-                SetEcuBit(registerMap, LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), repairMode);
+                SetSliceFlag(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5780), repairMode);
+                SetSliceFlag(registerMap, LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), repairMode);
                 // The length is taken from the file on disk, not from data. Sizes are matched
                 // against the file as stored.
                 fileLength = GetFileLength(new FileInfo((string)filePath));
@@ -375,29 +375,29 @@ namespace EcuProtocol3
                 }
                 // Flags are cleared here, so the options set below are the only ones enabled for
                 // the write.
-                SetConnectionState(registerMap, false, false);
-                freeLength = GetNumericValue(registerMap, LocalizedStrings.GetString(64));
+                ApplyBlockFlags(registerMap, false, false);
+                freeLength = GetFreeRangeLength(registerMap, LocalizedStrings.GetString(64));
                 // The order of these checks matters. If the free range happens to equal
                 // fullImageSize or calibrationSize, the earlier branch wins.
                 if (fileLength == fullImageSize)
                 {
-                    SetOption(registerMap, LocalizedStrings.GetString(64), true, true);
-                    SetOption(registerMap, LocalizedStrings.GetString(116), true, false);
+                    SetEntryFlags(registerMap, LocalizedStrings.GetString(64), true, true);
+                    SetEntryFlags(registerMap, LocalizedStrings.GetString(116), true, false);
                     // A full image also selects the offset block, and its value is set to
                     // regionEnd - regionStart in unsigned arithmetic. With a region from 0x10000
                     // to 0x30000 the value is 0x20000.
-                    WriteValue(registerMap, LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), regionEnd - regionStart);
+                    SetSliceValue(registerMap, LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), regionEnd - regionStart);
                 }
                 else if (fileLength == freeLength)
                 {
-                    SetOption(registerMap, LocalizedStrings.GetString(64), true, true);
+                    SetEntryFlags(registerMap, LocalizedStrings.GetString(64), true, true);
                 }
                 else if (fileLength == calibrationSize)
                 {
-                    SetOption(registerMap, LocalizedStrings.GetString(116), true, true);
+                    SetEntryFlags(registerMap, LocalizedStrings.GetString(116), true, true);
                     // A calibration-only write resets the offset value to 0, as the read path
                     // does.
-                    WriteValue(registerMap, LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), 0u);
+                    SetSliceValue(registerMap, LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), 0u);
                 }
                 else
                 {
@@ -426,7 +426,7 @@ namespace EcuProtocol3
                 }
                 coScriptUtilities = new CoScriptUtilitiesClass();
                 json = (string)ShowSelectionDialog(coScriptUtilities, LocalizedStrings.GetString(1832), LocalizedStrings.GetString(1878), step, names, selection, true, LocalizedStrings.GetString(348));
-                SetResultParts(registerMap, SplitString(json, new char[1]
+                FilterRegisters(registerMap, SplitString(json, new char[1]
                 {
                     '|'
                 }));

@@ -61,11 +61,11 @@ namespace EcuStorageExchange
 			if (registerMap == null)
 			{
 				registerMap = new RegisterMap();
-				AppendLog(registerMap, LocalizedStrings.GetString(64));
-				ConfigureSession(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5832), LocalizedStrings.GetString(144), true, true, LocalizedStrings.GetString(170));
-				SetSequenceRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), registerValue1, registerValue2, registerValue4);
-				ConfigureSession(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(78), true, true, LocalizedStrings.GetString(92));
-				SetSequenceRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), registerValue3, registerValue4, 0u);
+				AddBlock(registerMap, LocalizedStrings.GetString(64));
+				AddRegister(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5832), LocalizedStrings.GetString(144), true, true, LocalizedStrings.GetString(170));
+				DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), registerValue1, registerValue2, registerValue4);
+				AddRegister(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(78), true, true, LocalizedStrings.GetString(92));
+				DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), registerValue3, registerValue4, 0u);
 			}
 			return true;
 		}
@@ -82,17 +82,17 @@ namespace EcuStorageExchange
 				return false;
 			}
 			long fileLength = GetFileLength(new System.IO.FileInfo((string)parameter));
-			SetModes(registerMap, false, false);
+			ApplyBlockFlags(registerMap, false, false);
 			if (fileLength == registerValue2)
 			{
-				SetOptions(registerMap, LocalizedStrings.GetString(5832), true, true);
-				SendDataBlock(registerMap, LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), 0u);
+				SetEntryFlags(registerMap, LocalizedStrings.GetString(5832), true, true);
+				SetSliceValue(registerMap, LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), 0u);
 			}
 			else if (fileLength == registerValue4 + registerValue2)
 			{
-				SetOptions(registerMap, LocalizedStrings.GetString(4990), true, true);
-				SetOptions(registerMap, LocalizedStrings.GetString(5832), true, true);
-				SendDataBlock(registerMap, LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), registerValue4);
+				SetEntryFlags(registerMap, LocalizedStrings.GetString(4990), true, true);
+				SetEntryFlags(registerMap, LocalizedStrings.GetString(5832), true, true);
+				SetSliceValue(registerMap, LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), registerValue4);
 			}
 			else
 			{
@@ -109,7 +109,7 @@ namespace EcuStorageExchange
 			{
 				return true;
 			}
-			AddLines(registerMap, SplitString(selection, new char[] { '|' }));
+			FilterRegisters(registerMap, SplitString(selection, new char[] { '|' }));
 			return AppendSectionCommands(ref storages, (RegisterMap)registerMap, (string)parameter, LocalizedStrings.GetString(64), 512u);
 		}
 
@@ -142,9 +142,9 @@ namespace EcuStorageExchange
 			}
 			// The register map is prepared before its names are collected, so the dialog shows the
 			// map in this state.
-			SendDataBlock(registerMap, LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), 0u);
-			SendCommand(registerMap, LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), true);
-			SetModes(registerMap, true, true);
+			SetSliceValue(registerMap, LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), 0u);
+			SetSliceFlag(registerMap, LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), true);
+			ApplyBlockFlags(registerMap, true, true);
 			bool twoColumns = false;
 			uint[] registerValues = null;
 			string[] registerNames = ((RegisterMap)registerMap).CollectRegisterNames(ref twoColumns, ref registerValues);
@@ -168,7 +168,7 @@ namespace EcuStorageExchange
 			}
 			// The selection arrives as one string separated by '|', and it narrows the register
 			// map before the commands are built.
-			AddLines(registerMap, SplitString(selection, new char[] { '|' }));
+			FilterRegisters(registerMap, SplitString(selection, new char[] { '|' }));
 			// Reads are split into blocks of at most 512 bytes.
 			return AppendReadCommands(ref storages, (RegisterMap)registerMap, (string)parameter, LocalizedStrings.GetString(64), 512u);
 		}
@@ -407,32 +407,32 @@ namespace EcuStorageExchange
 			return string.Concat((string)OP_0, (string)OP_1);
 		}
 
-		internal static void AppendLog(object OP_0, object OP_1)
+		internal static void AddBlock(object OP_0, object OP_1)
 		{
 			((RegisterMap)OP_0).AddBlock((string)OP_1);
 		}
 
-		internal static void ConfigureSession(object OP_0, object OP_1, object OP_2, object OP_3, bool OP_4, bool OP_5, object OP_6)
+		internal static void AddRegister(object OP_0, object OP_1, object OP_2, object OP_3, bool OP_4, bool OP_5, object OP_6)
 		{
 			((RegisterMap)OP_0).AddRegister((string)OP_1, (string)OP_2, (string)OP_3, OP_4, OP_5, (string)OP_6);
 		}
 
-		internal static void SetSequenceRange(object OP_0, object OP_1, object OP_2, object OP_3, uint OP_4, uint OP_5, uint OP_6)
+		internal static void DefineFixedRange(object OP_0, object OP_1, object OP_2, object OP_3, uint OP_4, uint OP_5, uint OP_6)
 		{
 			((RegisterMap)OP_0).DefineFixedRange((string)OP_1, (string)OP_2, (string)OP_3, OP_4, OP_5, OP_6);
 		}
 
-		internal static void SendDataBlock(object OP_0, object OP_1, object OP_2, uint OP_3)
+		internal static void SetSliceValue(object OP_0, object OP_1, object OP_2, uint OP_3)
 		{
 			((RegisterMap)OP_0).SetSliceValue((string)OP_1, (string)OP_2, OP_3);
 		}
 
-		internal static void SendCommand(object OP_0, object OP_1, object OP_2, bool OP_3)
+		internal static void SetSliceFlag(object OP_0, object OP_1, object OP_2, bool OP_3)
 		{
 			((RegisterMap)OP_0).SetSliceFlag((string)OP_1, (string)OP_2, OP_3);
 		}
 
-		internal static void SetModes(object OP_0, bool OP_1, bool OP_2)
+		internal static void ApplyBlockFlags(object OP_0, bool OP_1, bool OP_2)
 		{
 			((RegisterMap)OP_0).ApplyBlockFlags(OP_1, OP_2);
 		}
@@ -452,7 +452,7 @@ namespace EcuStorageExchange
 			return ((string)OP_0).Split((char[])OP_1);
 		}
 
-		internal static void AddLines(object OP_0, object OP_1)
+		internal static void FilterRegisters(object OP_0, object OP_1)
 		{
 			((RegisterMap)OP_0).FilterRegisters((string[])OP_1);
 		}
@@ -512,7 +512,7 @@ namespace EcuStorageExchange
 			return ((System.IO.FileInfo)OP_0).Length;
 		}
 
-		internal static void SetOptions(object OP_0, object OP_1, bool OP_2, bool OP_3)
+		internal static void SetEntryFlags(object OP_0, object OP_1, bool OP_2, bool OP_3)
 		{
 			((RegisterMap)OP_0).SetEntryFlags((string)OP_1, OP_2, OP_3);
 		}
