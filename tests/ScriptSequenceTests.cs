@@ -158,7 +158,7 @@ namespace ML2Mini.Tests
         [Fact]
         public void M74OverCanReadsBothBlocksAndWritesThroughTheTwoPassBuilder()
         {
-            ECUHelper helper = Ecu.Connected(ECUType.M74_orCAN);
+            ECUHelper helper = Ecu.Connected(ECUType.M74_CAN);
 
             List<IExchangeStorage> read = Read(helper, "#64|#5076");
             Assert.Equal(new[] { "#64", "#116", "#4990", "#5076" }, CoScriptUtilitiesClass.LastItems);
@@ -176,7 +176,7 @@ namespace ML2Mini.Tests
         [Fact]
         public void Mt05ReadsIn512ByteBlocksAndWritesTheChosenSections()
         {
-            ECUHelper helper = Ecu.Connected(ECUType.Delphi_MT05_opdot2);
+            ECUHelper helper = Ecu.Connected(ECUType.Delphi_MT05_2);
 
             IExchangeStorage read = Assert.Single(Read(helper, "#5832|#4990"));
             Assert.Equal("#5926", read.GetScriptEventByName("#5890"));

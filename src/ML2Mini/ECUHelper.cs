@@ -12,7 +12,7 @@ namespace ML2Mini
     {
         public enum ECUType
         {
-            GROUP_M_opE_17_9_7_op1,
+            GROUP_ME17_9_7,
             ME17_9_7_VAZ,
             ME17_9_7_UAZ_M_E3,
             ME17_9_7_UAZ_ME_E3,
@@ -21,11 +21,11 @@ namespace ML2Mini
             ME17_9_71,
             M7_9_7,
             EMS3132,
-            GROUP_M_opG_7_9_8,
+            GROUP_M7_9_8,
             M7_9_8,
             M7_9_8_Repair,
-            GROUP_M74_op5_opCAN,
-            M74_orCAN,
+            GROUP_M74,
+            M74_CAN,
             M74_5,
             M74_5_CAN,
             M74_5_Repair,
@@ -44,7 +44,7 @@ namespace ML2Mini
             Delphi_HV240,
             Delphi_MR140_Repair,
             Delphi_HV240_Repair,
-            Delphi_MT05_opdot2
+            Delphi_MT05_2
         }
 
         /// <summary>Read is the default value, so an unset slot of a functions array reads as Read.</summary>

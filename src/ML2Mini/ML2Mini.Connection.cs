@@ -64,7 +64,7 @@ namespace ML2Mini
 					continue;
 				}
 
-				// Licensed entries are enabled only when the dongle data grants their LicenseId.
+				// Licensed entries are enabled only when the dongle data grants their LicenseIndex.
 				item.Available = senselock.CheckLicense((object)item.LicenseIndex);
 			}
 
@@ -206,7 +206,7 @@ namespace ML2Mini
 					return new EcuRepair.RepairProtocol(ecuType);
 				case ECUHelper.ECUType.ME17_9_71:
 					return new EcuProtocol.CarEcuProtocol(ecuType);
-				case ECUHelper.ECUType.M74_orCAN:
+				case ECUHelper.ECUType.M74_CAN:
 					return new EcuProtocol5.EcuDataReader(ecuType);
 				case ECUHelper.ECUType.M74_5:
 				case ECUHelper.ECUType.M74_5_CAN:
@@ -226,7 +226,7 @@ namespace ML2Mini
 				case ECUHelper.ECUType.Delphi_MR140_Repair:
 				case ECUHelper.ECUType.Delphi_HV240_Repair:
 					return new EcuStorage.BlockWriter(ecuType);
-				case ECUHelper.ECUType.Delphi_MT05_opdot2:
+				case ECUHelper.ECUType.Delphi_MT05_2:
 					return new EcuStorageExchange.StorageReadHelper(ecuType);
 				default:
 					return null;
@@ -329,7 +329,7 @@ namespace ML2Mini
 			DataPoint point = dataPoints[key];
 			point.payload = value;
 			dataPoints[key] = point;
-			// Invoke runs UpdateReport on the UI thread and blocks the caller until it finishes,
+			// Invoke runs RunReport on the UI thread and blocks the caller until it finishes,
 			// so this may be called from the executor's thread.
 			Invoke(new MethodInvoker(RunReport));
 		}

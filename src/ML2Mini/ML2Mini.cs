@@ -104,8 +104,8 @@ namespace ML2Mini
 			// Group header rows use 65535 as the third argument, while selectable rows use small
 			// values from 0 to 8. The header object is kept in item so the rows below can
 			// reference it as their parent.
-			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(11214), ECUHelper.ECUType.GROUP_M_opE_17_9_7_op1, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
-			// Only header rows have Visible set here. Member rows keep whatever default
+			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(11214), ECUHelper.ECUType.GROUP_ME17_9_7, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
+			// Only header rows have GroupItem set here. Member rows keep whatever default
 			// ComboBoxItem gives them.
 			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
@@ -122,7 +122,7 @@ namespace ML2Mini
 
 			// item is reassigned for each new group. Rows that were added earlier keep the
 			// reference to their own header.
-			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(11908), ECUHelper.ECUType.GROUP_M_opG_7_9_8, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
+			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(11908), ECUHelper.ECUType.GROUP_M7_9_8, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
 			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
 			// The group header and this member use the same display string (11908). They differ
@@ -131,10 +131,10 @@ namespace ML2Mini
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(11990), ECUHelper.ECUType.M7_9_8_Repair, 3, false, StringTable.LocalizedStrings.GetString(12040), item));
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12100), ECUHelper.ECUType.M7_9_8_Repair, 3, false, StringTable.LocalizedStrings.GetString(12152), item));
 
-			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(12214), ECUHelper.ECUType.GROUP_M74_op5_opCAN, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
+			item = new ComboBoxItem(StringTable.LocalizedStrings.GetString(12214), ECUHelper.ECUType.GROUP_M74, 65535, false, StringTable.LocalizedStrings.GetString(11244), null);
 			item.GroupItem = true;
 			this.ecuComboBox.Items.Add(item);
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12258), ECUHelper.ECUType.M74_orCAN, 5, false, StringTable.LocalizedStrings.GetString(12278), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12258), ECUHelper.ECUType.M74_CAN, 5, false, StringTable.LocalizedStrings.GetString(12278), item));
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12334), ECUHelper.ECUType.M74_5, 5, false, StringTable.LocalizedStrings.GetString(12348), item));
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12412), ECUHelper.ECUType.M74_5_CAN, 5, false, StringTable.LocalizedStrings.GetString(12348), item));
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(12434), ECUHelper.ECUType.M74_5_Repair, 5, false, StringTable.LocalizedStrings.GetString(12482), item));
@@ -169,8 +169,8 @@ namespace ML2Mini
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13192), ECUHelper.ECUType.Delphi_HV240, 7, false, StringTable.LocalizedStrings.GetString(13206), item));
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13254), ECUHelper.ECUType.Delphi_MR140_Repair, 7, false, StringTable.LocalizedStrings.GetString(13302), item));
 			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13364), ECUHelper.ECUType.Delphi_HV240_Repair, 7, false, StringTable.LocalizedStrings.GetString(13412), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13474), ECUHelper.ECUType.Delphi_MT05_opdot2, 8, false, StringTable.LocalizedStrings.GetString(13494), item));
-			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13554), ECUHelper.ECUType.Delphi_MT05_opdot2, 8, false, StringTable.LocalizedStrings.GetString(13608), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13474), ECUHelper.ECUType.Delphi_MT05_2, 8, false, StringTable.LocalizedStrings.GetString(13494), item));
+			this.ecuComboBox.Items.Add(new ComboBoxItem(StringTable.LocalizedStrings.GetString(13554), ECUHelper.ECUType.Delphi_MT05_2, 8, false, StringTable.LocalizedStrings.GetString(13608), item));
 		}
 	}
 }
