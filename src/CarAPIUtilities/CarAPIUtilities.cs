@@ -17,7 +17,7 @@ namespace CarAPIUtilities
 
 		public bool DeviceOpened()
 		{
-			if ((object)diagDevice == null)
+			if (diagDevice == null)
 			{
 				return false;
 			}
@@ -73,7 +73,7 @@ namespace CarAPIUtilities
 		{
 			DetachProtocolDiagnostics(protocolManager);
 			DetachSecurityDiagnostics(GetSecurityManager(protocolManager));
-			if ((object)powerManager != null)
+			if (powerManager != null)
 			{
 				ReleaseDevicePointer(diagDevice, CarAPILib.DeviceFunctionality.dfPower, powerManager);
 				powerManager = null;
@@ -94,7 +94,7 @@ namespace CarAPIUtilities
 
 		private void ReleaseDevices()
 		{
-			if ((object)diagDevice != null)
+			if (diagDevice != null)
 			{
 				DetachDevice(diagDevice);
 				if (securityDiagDevice == diagDevice)
@@ -105,7 +105,7 @@ namespace CarAPIUtilities
 			}
 			// When both fields refer to the same adapter, it is detached once through diagDevice.
 			// The second block is then skipped because the second field was cleared with the first.
-			if ((object)securityDiagDevice != null)
+			if (securityDiagDevice != null)
 			{
 				DetachDevice(securityDiagDevice);
 				securityDiagDevice = null;
@@ -117,7 +117,7 @@ namespace CarAPIUtilities
 			try
 			{
 				diagDevice = new CarAPILib.CoDiagnosticsDevice_SMClass();
-				if ((object)securityDiagDevice == null)
+				if (securityDiagDevice == null)
 				{
 					// The USB adapter doubles as the security device when none is attached yet, so
 					// both fields may refer to the same object.
@@ -153,7 +153,7 @@ namespace CarAPIUtilities
 		{
 			try
 			{
-				if ((object)securityDiagDevice == null)
+				if (securityDiagDevice == null)
 				{
 					securityDiagDevice = new CarAPILib.CoDiagnosticsDevice_SMClass();
 					// COM and serial adapters need a separate USB adapter for the security device.
@@ -192,7 +192,7 @@ namespace CarAPIUtilities
 		{
 			try
 			{
-				if ((object)securityDiagDevice == null)
+				if (securityDiagDevice == null)
 				{
 					securityDiagDevice = new CarAPILib.CoDiagnosticsDevice_SMClass();
 					if (!AttachDevice(securityDiagDevice, CarAPILib.DeviceType.dtUSB, StringTable.LocalizedStrings.GetString(13696), StringTable.LocalizedStrings.GetString(13696)))
@@ -235,7 +235,7 @@ namespace CarAPIUtilities
 					return false;
 				}
 				diagDevice = new CarAPILib.CoDiagnosticsDevice_ScanMasterCANClass();
-				if ((object)securityDiagDevice == null)
+				if (securityDiagDevice == null)
 				{
 					securityDiagDevice = diagDevice;
 				}

@@ -160,30 +160,26 @@ namespace ML2Mini
 		{
 			string strServiceFunction = StringTable.LocalizedStrings.GetString(14956);
 
-			bool bRetCode = false;
 			CarAPILib.IKWP2000 eProto = (IKWP2000)connectionControl;
 			CarAPILib.IKWP2000Exchange e = (IKWP2000Exchange)connectionControl.ExchangeInterface;
 			if (!e.ExchangeData((CarAPILib.IExchangeStorage)exchangeStorages[attemptCount], strServiceFunction, false, eProto.SelectorAddress, eProto.SelectedAddress))
 			{
-				return bRetCode;
+				return false;
 			}
-			bRetCode = true;
-			return bRetCode;
+			return true;
 		}
 
 		private bool CheckIso15765Exchange()
 		{
 			string strServiceFunction = StringTable.LocalizedStrings.GetString(14956);
 
-			bool bRetCode = false;
 			CarAPILib.IISO15765 eProto = (IISO15765)connectionControl;
 			CarAPILib.IISOTP e = (IISOTP)connectionControl.ExchangeInterface;
 			if (!e.ExchangeData((CarAPILib.IExchangeStorage)exchangeStorages[attemptCount], strServiceFunction, false, eProto.SendId, eProto.ReceiverId))
 			{
-				return bRetCode;
+				return false;
 			}
-			bRetCode = true;
-			return bRetCode;
+			return true;
 		}
 
 		private bool CheckScriptExchange()

@@ -183,7 +183,6 @@ namespace ML2Mini
 			{
 				Service rightService = new Service(true, connectionControl);
 				rightService.Show();
-				rightService = null;
 				return;
 			}
 
