@@ -30,8 +30,8 @@ namespace EcuProtocol3
             private object protocolContext;
             private uint fullImageSize;
             private uint regionStart;
-            private uint reserved1;
-            private uint reserved2;
+            private uint reservedStart;
+            private uint reservedSize;
             private uint reserved3;
             private uint reserved4;
             private uint headerSize;
@@ -62,8 +62,8 @@ namespace EcuProtocol3
                 storageWriter = new ExchangeStorageWriter();
                 regionStart = 0x800000u;
                 regionEnd = 0x870000u;
-                reserved1 = 0x860000u;
-                reserved2 = 0x10000u;
+                reservedStart = 0x860000u;
+                reservedSize = 0x10000u;
                 calibrationSize = 0x10000u;
                 headerSize = 0x100u;
                 fullImageSize = regionEnd - regionStart + calibrationSize;
@@ -84,12 +84,12 @@ namespace EcuProtocol3
                     registerMap = new RegisterMap();
                     AddBlock(registerMap, LocalizedStrings.GetString(64));
                     AddRegister(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(78), true, true, LocalizedStrings.GetString(92));
-                    DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(104), regionStart, reserved1 - regionStart, 0u);
-                    DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(5780), reserved1, reserved2, reserved1 - regionStart);
+                    DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(104), regionStart, reservedStart - regionStart, 0u);
+                    DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(64), LocalizedStrings.GetString(5780), reservedStart, reservedSize, reservedStart - regionStart);
                     AddRegister(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(144), true, true, LocalizedStrings.GetString(170));
                     DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(116), LocalizedStrings.GetString(104), regionEnd, calibrationSize, 0u);
                     AddRegister(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(4990), true, false, null);
-                    DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), reserved1, reserved2, reserved1 - regionStart);
+                    DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), reservedStart, reservedSize, reservedStart - regionStart);
                 }
                 return true;
             }

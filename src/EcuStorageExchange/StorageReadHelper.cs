@@ -21,13 +21,13 @@ namespace EcuStorageExchange
 
 		private object registerMap;
 
-		private uint registerValue1;
+		private uint calibrationAddress;
 
-		private uint registerValue2;
+		private uint calibrationSize;
 
-		private uint registerValue3;
+		private uint programAddress;
 
-		private uint registerValue4;
+		private uint programSize;
 
 		private uint registerValue5;
 
@@ -42,10 +42,10 @@ namespace EcuStorageExchange
 		public StorageReadHelper(ECUType ecuType) : base(ecuType)
 		{
 			storageWriter = new ExchangeStorageWriter();
-			registerValue1 = 0x70000u;
-			registerValue2 = 0x10000u;
-			registerValue3 = 0x10000u;
-			registerValue4 = 0x60000u;
+			calibrationAddress = 0x70000u;
+			calibrationSize = 0x10000u;
+			programAddress = 0x10000u;
+			programSize = 0x60000u;
 		}
 
 		/// <summary>
@@ -63,9 +63,9 @@ namespace EcuStorageExchange
 				registerMap = new RegisterMap();
 				AddBlock(registerMap, LocalizedStrings.GetString(64));
 				AddRegister(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5832), LocalizedStrings.GetString(144), true, true, LocalizedStrings.GetString(170));
-				DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), registerValue1, registerValue2, registerValue4);
+				DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), calibrationAddress, calibrationSize, programSize);
 				AddRegister(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(78), true, true, LocalizedStrings.GetString(92));
-				DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), registerValue3, registerValue4, 0u);
+				DefineFixedRange(registerMap, LocalizedStrings.GetString(64), LocalizedStrings.GetString(4990), LocalizedStrings.GetString(5780), programAddress, programSize, 0u);
 			}
 			return true;
 		}
@@ -83,20 +83,20 @@ namespace EcuStorageExchange
 			}
 			long fileLength = GetFileLength(new System.IO.FileInfo((string)parameter));
 			ApplyBlockFlags(registerMap, false, false);
-			if (fileLength == registerValue2)
+			if (fileLength == calibrationSize)
 			{
 				SetEntryFlags(registerMap, LocalizedStrings.GetString(5832), true, true);
 				SetSliceValue(registerMap, LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), 0u);
 			}
-			else if (fileLength == registerValue4 + registerValue2)
+			else if (fileLength == programSize + calibrationSize)
 			{
 				SetEntryFlags(registerMap, LocalizedStrings.GetString(4990), true, true);
 				SetEntryFlags(registerMap, LocalizedStrings.GetString(5832), true, true);
-				SetSliceValue(registerMap, LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), registerValue4);
+				SetSliceValue(registerMap, LocalizedStrings.GetString(5832), LocalizedStrings.GetString(104), programSize);
 			}
 			else
 			{
-				ShowMessage(FormatTwo(LocalizedStrings.GetString(1664), registerValue4 + registerValue2, registerValue2));
+				ShowMessage(FormatTwo(LocalizedStrings.GetString(1664), programSize + calibrationSize, calibrationSize));
 				return false;
 			}
 			bool twoColumns = false;
